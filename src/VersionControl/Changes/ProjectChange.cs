@@ -17,7 +17,7 @@ namespace Beutl.Editor.VersionControl.Changes;
 internal sealed record ProjectChange(
     ProjectChangeKind Kind,
     string Title,
-    string Path,
+    string? Path,
     ProjectChangeValue? OldValue,
     ProjectChangeValue? NewValue,
     MediaTime? Time,

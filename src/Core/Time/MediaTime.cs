@@ -1,8 +1,9 @@
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Beutl.Media;
 
-namespace Beutl.Media;
+namespace Beutl;
 
 /// <summary>
 /// A time on the timeline, counted in flicks (705,600,000 per second), which divide evenly into

@@ -1,4 +1,4 @@
-namespace Beutl.Media;
+namespace Beutl;
 
 /// <summary>A span of time from <see cref="Start"/> lasting <see cref="Duration"/>.</summary>
 public readonly record struct TimeRange(MediaTime Start, MediaTime Duration)

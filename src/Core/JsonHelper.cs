@@ -1,3 +1,4 @@
+using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -6,6 +7,16 @@ namespace Beutl;
 /// <summary>Reads and writes the editor's JSON files.</summary>
 public static class JsonHelper
 {
+    /// <summary>The options that model values are read and written with.</summary>
+    public static JsonSerializerOptions SerializerOptions { get; } = new(JsonSerializerDefaults.General);
+
+    /// <summary>The type name an object carries in its <c>$type</c> member.</summary>
+    public static bool TryGetDiscriminator(JsonObject obj, [NotNullWhen(true)] out string? name)
+    {
+        name = obj["$type"] is JsonValue value && value.TryGetValue(out string? text) ? text : null;
+        return name is not null;
+    }
+
     /// <summary>Reads the JSON file at <paramref name="path"/>; null when it is missing or is not valid JSON.</summary>
     public static JsonNode? JsonRestore(string path)
     {

@@ -2,7 +2,7 @@ using Beutl.Editor;
 using Beutl.Editor.Operations;
 using Beutl.Engine.Expressions;
 
-namespace Beutl.Engine;
+namespace Beutl;
 
 /// <summary>A named value of a model object.</summary>
 public interface IProperty

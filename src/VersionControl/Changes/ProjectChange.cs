@@ -28,4 +28,4 @@ internal sealed record ProjectChange(
     int Count = 1);
 
 /// <summary>変化の前後の値。</summary>
-internal sealed record ProjectChangeValue(string Text, Color? Color = null, MediaTime? Time = null);
+internal sealed record ProjectChangeValue(string Text, Color? Color = null, MediaTime? MediaTime = null);

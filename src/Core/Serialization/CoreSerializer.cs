@@ -1,0 +1,155 @@
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Beutl.Collections;
+
+namespace Beutl.Serialization;
+
+[Flags]
+public enum CoreSerializationMode
+{
+    Read = 1,
+    Save = 2,
+    UndoRedo = 4,
+    IgnoreAttachedObjects = 8,
+    NoUri = 16,
+    NotAttachToRuntime = 32,
+}
+
+public sealed class CoreSerializerOptions
+{
+    /// <summary>The location of the document, that relative paths in it are resolved against.</summary>
+    public Uri? BaseUri { get; init; }
+
+    public CoreSerializationMode Mode { get; init; } = CoreSerializationMode.Save;
+
+    /// <summary>Whether members that the type does not define are kept when an object is read.</summary>
+    public bool KeepUnknownMembers { get; init; } = true;
+
+    /// <summary>Whether a member the document leaves out keeps the object's present value.</summary>
+    public bool PreserveUnchangedValues { get; init; }
+
+    /// <summary>Whether objects saved in files of their own are written into the document itself.</summary>
+    public bool EmbedsCopy { get; init; }
+}
+
+/// <summary>A member that was persisted under another name in earlier files.</summary>
+[AttributeUsage(AttributeTargets.Property, AllowMultiple = true)]
+public sealed class FormerPersistedNameAttribute(string name) : Attribute
+{
+    public string Name { get; } = name;
+}
+
+/// <summary>
+/// Writes model objects to JSON and reads them back. A document holds the object's <c>$type</c>, then
+/// each of its properties and child collections under its name; a model object inside is written as a
+/// nested document.
+/// </summary>
+public static class CoreSerializer
+{
+    private const string TypeKey = "$type";
+    private const string UriKey = "Uri";
+
+    public static JsonObject SerializeToJsonObject(ICoreSerializable obj, CoreSerializerOptions? options = null)
+    {
+        options ??= new CoreSerializerOptions();
+        var json = new JsonObject { [TypeKey] = TypeFormat.ToString(obj.GetType()) };
+        foreach (var member in CoreObject.GetMembers(obj.GetType()))
+        {
+            json[member.Name] = member.GetValue(obj) switch
+            {
+                IProperty property => WriteValue(property.Value, property.ValueType, options),
+                ICoreList list => new JsonArray(list.Cast<object?>().Select(item => WriteValue(item, list.ItemType, options)).ToArray()),
+                _ => null,
+            };
+        }
+
+        return json;
+    }
+
+    public static object DeserializeFromJsonObject(JsonObject json, Type type, CoreSerializerOptions? options = null)
+    {
+        Type actual = JsonHelper.TryGetDiscriminator(json, out string? name) && TypeFormat.ToType(name) is { } found && type.IsAssignableFrom(found)
+            ? found
+            : type;
+        var obj = (ICoreSerializable)Activator.CreateInstance(actual)!;
+        PopulateFromJsonObject(obj, json, options);
+        return obj;
+    }
+
+    /// <summary>Sets the members of <paramref name="obj"/> from <paramref name="json"/>, by current or former name.</summary>
+    public static void PopulateFromJsonObject(ICoreSerializable obj, JsonObject json, CoreSerializerOptions? options = null)
+    {
+        options ??= new CoreSerializerOptions { Mode = CoreSerializationMode.Read };
+        if (obj is CoreObject core && json[UriKey] is JsonValue uriValue && uriValue.TryGetValue(out string? uriText))
+        {
+            core.Uri = new Uri(uriText, UriKind.RelativeOrAbsolute);
+        }
+
+        foreach (var member in CoreObject.GetMembers(obj.GetType()))
+        {
+            JsonNode? node = json[member.Name];
+            if (node is null && !json.ContainsKey(member.Name))
+            {
+                string? former = member.GetCustomAttributes(typeof(FormerPersistedNameAttribute), false)
+                    .Cast<FormerPersistedNameAttribute>().Select(a => a.Name).FirstOrDefault(json.ContainsKey);
+                if (former is null)
+                {
+                    continue;
+                }
+
+                node = json[former];
+            }
+
+            switch (member.GetValue(obj))
+            {
+                case IProperty property:
+                    property.Value = ReadValue(node, property.ValueType, options);
+                    break;
+                case ICoreList list when node is JsonArray array:
+                    list.Clear();
+                    foreach (JsonNode? item in array) list.Add(ReadValue(item, list.ItemType, options));
+                    break;
+            }
+        }
+    }
+
+    /// <summary>
+    /// Files written while times were <see cref="TimeSpan"/> name it as a type argument (e.g. of a
+    /// key-frame animation); those arguments are renamed to <see cref="MediaTime"/>, which the model
+    /// holds times as now.
+    /// </summary>
+    public static void RenameTimeSpanTypeArguments(JsonNode? node)
+    {
+        string timeSpan = TypeFormat.ToString(typeof(TimeSpan));
+        string mediaTime = TypeFormat.ToString(typeof(MediaTime));
+        switch (node)
+        {
+            case JsonObject obj:
+                if (JsonHelper.TryGetDiscriminator(obj, out string? name) && name.Contains('<') && name.Contains(timeSpan))
+                {
+                    obj[TypeKey] = name.Replace(timeSpan, mediaTime);
+                }
+
+                foreach (var pair in obj.ToArray()) RenameTimeSpanTypeArguments(pair.Value);
+                break;
+            case JsonArray array:
+                foreach (JsonNode? item in array) RenameTimeSpanTypeArguments(item);
+                break;
+        }
+    }
+
+    private static JsonNode? WriteValue(object? value, Type type, CoreSerializerOptions options) => value switch
+    {
+        null => null,
+        ICoreSerializable obj => SerializeToJsonObject(obj, options),
+        _ => JsonSerializer.SerializeToNode(value, value.GetType() == type ? type : value.GetType(), JsonHelper.SerializerOptions),
+    };
+
+    private static object? ReadValue(JsonNode? node, Type type, CoreSerializerOptions options) => node switch
+    {
+        null => null,
+        JsonObject obj when typeof(ICoreSerializable).IsAssignableFrom(type) || JsonHelper.TryGetDiscriminator(obj, out _)
+            => DeserializeFromJsonObject(obj, type, options),
+        _ => node.Deserialize(type, JsonHelper.SerializerOptions),
+    };
+}

@@ -1,0 +1,11 @@
+using Beutl.Media;
+
+namespace Beutl.Animation;
+
+/// <summary>The value types whose parts (e.g. a colour's channels) can be animated each on its own.</summary>
+public static class ComponentAnimations
+{
+    private static readonly HashSet<Type> s_supported = [typeof(Color), typeof(PixelSize), typeof(Rational)];
+
+    public static bool IsSupported(Type valueType) => s_supported.Contains(valueType);
+}

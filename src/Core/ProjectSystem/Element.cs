@@ -1,0 +1,41 @@
+using Beutl.Collections;
+using Beutl.Engine;
+using Beutl.Media;
+
+namespace Beutl.ProjectSystem;
+
+/// <summary>A clip of the timeline: its objects, shown from <see cref="Start"/> for <see cref="Length"/> on layer <see cref="ZIndex"/>.</summary>
+public sealed class Element : CoreObject
+{
+    public IProperty<MediaTime> Start { get; } = new Property<MediaTime>(nameof(Start), MediaTime.Zero);
+
+    public IProperty<MediaTime> Length { get; } = new Property<MediaTime>(nameof(Length), MediaTime.FromSeconds(5));
+
+    public IProperty<int> ZIndex { get; } = new Property<int>(nameof(ZIndex), 0);
+
+    public IProperty<bool> IsEnabled { get; } = new Property<bool>(nameof(IsEnabled), true);
+
+    public IProperty<bool> IsLocked { get; } = new Property<bool>(nameof(IsLocked), false);
+
+    public IProperty<Color> AccentColor { get; } = new Property<Color>(nameof(AccentColor), default);
+
+    public CoreList<EngineObject> Objects { get; } = [];
+
+    public TimeRange Range => new(Start.Value, Length.Value);
+
+    public void AddObject(EngineObject obj) => Objects.Add(obj);
+
+    /// <summary>The object with <paramref name="id"/> in this element, searching nested objects too when <paramref name="recursive"/>.</summary>
+    public ICoreObject? FindById(Guid id, bool recursive = false)
+    {
+        var pending = new Queue<IHierarchical>(HierarchicalChildren);
+        while (pending.TryDequeue(out IHierarchical? current))
+        {
+            if (current is ICoreObject found && found.Id.Value == id) return found;
+            if (!recursive) continue;
+            foreach (IHierarchical child in current.HierarchicalChildren) pending.Enqueue(child);
+        }
+
+        return null;
+    }
+}

@@ -21,6 +21,8 @@ public sealed class Element : CoreObject
 
     public CoreList<EngineObject> Objects { get; } = [];
 
+    public CoreList<ElementMarker> Markers { get; } = [];
+
     public TimeRange Range => new(Start.Value, Length.Value);
 
     public void AddObject(EngineObject obj) => Objects.Add(obj);
@@ -38,4 +40,16 @@ public sealed class Element : CoreObject
 
         return null;
     }
+}
+
+/// <summary>A point in an element, at <see cref="Time"/> from its start, optionally on one property of one of its objects.</summary>
+public sealed class ElementMarker : CoreObject
+{
+    public IProperty<MediaTime> Time { get; } = new Property<MediaTime>(nameof(Time), MediaTime.Zero);
+
+    public IProperty<Guid?> ObjectId { get; } = new Property<Guid?>(nameof(ObjectId), null);
+
+    public IProperty<string?> PropertyName { get; } = new Property<string?>(nameof(PropertyName), null);
+
+    public IProperty<string> Note { get; } = new Property<string>(nameof(Note), string.Empty);
 }

@@ -4,7 +4,6 @@
  * and keeps the result in _unchanged. IsDeleted and Exists decide presence only by whether a
  * snapshot holds data for the path.
  */
-using Beutl.Editor.VersionControl.ElementCatalog;
 
 namespace Beutl.Editor.VersionControl.Changes;
 

@@ -291,13 +291,13 @@ internal static class PersistedJson
 /// A collection's objects in the order their identities appear, with each identity's position.
 /// </summary>
 internal readonly record struct IdentityItems(
-    List<(Guid Id, JsonObject Json)> Items,
+    List<(Guid Id, JsonObject Object)> Items,
     Dictionary<Guid, int> Positions)
 {
     public static IdentityItems Of(JsonArray? array)
     {
         // A null array gives empty Items and Positions.
-        var items = new List<(Guid Id, JsonObject Json)>(array?.Count ?? 0);
+        var items = new List<(Guid Id, JsonObject Object)>(array?.Count ?? 0);
         var positions = new Dictionary<Guid, int>(array?.Count ?? 0);
         foreach (var node in array ?? (IEnumerable<JsonNode?>)Array.Empty<JsonNode?>())
         {
@@ -321,7 +321,7 @@ internal readonly record struct PersistedType(Type? Type, string? Name)
     /// <summary>
     /// The object's type, falling back to the declared one for objects that carry no $type.
     /// </summary>
-    public static PersistedType Of(JsonObject obj, Type? declaredType)
+    public static PersistedType Of(JsonObject obj, Type? declaredType = null)
     {
         // When a discriminator is present, its name is kept even if it resolves to no type.
         // Without one, Name is null and the declared type is used.

@@ -20,12 +20,15 @@ internal sealed record ProjectChange(
     string? Path,
     ProjectChangeValue? OldValue,
     ProjectChangeValue? NewValue,
-    MediaTime? Time,
-    IReadOnlyList<Guid> ObjectPath,
-    string PropertyName,
+    MediaTime? Time = null,
+    IReadOnlyList<Guid>? ObjectPath = null,
+    string PropertyName = "",
     Guid? KeyFrameId = null,
     Guid? MarkerId = null,
-    int Count = 1);
+    int Count = 1)
+{
+    public IReadOnlyList<Guid> ObjectPath { get; init; } = ObjectPath ?? [];
+}
 
 /// <summary>変化の前後の値。</summary>
 internal sealed record ProjectChangeValue(string Text, Color? Color = null, MediaTime? MediaTime = null);

@@ -278,7 +278,7 @@ internal sealed class SceneChangeClassifier
                         ElementChangeClassifier.Format(Strings.VersionChange_LayerSettingChangedFormat,
                             number, GetMemberName(layerType, name)),
                         null, oldValue, newValue,
-                        ElementId: id is null ? [] : [id.Value],
+                        ObjectPath: id is null ? [] : [id.Value],
                         PropertyName: name));
                 });
         }
@@ -443,7 +443,7 @@ internal sealed class SceneChangeClassifier
             ElementChangeClassifier.Format(format, summary?.Name ?? path[(path.LastIndexOf('/') + 1)..]),
             summary is null ? null : ElementChangeClassifier.Format(Strings.VersionChange_LayerFormat, summary.Layer.ToString(CultureInfo.CurrentCulture)),
             null, null, summary?.Start,
-            ElementId: file is null ? [] : [file.Id],
+            ObjectPath: file is null ? [] : [file.Id],
             PropertyName: ElementsKey));
     }
 

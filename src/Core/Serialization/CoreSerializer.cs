@@ -114,6 +114,80 @@ public static class CoreSerializer
     }
 
     /// <summary>
+    /// Calls <paramref name="visitor"/> for <paramref name="root"/> and every value below it (property
+    /// values, expressions and list items); a collection root is visited item by item. Returns true as
+    /// soon as a call returns true.
+    /// </summary>
+    public static bool Visit(object? root, Func<CoreSerializationVisit, bool> visitor)
+    {
+        bool found = false;
+        Visit(root, visit =>
+        {
+            found = visitor(visit);
+            return found ? CoreSerializationVisitAction.Stop : CoreSerializationVisitAction.Continue;
+        });
+        return found;
+    }
+
+    /// <summary>Like the other form, but each call may skip what lies below the value it is given.</summary>
+    public static void Visit(object? root, Func<CoreSerializationVisit, CoreSerializationVisitAction> visitor)
+    {
+        if (root is IEnumerable<object?> roots and not ICoreSerializable)
+        {
+            foreach (object? item in roots)
+            {
+                if (!VisitValue(item, null, visitor)) return;
+            }
+        }
+        else
+        {
+            VisitValue(root, null, visitor);
+        }
+    }
+
+    // False once a call has asked to stop. A value already among its own ancestors is visited but
+    // not walked again, so a reference cycle ends.
+    private static bool VisitValue(object? value, CoreSerializationVisit? parent, Func<CoreSerializationVisit, CoreSerializationVisitAction> visitor)
+    {
+        if (value is null) return true;
+        var visit = new CoreSerializationVisit(value, parent);
+        switch (visitor(visit))
+        {
+            case CoreSerializationVisitAction.Stop:
+                return false;
+            case CoreSerializationVisitAction.SkipValue:
+                return true;
+        }
+
+        if (value is not ICoreSerializable)
+        {
+            return true;
+        }
+
+        for (CoreSerializationVisit? ancestor = parent; ancestor is not null; ancestor = ancestor.Parent)
+        {
+            if (ReferenceEquals(ancestor.Value, value)) return true;
+        }
+
+        foreach (var member in CoreObject.GetMembers(value.GetType()))
+        {
+            IEnumerable<object?> children = member.GetValue(value) switch
+            {
+                IExpressionProperty property => [property.Value, property.Expression],
+                IProperty property => [property.Value],
+                ICoreList list => list.Cast<object?>(),
+                _ => [],
+            };
+            foreach (object? child in children)
+            {
+                if (!VisitValue(child, visit, visitor)) return false;
+            }
+        }
+
+        return true;
+    }
+
+    /// <summary>
     /// Files written while times were <see cref="TimeSpan"/> name it as a type argument (e.g. of a
     /// key-frame animation); those arguments are renamed to <see cref="MediaTime"/>, which the model
     /// holds times as now.
@@ -152,4 +226,19 @@ public static class CoreSerializer
             => DeserializeFromJsonObject(obj, type, options),
         _ => node.Deserialize(type, JsonHelper.SerializerOptions),
     };
+}
+
+/// <summary>One value met by <see cref="CoreSerializer.Visit(object?, Func{CoreSerializationVisit, bool})"/>, with the visit of the object that holds it.</summary>
+public sealed class CoreSerializationVisit(object value, CoreSerializationVisit? parent)
+{
+    public object Value { get; } = value;
+
+    public CoreSerializationVisit? Parent { get; } = parent;
+}
+
+public enum CoreSerializationVisitAction
+{
+    Continue,
+    SkipValue,
+    Stop,
 }

@@ -66,6 +66,21 @@ public static class CoreSerializer
         return json;
     }
 
+    /// <summary>
+    /// Serializes <paramref name="document"/> now and returns the action that writes it to the file at
+    /// its <see cref="CoreObject.Uri"/>. A file already in <paramref name="used"/> was prepared earlier
+    /// in the same batch and is refused.
+    /// </summary>
+    public static Action PrepareStoreToUri(CoreObject document, ISet<string> used)
+    {
+        Uri uri = document.Uri ?? throw new InvalidOperationException("The document has no Uri to store to.");
+        string file = uri.LocalPath;
+        if (used.Contains(file)) throw new InvalidOperationException($"'{file}' is already stored in this batch.");
+        string text = SerializeToJsonObject(document, new CoreSerializerOptions { BaseUri = uri })
+            .ToJsonString(JsonHelper.SerializerOptions);
+        return () => File.WriteAllText(file, text);
+    }
+
     public static object DeserializeFromJsonObject(JsonObject json, Type type, CoreSerializerOptions? options = null)
     {
         Type actual = JsonHelper.TryGetDiscriminator(json, out string? name) && TypeFormat.ToType(name) is { } found && type.IsAssignableFrom(found)

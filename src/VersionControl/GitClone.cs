@@ -41,6 +41,49 @@ internal sealed partial class GitRepositoryCloner
     }
 
     /// <summary>
+    /// Clones <paramref name="remote"/> into <paramref name="destination"/>, which must be absent or
+    /// empty, and checks out <paramref name="revision"/> when one is given. Git's messages reach
+    /// <paramref name="progress"/> redacted; on failure the destination is left as it was found.
+    /// </summary>
+    public async Task CloneAsync(GitRemoteUrl remote, string destination, string? revision = null, IProgress<string>? progress = null, CancellationToken cancellationToken = default)
+    {
+        GitAvailability git = await GetAvailabilityAsync(cancellationToken);
+        if (!git.IsAvailable) throw new InvalidOperationException(git.Detail);
+        destination = Path.GetFullPath(destination);
+        bool existed = CheckDestination(destination);
+        IGitCliRunner runner = _runnerFactory?.Invoke(git.ExecutablePath!) ?? new GitCliRunner(git.ExecutablePath!);
+        IProgress<string>? sink = progress is null ? null : new RedactedProgress(remote, progress);
+        GitCommandOptions options = GitCommandOptions.Network with { EnvironmentOverrides = remote.GetEnvironment() };
+        try
+        {
+            await RunAsync(Environment.CurrentDirectory, ["clone", "--progress", "--", ResolveCloneSource(remote.Url), destination]);
+            if (revision is not null) await RunAsync(destination, ["checkout", "--detach", revision]);
+        }
+        catch
+        {
+            if (Directory.Exists(destination))
+            {
+                foreach (FileSystemInfo entry in new DirectoryInfo(destination).EnumerateFileSystemInfos())
+                {
+                    if (entry is DirectoryInfo directory) directory.Delete(recursive: true);
+                    else entry.Delete();
+                }
+
+                if (!existed) Directory.Delete(destination);
+            }
+
+            throw;
+        }
+
+        async Task RunAsync(string workingDirectory, string[] arguments)
+        {
+            GitCommandResult result = await runner.RunAsync(workingDirectory, arguments, options with { UseLiteralPathspecs = false }, cancellationToken);
+            foreach (string line in result.Stderr.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries)) sink?.Report(line);
+            if (result.ExitCode != 0) throw new IOException(remote.RedactDiagnostics(result.Stderr.Trim()));
+        }
+    }
+
+    /// <summary>
     /// Forwards every message only after the parsed remote has redacted it, so the wrapped sink
     /// never receives the raw text.
     /// </summary>

@@ -121,6 +121,16 @@ internal sealed class HostedGitRemoteUrl
     }
 
     /// <summary>
+    /// Asks the hosted service which remote URL it advertises for the repository; Authorized tells
+    /// whether the request was made as a signed-in user.
+    /// </summary>
+    internal static async Task<(Beutl.Api.Clients.GitRepositorySummary Repository, bool Authorized)> GetAdvertisedRepositoryAsync(
+        BeutlApiApplication api,
+        Guid repositoryId,
+        CancellationToken cancellationToken) =>
+        (await api.GetGitRepositoryAsync(repositoryId, cancellationToken).ConfigureAwait(false), api.User is not null);
+
+    /// <summary>
     /// A null or empty ref gives the bare dashboard link, and a ref is escaped, so
     /// "refs/heads/main" becomes "?ref=refs%2Fheads%2Fmain".
     /// </summary>

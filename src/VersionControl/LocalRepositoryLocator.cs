@@ -6,6 +6,7 @@
  * FindProjectRepositoriesAsync maps folders to ids from a supplied summary list, keeping only
  * origins that match that summary's advertised address.
  */
+using System.Runtime.CompilerServices;
 using Beutl.Api;
 using Beutl.Api.Clients;
 using Beutl.Configuration;
@@ -116,5 +117,38 @@ internal sealed partial class LocalRepositoryLocator
 
         // Reached when no folder matches, including when paths is empty.
         return null;
+    }
+
+    /// <summary>
+    /// Yields each folder that is a git working tree with an origin, and its origin URL; with a
+    /// revision, only folders whose repository holds that commit.
+    /// </summary>
+    private async IAsyncEnumerable<(string ProjectPath, string Origin)> ReadOriginsAsync(
+        string[] paths,
+        [EnumeratorCancellation] CancellationToken cancellationToken,
+        string? revision = null)
+    {
+        GitAvailability git = await _installation.LocateAsync(cancellationToken).ConfigureAwait(false);
+        if (!git.IsAvailable)
+            yield break;
+
+        var runner = new GitCliRunner(git.ExecutablePath!);
+        foreach (string path in paths)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            if (!Directory.Exists(path))
+                continue;
+
+            GitCommandResult origin = await runner.RunAsync(
+                path, ["config", "--get", "remote.origin.url"], GitCommandOptions.Local, cancellationToken).ConfigureAwait(false);
+            if (origin.ExitCode != 0
+                || (revision is not null && (await runner.RunAsync(
+                    path, ["cat-file", "-e", revision + "^{commit}"], GitCommandOptions.Local, cancellationToken).ConfigureAwait(false)).ExitCode != 0))
+            {
+                continue;
+            }
+
+            yield return (path, origin.Stdout.Trim());
+        }
     }
 }

@@ -23,3 +23,10 @@ internal sealed class RevisionReadLimitExceededException(long limitBytes)
 /// Immutable committed revision of a project's source state.
 /// </summary>
 internal sealed record ProjectVersionControlFinalSnapshot(string Message, SnapshotKind Kind);
+
+/// <summary>Whether a snapshot was committed at the user's request or automatically.</summary>
+internal enum SnapshotKind
+{
+    Manual,
+    Automatic,
+}

@@ -1,0 +1,7 @@
+namespace Beutl.IO;
+
+/// <summary>A model value that reads its content from a file.</summary>
+public interface IFileSource
+{
+    Uri Uri { get; }
+}

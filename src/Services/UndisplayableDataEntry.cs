@@ -149,3 +149,15 @@ internal sealed record UndisplayableDataEntry
         return Json?.ToJsonString(s_indented) ?? "null";
     }
 }
+
+/// <summary>Why an item could not be displayed.</summary>
+internal enum UndisplayableDataKind
+{
+    TypeNotFound,
+    DeserializationFailed,
+    UnmigratedLegacyContent,
+    UnknownMembers,
+    UnknownAnimations,
+    UnknownExpressions,
+    LossyEasing,
+}

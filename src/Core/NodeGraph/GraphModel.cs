@@ -8,6 +8,11 @@ public class GraphModel : EngineObject
 {
 }
 
+/// <summary>A node of a graph model.</summary>
+public class GraphNode : EngineObject
+{
+}
+
 /// <summary>A port or setting of a graph node.</summary>
 public abstract class NodeMember : CoreObject
 {

@@ -53,3 +53,10 @@ public sealed class ElementMarker : CoreObject
 
     public IProperty<string> Note { get; } = new Property<string>(nameof(Note), string.Empty);
 }
+
+/// <summary>The start or end edge of an element, where a transition sits.</summary>
+public enum ElementEdge
+{
+    Start,
+    End,
+}

@@ -77,6 +77,21 @@ public abstract class CoreObject : ICoreObject
 
     public Uri? Uri { get; set; }
 
+    /// <summary>The stored definition that crash recovery held back and later reinstated for this object, if any.</summary>
+    public SuppressedStorageSource? SuppressedStorageSource
+    {
+        get;
+        set
+        {
+            field = value;
+            OnSuppressedStorageSourceChanged();
+        }
+    }
+
+    private protected virtual void OnSuppressedStorageSourceChanged()
+    {
+    }
+
     public IHierarchical? HierarchicalParent { get; internal set; }
 
     public IEnumerable<IHierarchical> HierarchicalChildren

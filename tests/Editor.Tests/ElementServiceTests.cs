@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using Beutl.Editor;
 using Beutl.Editor.Services;
 using Beutl.ProjectSystem;
 
@@ -6,6 +7,42 @@ namespace Editor.Tests;
 
 public class ElementServiceTests
 {
+    [Fact]
+    public void IsEditable_RefusesALockedElementAndOneOnALockedLayer_AndObserveFollowsTheLock()
+    {
+        var scene = new Scene();
+        var locked = new Element { IsLocked = { Value = true } };
+        var onLockedLayer = new Element { ZIndex = { Value = 2 } };
+        var layer = new TimelineLayer { ZIndex = { Value = 2 }, IsLocked = { Value = true } };
+        scene.Layers.Add(layer);
+        scene.Children.AddRange([locked, onLockedLayer]);
+        var seen = new List<bool>();
+
+        using IDisposable subscription = ElementEditability.Observe(onLockedLayer).Subscribe(seen.Add);
+        layer.IsLocked.Value = false;
+
+        Assert.False(ElementEditability.IsEditable(locked));
+        Assert.Equal([false, true], seen);
+    }
+
+    [Fact]
+    public void TryCompleteRepair_ReinstatesTheHeldStorage_AsOneUndoableStep()
+    {
+        var scene = new Scene();
+        var element = new Element();
+        scene.Children.Add(element);
+        SceneRecovery.HoldElementStorage(element, new JsonObject { ["Name"] = "kept" });
+        var history = new HistoryManager();
+
+        Assert.True(ElementRecoveryService.TryCompleteRepair(element, history));
+        Assert.True(ElementEditability.IsEditable(element));
+        Assert.True(history.Undo());
+        Assert.False(ElementEditability.IsEditable(element));
+        Assert.True(history.Redo());
+        Assert.True(ElementEditability.IsEditable(element));
+        Assert.False(ElementRecoveryService.TryCompleteRepair(element, history));
+    }
+
     [Fact]
     public void FormatNames_ListsFiveThenAnEllipsis_AndNothingForNone()
     {

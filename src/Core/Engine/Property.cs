@@ -1,3 +1,4 @@
+using System.Reactive.Linq;
 using Beutl.Editor;
 using Beutl.Editor.Operations;
 using Beutl.Engine.Expressions;
@@ -19,6 +20,9 @@ public interface IProperty
 public interface IProperty<T> : IProperty
 {
     new T Value { get; set; }
+
+    /// <summary>The present value, then each new value.</summary>
+    IObservable<T> GetObservable();
 }
 
 /// <summary>A property whose value an expression may compute instead.</summary>
@@ -49,6 +53,7 @@ public sealed class Property<T>(string name, T defaultValue, bool isAnimatable =
 {
     private T _value = defaultValue;
     private IExpression<T>? _expression;
+    private Action<T>? _changed;
 
     public string Name { get; } = name;
 
@@ -84,12 +89,20 @@ public sealed class Property<T>(string name, T defaultValue, bool isAnimatable =
         }
     }
 
+    public IObservable<T> GetObservable() => Observable.Create<T>(observer =>
+    {
+        observer.OnNext(_value);
+        _changed += observer.OnNext;
+        return () => _changed -= observer.OnNext;
+    });
+
     /// <summary>Sets the value without recording it, as undo and redo do.</summary>
     internal void Set(T value)
     {
         Owner?.Release(_value);
         _value = value;
         Owner?.Adopt(value);
+        _changed?.Invoke(value);
     }
 
     object? IProperty.Value

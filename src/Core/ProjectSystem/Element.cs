@@ -27,6 +27,24 @@ public sealed class Element : CoreObject
 
     public void AddObject(EngineObject obj) => Objects.Add(obj);
 
+    /// <summary>The stored definition that crash recovery could not adopt when the scene loaded.</summary>
+    internal SuppressedStorageSource? HeldStorage
+    {
+        get;
+        set
+        {
+            field = value;
+            RecoveryProtectionChanged?.Invoke(this, EventArgs.Empty);
+        }
+    }
+
+    /// <summary>Whether recovery holds the element's stored definition and it has not been reinstated; such an element is read-only.</summary>
+    public bool IsRecoveryProtected => HeldStorage is not null && SuppressedStorageSource is null;
+
+    public event EventHandler? RecoveryProtectionChanged;
+
+    private protected override void OnSuppressedStorageSourceChanged() => RecoveryProtectionChanged?.Invoke(this, EventArgs.Empty);
+
     /// <summary>The object with <paramref name="id"/> in this element, searching nested objects too when <paramref name="recursive"/>.</summary>
     public ICoreObject? FindById(Guid id, bool recursive = false)
     {

@@ -17,6 +17,13 @@ public sealed class Scene : ProjectItem
     public CoreList<SceneMarker> Markers { get; } = [];
 
     public CoreList<Element> Children { get; } = [];
+
+    /// <summary>Whether the user locked the element or the layer it lies on.</summary>
+    public bool IsElementLockedByUser(Element element)
+        => element.IsLocked.Value || Layers.Any(layer => layer.ZIndex.Value == element.ZIndex.Value && layer.IsLocked.Value);
+
+    /// <summary>Whether the element may not be edited: locked by the user or protected by crash recovery.</summary>
+    public bool IsElementLocked(Element element) => IsElementLockedByUser(element) || element.IsRecoveryProtected;
 }
 
 /// <summary>The settings of one row of the timeline.</summary>

@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using Beutl;
 using Beutl.Editor;
 using Beutl.Editor.Services;
 using Beutl.ProjectSystem;
@@ -23,6 +24,22 @@ public class ElementServiceTests
 
         Assert.False(ElementEditability.IsEditable(locked));
         Assert.Equal([false, true], seen);
+    }
+
+    [Fact]
+    public void FindFreePlacement_SkipsLockedAndOccupiedRows_AndPlaceTogetherThrowsWhenNothingIsFree()
+    {
+        var scene = new Scene();
+        scene.Layers.Add(new TimelineLayer { ZIndex = { Value = 1 }, IsLocked = { Value = true } });
+        scene.Children.Add(new Element { ZIndex = { Value = 2 } });
+        var moving = new Element { ZIndex = { Value = 1 } };
+
+        GroupPlacement? placement = ElementPlacementHelper.FindFreePlacement(scene, [moving]);
+
+        Assert.Equal((MediaTime.Zero, 0), (placement?.Start, placement?.ZIndex));
+        var full = new Scene();
+        full.Layers.AddRange(Enumerable.Range(0, 400).Select(row => new TimelineLayer { ZIndex = { Value = row }, IsLocked = { Value = true } }));
+        Assert.Throws<InvalidOperationException>(() => ElementPlacementHelper.PlaceTogether(full, [moving]));
     }
 
     [Fact]

@@ -19,6 +19,12 @@ public sealed class Element : CoreObject
 
     public IProperty<Color> AccentColor { get; } = new Property<Color>(nameof(AccentColor), default);
 
+    /// <summary>Where the element's matte comes from.</summary>
+    public IProperty<MatteSourceKind> MatteSourceKind { get; } = new Property<MatteSourceKind>(nameof(MatteSourceKind), ProjectSystem.MatteSourceKind.Automatic);
+
+    /// <summary>The layer whose element is the matte, when <see cref="MatteSourceKind"/> is <see cref="ProjectSystem.MatteSourceKind.Element"/>.</summary>
+    public IProperty<int?> MatteSourceZIndex { get; } = new Property<int?>(nameof(MatteSourceZIndex), null);
+
     public CoreList<EngineObject> Objects { get; } = [];
 
     public CoreList<ElementMarker> Markers { get; } = [];
@@ -77,4 +83,11 @@ public enum ElementEdge
 {
     Start,
     End,
+}
+
+/// <summary>Where an element's matte comes from: chosen automatically, or the element on a given layer.</summary>
+public enum MatteSourceKind
+{
+    Automatic,
+    Element,
 }

@@ -12,11 +12,31 @@ public sealed class Scene : ProjectItem
 
     public IProperty<PixelSize> FrameSize { get; } = new Property<PixelSize>(nameof(FrameSize), new PixelSize(1920, 1080));
 
+    public IProperty<Rational> FrameRate { get; } = new Property<Rational>(nameof(FrameRate), new Rational(30, 1));
+
     public CoreList<TimelineLayer> Layers { get; } = [];
 
     public CoreList<SceneMarker> Markers { get; } = [];
 
     public CoreList<Element> Children { get; } = [];
+
+    /// <summary>Finds elements by layer and time.</summary>
+    public SceneElementIndex ElementIndex => new(this);
+
+    public Rational GetFrameRate() => FrameRate.Value;
+
+    /// <summary>
+    /// The layer reached by counting <paramref name="count"/> unlocked layers upward from
+    /// <paramref name="firstLayer"/>, stepping over locked ones: the first unlocked layer for 0.
+    /// </summary>
+    public int CountUnlockedLayers(int firstLayer, int count)
+    {
+        for (int layer = Math.Max(firstLayer, 0); ; layer++)
+        {
+            if (Layers.Any(item => item.ZIndex.Value == layer && item.IsLocked.Value)) continue;
+            if (count-- <= 0) return layer;
+        }
+    }
 
     /// <summary>Whether the user locked the element or the layer it lies on.</summary>
     public bool IsElementLockedByUser(Element element)
@@ -24,6 +44,14 @@ public sealed class Scene : ProjectItem
 
     /// <summary>Whether the element may not be edited: locked by the user or protected by crash recovery.</summary>
     public bool IsElementLocked(Element element) => IsElementLockedByUser(element) || element.IsRecoveryProtected;
+}
+
+/// <summary>A scene's elements looked up by layer and time.</summary>
+public readonly struct SceneElementIndex(Scene scene)
+{
+    /// <summary>Whether an element on layer <paramref name="zIndex"/> shares time with <paramref name="range"/>.</summary>
+    public bool Overlaps(int zIndex, TimeRange range)
+        => scene.Children.Any(element => element.ZIndex.Value == zIndex && element.Range.Intersects(range));
 }
 
 /// <summary>The settings of one row of the timeline.</summary>

@@ -38,6 +38,19 @@ public interface IExpressionProperty<T> : IExpressionProperty, IProperty<T>
     new IExpression<T>? Expression { get; set; }
 }
 
+/// <summary>The time at which property values are read.</summary>
+public sealed class EvaluationContext(MediaTime time)
+{
+    public MediaTime Time { get; } = time;
+}
+
+public static class PropertyEvaluation
+{
+    /// <summary>The value at the context's time: the expression's result when one is set, else the value.</summary>
+    public static T Evaluate<T>(this IExpressionProperty<T> property, EvaluationContext context)
+        => property.Expression is { } expression ? expression.Evaluate(new ExpressionContext(context.Time)) : property.Value;
+}
+
 internal interface IOwnedProperty
 {
     CoreObject? Owner { get; set; }

@@ -1,3 +1,4 @@
+using System.Collections.Immutable;
 using Beutl.Collections;
 using Beutl.Media;
 
@@ -19,6 +20,41 @@ public sealed class Scene : ProjectItem
     public CoreList<SceneMarker> Markers { get; } = [];
 
     public CoreList<Element> Children { get; } = [];
+
+    /// <summary>Sets of element ids that are selected and moved together.</summary>
+    public CoreList<ImmutableHashSet<Guid>> Groups { get; } = [];
+
+    /// <summary>The layer above every element of the scene.</summary>
+    public int GetFirstFreeLayer() => Children.Count == 0 ? 0 : Children.Max(element => element.ZIndex.Value) + 1;
+
+    /// <summary>
+    /// Adds <paramref name="element"/>, making room on its layer as <paramref name="overlap"/> says, and
+    /// lengthens the scene to cover it when <paramref name="autoAdjustDuration"/>.
+    /// </summary>
+    public void AddChild(Element element, ElementOverlapHandling overlap, bool autoAdjustDuration)
+    {
+        Element[] later = [.. Children
+            .Where(other => other.ZIndex.Value == element.ZIndex.Value && other.Start.Value >= element.Start.Value)
+            .OrderBy(other => other.Start.Value)];
+        if (later.FirstOrDefault() is { } next && next.Start.Value < element.Range.End)
+        {
+            if (overlap == ElementOverlapHandling.ResizeSpecifiedElement)
+            {
+                element.Length.Value = next.Start.Value - element.Start.Value;
+            }
+            else
+            {
+                MediaTime shift = element.Range.End - next.Start.Value;
+                foreach (Element other in later) other.Start.Value += shift;
+            }
+        }
+
+        Children.Add(element);
+        if (autoAdjustDuration && Children.Max(child => child.Range.End) is var end && end > Start.Value + Duration.Value)
+        {
+            Duration.Value = end - Start.Value;
+        }
+    }
 
     /// <summary>Finds elements by layer and time.</summary>
     public SceneElementIndex ElementIndex => new(this);
@@ -76,4 +112,28 @@ public sealed class SceneMarker : CoreObject
     public IProperty<string> Note { get; } = new Property<string>(nameof(Note), string.Empty);
 
     public IProperty<Color> Color { get; } = new Property<Color>(nameof(Color), default);
+}
+
+/// <summary>How an added element makes room where it overlaps the next element on its layer.</summary>
+public enum ElementOverlapHandling
+{
+    /// <summary>The following elements on the layer move later.</summary>
+    MoveFollowingElements,
+
+    /// <summary>The added element is shortened to end where the next one starts.</summary>
+    ResizeSpecifiedElement,
+}
+
+/// <summary>Names the files that elements are saved in beside their scene.</summary>
+public static class ElementFileNaming
+{
+    public static Uri GetUri(Uri sceneUri, Guid elementId) => new(sceneUri, $"{elementId:N}.belm");
+}
+
+/// <summary>Elements saved or copied together, with their groups.</summary>
+public sealed class ElementSet : CoreObject
+{
+    public CoreList<Element> Elements { get; } = [];
+
+    public CoreList<ImmutableHashSet<Guid>> Groups { get; } = [];
 }

@@ -1,0 +1,4 @@
+namespace Beutl.Media;
+
+/// <summary>A font family, by name.</summary>
+public sealed record FontFamily(string Name);

@@ -8,7 +8,10 @@ namespace Beutl;
 public static class JsonHelper
 {
     /// <summary>The options that model values are read and written with.</summary>
-    public static JsonSerializerOptions SerializerOptions { get; } = new(JsonSerializerDefaults.General);
+    public static JsonSerializerOptions SerializerOptions { get; } = new(JsonSerializerDefaults.General)
+    {
+        Converters = { new Media.Source.MediaSourceJsonConverter() },
+    };
 
     /// <summary>The type name an object carries in its <c>$type</c> member.</summary>
     public static bool TryGetDiscriminator(JsonObject obj, [NotNullWhen(true)] out string? name)

@@ -81,3 +81,11 @@ public sealed class DelegateOperation(Action undo, Action redo) : ChangeOperatio
 
     public override void Redo() => redo();
 }
+
+/// <summary>A change of a spline easing's control points; it holds no model values.</summary>
+public sealed class UpdateSplineEasingOperation(Action undo, Action redo) : ChangeOperation
+{
+    public override void Undo() => undo();
+
+    public override void Redo() => redo();
+}

@@ -1,0 +1,33 @@
+using Beutl.Editor;
+using Beutl.Editor.Operations;
+using Beutl.Graphics.Shapes;
+using Beutl.Media;
+using Beutl.ProjectSystem;
+
+namespace Editor.Tests;
+
+public class MediaTests
+{
+    [Fact]
+    public void MediaReferenceIndex_RescansOnlyTheElementAnEditMarked()
+    {
+        var scene = new Scene();
+        TextBlock[] blocks = [new TextBlock { FontFamily = { Value = new FontFamily("A") } }, new TextBlock { FontFamily = { Value = new FontFamily("B") } }];
+        foreach (TextBlock block in blocks)
+        {
+            var element = new Element();
+            element.AddObject(block);
+            scene.Children.Add(element);
+        }
+
+        var index = new MediaReferenceIndex(scene);
+        Assert.Equal(["A", "B"], index.GetReferences().Select(reference => ((FontFamily)reference.Value).Name));
+        var history = new HistoryManager();
+        history.ExecuteInTransaction(() => blocks[1].FontFamily.Value = new FontFamily("C"));
+        foreach (ChangeOperation operation in history.UndoTransactions.Single().Operations) index.Invalidate(operation);
+
+        Assert.Equal(["A", "C"], index.GetReferences().Select(reference => ((FontFamily)reference.Value).Name));
+        Assert.Equal(3, index.ScannedElements);
+        Assert.Same(scene.Children[1], index.GetReferences()[1].Element);
+    }
+}

@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading;
 using Beutl.Editor.VersionControl;
+using Beutl.ProjectSystem;
 
 namespace Beutl.Editor;
 

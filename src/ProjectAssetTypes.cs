@@ -70,3 +70,24 @@ internal sealed record ProjectAssetPreview(
             _ => Quarantined,
         };
 }
+
+internal enum ProjectAssetAction
+{
+    Collect,
+    Quarantine,
+    Restore,
+    Delete,
+}
+
+/// <summary>Why an asset action cannot be taken.</summary>
+internal enum ProjectAssetIssue
+{
+    Missing,
+    InUse,
+    SharedReference,
+    IncompleteReferences,
+    EditHistory,
+    DestinationExists,
+    UnsafePath,
+    Unavailable,
+}

@@ -9,6 +9,27 @@ namespace Editor.Tests;
 public class MediaTests
 {
     [Fact]
+    public void ProjectAssetPaths_WritesOnlyInsideTheProjectAndNotThroughALink()
+    {
+        string root = Directory.CreateTempSubdirectory("assets").FullName;
+        try
+        {
+            string outside = Directory.CreateTempSubdirectory("outside").FullName;
+            Directory.CreateSymbolicLink(Path.Combine(root, "linked"), outside);
+            var paths = new ProjectAssetPaths(new Project { Uri = new Uri(Path.Combine(root, "film.bep")) });
+
+            Assert.True(paths.IsWritable(Path.Combine(paths.Resources, "new", "a.png")));
+            Assert.False(paths.IsWritable(Path.Combine(root, "linked", "a.png")));
+            Assert.False(paths.IsWritable(Path.Combine(root, "..", "a.png")));
+            Directory.Delete(outside);
+        }
+        finally
+        {
+            Directory.Delete(root, recursive: true);
+        }
+    }
+
+    [Fact]
     public void MediaReferenceIndex_RescansOnlyTheElementAnEditMarked()
     {
         var scene = new Scene();

@@ -35,6 +35,33 @@ internal sealed class ProjectAssetCollection(string root)
     private readonly List<StagedFile> _files = [];
     internal IReadOnlyList<StagedFile> Files => _files;
 
+    /// <summary>
+    /// Copies each file's source under a temporary name beside its destination, then publishes it
+    /// under the destination name. On failure everything done so far is cleaned up.
+    /// </summary>
+    internal static ProjectAssetCollection CreateStaged(
+        IEnumerable<ProjectAssetFile> files,
+        ProjectAssetPaths paths,
+        CancellationToken token)
+    {
+        var collection = new ProjectAssetCollection(paths.Root);
+        try {
+            foreach (ProjectAssetFile file in files) {
+                token.ThrowIfCancellationRequested();
+                ProjectAssetDirectory parent = collection.OpenStagingParent(file.Destination);
+                string name = $".{Guid.NewGuid():N}.tmp";
+                var staged = new StagedFile(file, parent, name);
+                File.Copy(file.Path, Path.Combine(Path.GetDirectoryName(file.Destination)!, name));
+                collection._files.Add(staged);
+                collection.Publish(staged);
+            }
+            return collection;
+        } catch {
+            collection.Cleanup(preserveCopies: false);
+            throw;
+        }
+    }
+
     internal void Publish(StagedFile staged)
     {
         // The returned handle may be the root itself, so only a separate handle is disposed below.

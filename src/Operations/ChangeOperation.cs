@@ -89,3 +89,15 @@ public sealed class UpdateSplineEasingOperation(Action undo, Action redo) : Chan
 
     public override void Redo() => redo();
 }
+
+/// <summary>A change of a graph node member's value, with the value it replaced and the one it set.</summary>
+public sealed class UpdateNodeMemberOperation(Action<object?> setValue, object? oldValue, object? newValue) : ChangeOperation
+{
+    public object? OldValue => oldValue;
+
+    public object? NewValue => newValue;
+
+    public override void Undo() => setValue(oldValue);
+
+    public override void Redo() => setValue(newValue);
+}

@@ -9,7 +9,7 @@ using System.Text.Json.Nodes;
 using Beutl.ProjectSystem;
 using Beutl.Serialization;
 
-namespace Beutl.Editor.Services;
+namespace Beutl.Editor;
 
 public static class SceneRecovery
 {

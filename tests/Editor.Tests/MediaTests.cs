@@ -30,6 +30,32 @@ public class MediaTests
     }
 
     [Fact]
+    public void ProjectAssetCollection_PublishesStagedCopies_AndCleanupTakesBackWhatItCreated()
+    {
+        string root = Directory.CreateTempSubdirectory("collect").FullName;
+        try
+        {
+            string source = Path.Combine(root, "..", Path.GetRandomFileName());
+            File.WriteAllText(source, "pixels");
+            var paths = new ProjectAssetPaths(new Project { Uri = new Uri(Path.Combine(root, "film.bep")) });
+            string destination = Path.Combine(paths.Resources, "images", "a.png");
+
+            ProjectAssetCollection copies = ProjectAssetCollection.CreateStaged(
+                [new ProjectAssetFile(source, destination, ProjectAssetStamp.Read(source))], paths, CancellationToken.None);
+
+            Assert.Equal("pixels", File.ReadAllText(destination));
+            Assert.Equal([destination], Directory.GetFiles(paths.Resources, "*", SearchOption.AllDirectories));
+            copies.Cleanup(preserveCopies: false);
+            Assert.False(Directory.Exists(paths.Resources));
+            File.Delete(source);
+        }
+        finally
+        {
+            Directory.Delete(root, recursive: true);
+        }
+    }
+
+    [Fact]
     public void MediaReferenceIndex_RescansOnlyTheElementAnEditMarked()
     {
         var scene = new Scene();

@@ -41,5 +41,9 @@ namespace Beutl.Media.Source
 namespace Beutl.Graphics3D.Models
 {
     /// <summary>A 3D model file.</summary>
-    public sealed class ModelSource(Uri? uri) : MediaSource(uri);
+    public sealed class ModelSource(Uri? uri) : MediaSource(uri)
+    {
+        /// <summary>The meshes read from the file; none until a model reader has loaded it.</summary>
+        public int MeshCount { get; init; }
+    }
 }

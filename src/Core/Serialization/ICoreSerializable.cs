@@ -4,3 +4,9 @@ namespace Beutl.Serialization;
 public interface ICoreSerializable
 {
 }
+
+/// <summary>Stands in for a saved value that could not be read, keeping its JSON.</summary>
+public interface IFallback
+{
+    System.Text.Json.Nodes.JsonNode? Json { get; }
+}

@@ -33,11 +33,10 @@ internal sealed class ProjectAssetDirectory : IDisposable
         return new ProjectAssetDirectory(_root, Path.Combine(DisplayPath, name));
     }
 
-    /// <summary>The directory at <paramref name="relativePath"/> below this one; this one itself for an empty path.</summary>
+    /// <summary>The directory at <paramref name="relativePath"/> below this one, this one itself for an empty path; a missing one throws <see cref="IOException"/>.</summary>
     public ProjectAssetDirectory OpenExistingPath(string relativePath, bool throwIfNotExists)
     {
         if (relativePath.Length == 0) return this;
-        if (!throwIfNotExists && !Directory.Exists(Path.Combine(_path, relativePath))) throw new DirectoryNotFoundException(relativePath);
         ProjectAssetDirectory current = this;
         foreach (string part in relativePath.Split(Path.DirectorySeparatorChar))
             current = current.OpenDirectory(part, createIfMissing: false, out _);

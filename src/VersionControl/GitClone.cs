@@ -53,7 +53,7 @@ internal sealed partial class GitRepositoryCloner
         bool existed = CheckDestination(destination);
         IGitCliRunner runner = _runnerFactory?.Invoke(git.ExecutablePath!) ?? new GitCliRunner(git.ExecutablePath!);
         IProgress<string>? sink = progress is null ? null : new RedactedProgress(remote, progress);
-        GitCommandOptions options = GitCommandOptions.Network with { EnvironmentOverrides = remote.GetEnvironment() };
+        GitCommandOptions options = GitCommandOptions.Network with { EnvironmentOverrides = remote.GetEnvironment(), UseLiteralPathspecs = false };
         try
         {
             await RunAsync(Environment.CurrentDirectory, ["clone", "--progress", "--", ResolveCloneSource(remote.Url), destination]);
@@ -77,7 +77,7 @@ internal sealed partial class GitRepositoryCloner
 
         async Task RunAsync(string workingDirectory, string[] arguments)
         {
-            GitCommandResult result = await runner.RunAsync(workingDirectory, arguments, options with { UseLiteralPathspecs = false }, cancellationToken);
+            GitCommandResult result = await runner.RunAsync(workingDirectory, arguments, options, cancellationToken);
             foreach (string line in result.Stderr.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries)) sink?.Report(line);
             if (result.ExitCode != 0) throw new IOException(remote.RedactDiagnostics(result.Stderr.Trim()));
         }

@@ -69,14 +69,16 @@ public sealed class Scene : ProjectItem
     {
         for (int layer = Math.Max(firstLayer, 0); ; layer++)
         {
-            if (Layers.Any(item => item.ZIndex.Value == layer && item.IsLocked.Value)) continue;
+            if (IsLayerLocked(layer)) continue;
             if (count-- <= 0) return layer;
         }
     }
 
     /// <summary>Whether the user locked the element or the layer it lies on.</summary>
     public bool IsElementLockedByUser(Element element)
-        => element.IsLocked.Value || Layers.Any(layer => layer.ZIndex.Value == element.ZIndex.Value && layer.IsLocked.Value);
+        => element.IsLocked.Value || IsLayerLocked(element.ZIndex.Value);
+
+    private bool IsLayerLocked(int zIndex) => Layers.Any(layer => layer.ZIndex.Value == zIndex && layer.IsLocked.Value);
 
     /// <summary>Whether the element may not be edited: locked by the user or protected by crash recovery.</summary>
     public bool IsElementLocked(Element element) => IsElementLockedByUser(element) || element.IsRecoveryProtected;

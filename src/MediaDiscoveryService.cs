@@ -183,6 +183,58 @@ internal sealed class MissingMediaRepair : IDisposable
         return new(scene, history, fonts, reloadFonts, expanded.ToArray());
     }
 
+    /// <summary>
+    /// Points every reference of each item at its checked replacement as one undoable step, moves the
+    /// recorded fingerprints to the new files, copies picked font files into
+    /// <paramref name="fontsDirectory"/> and reloads the fonts. Until <see cref="Commit"/>, Dispose
+    /// undoes all of it.
+    /// </summary>
+    public async Task ApplyAsync(string fontsDirectory, CancellationToken token)
+    {
+        var fingerprints = new Dictionary<string, MediaFileFingerprint>(_scene.MediaFingerprints);
+        foreach (Item item in _items)
+        {
+            if (item.Selection.Media is { ExpectedUri: { } expected, Fingerprint: not null })
+            {
+                fingerprints.Remove(expected.LocalPath);
+                fingerprints[item.Selection.NewPath] = await MediaFileFingerprint.ReadAsync(item.Selection.NewPath, token);
+            }
+        }
+
+        _history.ExecuteInTransaction(() =>
+        {
+            foreach (Item item in _items)
+            {
+                foreach (MissingMediaReference reference in item.Selection.Media.References)
+                {
+                    foreach (IProperty property in reference.Element.Objects
+                        .SelectMany(obj => obj.Properties)
+                        .Where(property => ReferenceEquals(property.Value, reference.Source)))
+                    {
+                        property.Value = item.ValidatedSource;
+                        _rollback.Add(() => property.Value = reference.Source);
+                    }
+                }
+            }
+        }, cancellationToken: token);
+        _scene.SetMediaFingerprints(fingerprints);
+
+        string[] fonts = [.. _items.SelectMany(item => item.Selection.FontFiles ?? [])];
+        if (fonts.Length > 0)
+        {
+            _fontsDirectory = fontsDirectory;
+            _originalFonts = Directory.Exists(fontsDirectory) ? [.. Directory.GetFiles(fontsDirectory)] : [];
+            Directory.CreateDirectory(fontsDirectory);
+            foreach (string font in fonts)
+            {
+                string destination = Path.Combine(fontsDirectory, Path.GetFileName(font));
+                if (!File.Exists(destination)) File.Copy(font, destination);
+            }
+
+            _reloadFonts();
+        }
+    }
+
     public void Commit() => _committed = true;
 
     public void Dispose()

@@ -184,7 +184,8 @@ internal sealed class ProjectAssetDeleteCanceledException(int deletedCount, Canc
     internal int DeletedCount { get; } = deletedCount;
 }
 
-internal sealed class ProjectAssetValidationException : IOException
+internal sealed class ProjectAssetValidationException(string path, Exception inner)
+    : IOException($"'{path}' could not be checked after copying.", inner)
 {
-    internal string Path { get; }
+    internal string Path { get; } = path;
 }

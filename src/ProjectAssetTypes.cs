@@ -9,7 +9,7 @@ using System.Linq;
 
 namespace Beutl.Editor;
 
-internal readonly record struct ProjectAssetFile(string Path, string Destination, ProjectAssetStamp? Stamp);
+internal sealed record ProjectAssetFile(string Path, string Destination, ProjectAssetStamp? Stamp);
 
 internal readonly record struct ProjectAssetStamp(
     long Length,

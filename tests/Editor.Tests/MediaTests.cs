@@ -1,8 +1,14 @@
+using Beutl;
 using Beutl.Editor;
 using Beutl.Editor.Operations;
+using Beutl.Graphics;
 using Beutl.Graphics.Shapes;
 using Beutl.Media;
+using Beutl.Media.Decoding;
+using Beutl.Media.Source;
 using Beutl.ProjectSystem;
+using Beutl.Serialization;
+using SkiaSharp;
 
 namespace Editor.Tests;
 
@@ -76,5 +82,106 @@ public class MediaTests
         Assert.Equal(["A", "C"], index.GetReferences().Select(reference => ((FontFamily)reference.Value).Name));
         Assert.Equal(3, index.ScannedElements);
         Assert.Same(scene.Children[1], index.GetReferences()[1].Element);
+    }
+
+    [Fact]
+    public async Task ProjectAssetService_CollectsOutsideFiles_QuarantinesUnusedOnes_AndRestoresThem()
+    {
+        string root = Directory.CreateTempSubdirectory("project").FullName;
+        string outside = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".png");
+        try
+        {
+            var project = new Project { Uri = new Uri(Path.Combine(root, "film.bep")) };
+            var scene = new Scene { Uri = new Uri(Path.Combine(root, "main.scene")) };
+            project.Items.Add(scene);
+            var paths = new ProjectAssetPaths(project);
+            string inside = Path.Combine(paths.Resources, "inside.png");
+            string unused = Path.Combine(paths.Resources, "unused.png");
+            foreach (string file in new[] { inside, unused, outside }) WritePng(file);
+            var outsideSource = new ImageSource(UriHelper.CreateFromPath(outside));
+            foreach (ImageSource source in new[] { new ImageSource(UriHelper.CreateFromPath(inside)), outsideSource })
+            {
+                var element = new Element();
+                element.AddObject(new SourceImage { Source = { Value = source } });
+                scene.Children.Add(element);
+            }
+
+            var service = new ProjectAssetService(new DecoderRegistry());
+            ProjectAssetService.Analysis Analyze() => service.Analyze(
+                paths, ProjectAssetReferences.Capture(project, [], [], CancellationToken.None), Guid.NewGuid(), CancellationToken.None);
+            ProjectAssetService.Analysis analysis = Analyze();
+
+            Assert.Equal([outside], analysis.Preview.External.Select(item => item.Path));
+            Assert.Equal([unused], analysis.Preview.Unused.Select(item => item.Path));
+            ProjectAssetItem changed = analysis.Preview.Unused[0] with { Files = [analysis.Preview.Unused[0].Files[0] with { Destination = inside }] };
+            await Assert.ThrowsAsync<ProjectAssetPlanChangedException>(() => service.ApplyAsync(
+                project, paths, analysis, ProjectAssetAction.Quarantine, [changed], CancellationToken.None));
+
+            IReadOnlyCollection<CoreObject> saved = await service.ApplyAsync(
+                project, paths, analysis, ProjectAssetAction.Collect, analysis.Preview.External, CancellationToken.None);
+            string collected = Path.Combine(paths.Resources, Path.GetFileName(outside));
+            Assert.Equal(collected, outsideSource.Uri.LocalPath);
+            Assert.True(File.Exists(collected) && File.Exists(scene.Uri.LocalPath));
+            Assert.Contains(scene, saved);
+
+            await service.ApplyAsync(project, paths, analysis, ProjectAssetAction.Quarantine, analysis.Preview.Unused, CancellationToken.None);
+            Assert.False(File.Exists(unused));
+            analysis = Analyze();
+            Assert.Empty(analysis.Preview.External);
+            await service.ApplyAsync(project, paths, analysis, ProjectAssetAction.Restore, analysis.Preview.Quarantined, CancellationToken.None);
+            Assert.True(File.Exists(unused));
+        }
+        finally
+        {
+            Directory.Delete(root, recursive: true);
+            File.Delete(outside);
+        }
+    }
+
+    [Fact]
+    public async Task MissingMediaRepair_RelinksInOneStep_AndRollsBackWhenDisposedWithoutCommit()
+    {
+        string directory = Directory.CreateTempSubdirectory("repair").FullName;
+        try
+        {
+            string found = Path.Combine(directory, "found.png");
+            WritePng(found);
+            var missing = new ImageSource(UriHelper.CreateFromPath(Path.Combine(directory, "lost.png")));
+            var image = new SourceImage { Source = { Value = missing } };
+            var element = new Element();
+            element.AddObject(image);
+            var scene = new Scene();
+            scene.Children.Add(element);
+            var history = new HistoryManager();
+            var detector = new MissingMediaService(_ => false, new DecoderRegistry(), null);
+            var media = new MissingMedia(MissingMediaKind.Image, missing.Uri, null, [], null);
+
+            string notes = Path.Combine(directory, "notes.png");
+            File.WriteAllText(notes, "text");
+            await Assert.ThrowsAsync<InvalidDataException>(() => MissingMediaRepair.ValidateAsync(
+                detector, new MediaRepairSelection(media, notes), CancellationToken.None));
+            MissingMediaRepair.Item item = await MissingMediaRepair.ValidateAsync(detector, new MediaRepairSelection(media, found), CancellationToken.None);
+            using (MissingMediaRepair repair = MissingMediaRepair.Create(
+                scene, history, FontManager.Instance, () => { }, new MediaReferenceIndex(scene).GetReferences(), [item])!)
+            {
+                await repair.ApplyAsync(Path.Combine(directory, "fonts"), CancellationToken.None);
+                Assert.Equal(found, image.Source.Value!.Uri.LocalPath);
+                Assert.Single(history.UndoTransactions);
+            }
+
+            Assert.Same(missing, image.Source.Value);
+        }
+        finally
+        {
+            Directory.Delete(directory, recursive: true);
+        }
+    }
+
+    private static void WritePng(string path)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        using var bitmap = new SKBitmap(2, 2);
+        using SKData data = bitmap.Encode(SKEncodedImageFormat.Png, 100);
+        File.WriteAllBytes(path, data.ToArray());
     }
 }

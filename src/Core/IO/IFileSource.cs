@@ -4,4 +4,7 @@ namespace Beutl.IO;
 public interface IFileSource
 {
     Uri Uri { get; }
+
+    /// <summary>Points the value at another file.</summary>
+    void ReadFrom(Uri uri);
 }

@@ -8,12 +8,21 @@ namespace Beutl.Media.Source
     /// <summary>A media file that a model value reads; a source made in memory has no <see cref="Uri"/>.</summary>
     public abstract class MediaSource(Uri? uri) : IFileSource
     {
-        public Uri Uri => uri ?? throw new InvalidOperationException("The source has no file.");
+        private Uri? _uri = uri;
 
-        public bool HasUri => uri is not null;
+        public Uri Uri => _uri ?? throw new InvalidOperationException("The source has no file.");
+
+        public bool HasUri => _uri is not null;
+
+        /// <summary>Points the source at another file.</summary>
+        public virtual void ReadFrom(Uri uri) => _uri = uri;
     }
 
     public sealed class ImageSource(Uri? uri) : MediaSource(uri);
+
+    public sealed class VideoSource(Uri? uri) : MediaSource(uri);
+
+    public sealed class SoundSource(Uri? uri) : MediaSource(uri);
 
     /// <summary>Writes a source as its file's URI and reads it back as a source of the value's type.</summary>
     internal sealed class MediaSourceJsonConverter : JsonConverterFactory
@@ -40,10 +49,54 @@ namespace Beutl.Media.Source
 
 namespace Beutl.Graphics3D.Models
 {
-    /// <summary>A 3D model file.</summary>
+    /// <summary>A 3D model file and the files it reads beside it.</summary>
     public sealed class ModelSource(Uri? uri) : MediaSource(uri)
     {
-        /// <summary>The meshes read from the file; none until a model reader has loaded it.</summary>
-        public int MeshCount { get; init; }
+        public ModelSource() : this(null)
+        {
+        }
+
+        /// <summary>The meshes read from the file; none until <see cref="ReadFrom"/> has loaded it.</summary>
+        public int MeshCount { get; private set; }
+
+        /// <summary>The model file and every local file it loads, such as materials and textures.</summary>
+        public IReadOnlyList<string> Dependencies { get; private set; } = [];
+
+        public override void ReadFrom(Uri uri)
+        {
+            (int meshes, string[] files) = ModelFileReader.Read(uri.LocalPath);
+            base.ReadFrom(uri);
+            Restore(meshes, files);
+        }
+
+        /// <summary>A copy of the file and what was read from it, for <see cref="Restore(ModelSource)"/>.</summary>
+        public ModelSource CaptureState()
+        {
+            var state = new ModelSource(HasUri ? Uri : null);
+            state.Restore(MeshCount, Dependencies);
+            return state;
+        }
+
+        /// <summary>Takes the file and what was read from it from <paramref name="state"/> without reading again.</summary>
+        public void Restore(ModelSource state)
+        {
+            if (state.HasUri) base.ReadFrom(state.Uri);
+            Restore(state.MeshCount, state.Dependencies);
+        }
+
+        private void Restore(int meshes, IReadOnlyList<string> files)
+        {
+            MeshCount = meshes;
+            Dependencies = files;
+        }
+    }
+}
+
+namespace Beutl.Graphics3D.Models
+{
+    /// <summary>A drawable that shows a 3D model.</summary>
+    public sealed class Model3D : Beutl.Graphics.Drawable
+    {
+        public IProperty<ModelSource?> Source { get; } = new Property<ModelSource?>(nameof(Source), null);
     }
 }

@@ -24,6 +24,14 @@ public sealed class Scene : ProjectItem
     /// <summary>Sets of element ids that are selected and moved together.</summary>
     public CoreList<ImmutableHashSet<Guid>> Groups { get; } = [];
 
+    private Dictionary<string, Beutl.Editor.MediaFileFingerprint> _mediaFingerprints = new(StringComparer.Ordinal);
+
+    /// <summary>The fingerprints of the media files the scene uses, by file path.</summary>
+    public IReadOnlyDictionary<string, Beutl.Editor.MediaFileFingerprint> MediaFingerprints => _mediaFingerprints;
+
+    public void SetMediaFingerprints(IEnumerable<KeyValuePair<string, Beutl.Editor.MediaFileFingerprint>> fingerprints)
+        => _mediaFingerprints = new(fingerprints, StringComparer.Ordinal);
+
     /// <summary>The layer above every element of the scene.</summary>
     public int GetFirstFreeLayer() => Children.Count == 0 ? 0 : Children.Max(element => element.ZIndex.Value) + 1;
 

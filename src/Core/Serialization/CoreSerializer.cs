@@ -78,7 +78,11 @@ public static class CoreSerializer
         if (used.Contains(file)) throw new InvalidOperationException($"'{file}' is already stored in this batch.");
         string text = SerializeToJsonObject(document, new CoreSerializerOptions { BaseUri = uri })
             .ToJsonString(JsonHelper.SerializerOptions);
-        return () => File.WriteAllText(file, text);
+        return () =>
+        {
+            StorageWriteTransaction.Current?.Preserve(file);
+            File.WriteAllText(file, text);
+        };
     }
 
     public static object DeserializeFromJsonObject(JsonObject json, Type type, CoreSerializerOptions? options = null)

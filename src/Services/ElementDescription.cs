@@ -85,7 +85,7 @@ internal static class ElementTemplateResolver
     }
 
     // Each instance of a template is a new object, so it and everything in it get new ids.
-    private static Element Renew(Element element, Dictionary<Guid, Guid> ids)
+    internal static Element Renew(Element element, Dictionary<Guid, Guid> ids)
     {
         CoreSerializer.Visit(element, visit =>
         {

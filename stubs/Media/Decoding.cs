@@ -102,6 +102,38 @@ public sealed partial class MediaReader : IDisposable
         return new MediaReader(path, options);
     }
 
+    /// <summary>
+    /// Decodes <paramref name="count"/> sample frames from frame <paramref name="start"/> at the stream's own
+    /// rate; near the end the buffer is shorter. False when ffmpeg fails.
+    /// </summary>
+    public bool ReadAudio(int start, int count, out Beutl.Audio.AudioBuffer buffer)
+    {
+        buffer = null!;
+        if (!HasAudio) return false;
+        int channels = AudioInfo.ChannelLayout.ChannelCount;
+        byte[] bytes;
+        try
+        {
+            Run("ffmpeg", ["-v", "error", "-nostdin", "-i", _path, "-vn", "-af", $"atrim=start_sample={start}:end_sample={(long)start + count}",
+                "-f", "f32le", "-acodec", "pcm_f32le", "-ac", $"{channels}", "-ar", $"{AudioInfo.SampleRate}", "-"], out bytes);
+        }
+        catch (UnsupportedMediaException)
+        {
+            return false;
+        }
+
+        ReadOnlySpan<float> samples = System.Runtime.InteropServices.MemoryMarshal.Cast<byte, float>(bytes);
+        int frames = Math.Min(count, samples.Length / channels);
+        buffer = new Beutl.Audio.AudioBuffer(AudioInfo.SampleRate, channels, frames);
+        for (int channel = 0; channel < channels; channel++)
+        {
+            Span<float> data = buffer.GetChannelData(channel);
+            for (int i = 0; i < frames; i++) data[i] = samples[i * channels + channel];
+        }
+
+        return true;
+    }
+
     public void Dispose()
     {
     }

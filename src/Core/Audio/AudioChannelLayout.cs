@@ -13,6 +13,15 @@ public enum AudioSpeaker
     SideRight
 }
 
+/// <summary>A scene's speaker setup; the value is its channel count.</summary>
+public enum AudioSpeakerLayout
+{
+    Mono = 1,
+    Stereo = 2,
+    Surround51 = 6,
+    Surround71 = 8
+}
+
 /// <summary>The channels of audio and, when known, the speaker each one feeds.</summary>
 public sealed record AudioChannelLayout(int ChannelCount, IReadOnlyList<AudioSpeaker>? Speakers = null)
 {

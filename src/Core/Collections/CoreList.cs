@@ -30,6 +30,24 @@ public class CoreList<T> : ObservableCollection<T>, ICoreList
         foreach (T item in items) Add(item);
     }
 
+    public void InsertRange(int index, IEnumerable<T> items)
+    {
+        foreach (T item in items) Insert(index++, item);
+    }
+
+    public void RemoveRange(int index, int count)
+    {
+        for (int i = index + count - 1; i >= index; i--) RemoveAt(i);
+    }
+
+    /// <summary>Makes the list hold <paramref name="items"/> instead of what it holds.</summary>
+    public void Replace(IEnumerable<T> items)
+    {
+        T[] replacement = [.. items];
+        Clear();
+        AddRange(replacement);
+    }
+
     protected override void InsertItem(int index, T item)
     {
         InsertCore(index, item);

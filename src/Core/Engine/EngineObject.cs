@@ -1,4 +1,5 @@
 using System.Reflection;
+using Beutl.Media;
 
 namespace Beutl.Engine;
 
@@ -6,6 +7,12 @@ namespace Beutl.Engine;
 public abstract class EngineObject : CoreObject
 {
     public Property<bool> IsEnabled { get; } = new(nameof(IsEnabled), true);
+
+    /// <summary>The time the object is shown, as the renderer last placed it.</summary>
+    public IProperty<TimeRange> TimeRange { get; } = new Property<TimeRange>(nameof(TimeRange), default);
+
+    /// <summary>The layer the object is on, as the renderer last placed it.</summary>
+    public IProperty<int> ZIndex { get; } = new Property<int>(nameof(ZIndex), 0);
 
     /// <summary>Every property of this object, <see cref="CoreObject.Name"/> and <see cref="CoreObject.Id"/> included.</summary>
     public IEnumerable<IProperty> Properties => GetMembers(GetType())

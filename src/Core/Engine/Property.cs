@@ -31,6 +31,8 @@ public interface IExpressionProperty : IProperty
     IExpression? Expression { get; set; }
 
     bool IsAnimatable { get; }
+
+    bool HasExpression => Expression is not null;
 }
 
 public interface IExpressionProperty<T> : IExpressionProperty, IProperty<T>

@@ -25,6 +25,9 @@ public sealed class Element : CoreObject
     /// <summary>The layer whose element is the matte, when <see cref="MatteSourceKind"/> is <see cref="ProjectSystem.MatteSourceKind.Element"/>.</summary>
     public IProperty<int?> MatteSourceZIndex { get; } = new Property<int?>(nameof(MatteSourceZIndex), null);
 
+    /// <summary>The transition into the next element.</summary>
+    public IProperty<Beutl.Graphics.Transitions.Transition?> ExitTransition { get; } = new Property<Beutl.Graphics.Transitions.Transition?>(nameof(ExitTransition), null);
+
     public CoreList<EngineObject> Objects { get; } = [];
 
     public CoreList<ElementMarker> Markers { get; } = [];

@@ -1,4 +1,5 @@
 using System.Collections.Immutable;
+using Beutl.Audio;
 using Beutl.Collections;
 using Beutl.Media;
 
@@ -14,6 +15,10 @@ public sealed class Scene : ProjectItem
     public IProperty<PixelSize> FrameSize { get; } = new Property<PixelSize>(nameof(FrameSize), new PixelSize(1920, 1080));
 
     public IProperty<Rational> FrameRate { get; } = new Property<Rational>(nameof(FrameRate), new Rational(30, 1));
+
+    public IProperty<int> SampleRate { get; } = new Property<int>(nameof(SampleRate), 44100);
+
+    public IProperty<AudioSpeakerLayout> ChannelLayout { get; } = new Property<AudioSpeakerLayout>(nameof(ChannelLayout), AudioSpeakerLayout.Stereo);
 
     public CoreList<TimelineLayer> Layers { get; } = [];
 
@@ -58,16 +63,33 @@ public sealed class Scene : ProjectItem
         }
 
         Children.Add(element);
-        if (autoAdjustDuration && Children.Max(child => child.Range.End) is var end && end > Start.Value + Duration.Value)
-        {
-            Duration.Value = end - Start.Value;
-        }
+        ExtendDurationToCover(element.Range.End, autoAdjustDuration);
     }
+
+    public void RemoveChild(Element element) => Children.Remove(element);
 
     /// <summary>Finds elements by layer and time.</summary>
     public SceneElementIndex ElementIndex => new(this);
 
     public Rational GetFrameRate() => FrameRate.Value;
+
+    public int GetSampleRate() => SampleRate.Value;
+
+    public AudioSpeakerLayout GetSpeakerLayout() => ChannelLayout.Value;
+
+    /// <summary>The channels of the scene's mix, with the usual speakers of its layout.</summary>
+    public AudioChannelLayout GetChannelLayout() => AudioChannelLayout.GetDefault((int)ChannelLayout.Value);
+
+    /// <summary>Lengthens the scene to reach <paramref name="end"/> when <paramref name="autoAdjust"/> and it ends earlier.</summary>
+    public void ExtendDurationToCover(MediaTime end, bool autoAdjust)
+    {
+        if (autoAdjust && end > Start.Value + Duration.Value) Duration.Value = end - Start.Value;
+    }
+
+    /// <summary>The group that holds the element with <paramref name="id"/>, if any.</summary>
+    public ImmutableHashSet<Guid>? FindGroup(Guid id) => Groups.FirstOrDefault(group => group.Contains(id));
+
+    public void RemoveElementsFromGroups(IReadOnlyCollection<Guid> ids) => Beutl.Utilities.ElementGroups.RemoveIds(Groups, ids);
 
     /// <summary>
     /// The layer reached by counting <paramref name="count"/> unlocked layers upward from

@@ -39,6 +39,10 @@ public readonly record struct MediaTime(long Flicks) : IComparable<MediaTime>
     public static MediaTime FromTimeSpan(TimeSpan timeSpan) =>
         FromTicks(timeSpan.Ticks, MidpointRounding.AwayFromZero);
 
+    /// <summary>The number of sample frames this time spans at <paramref name="sampleRate"/>, rounded as asked.</summary>
+    public long ToSamples(int sampleRate, MidpointRounding rounding = MidpointRounding.AwayFromZero) =>
+        (long)Math.Round((decimal)Flicks * sampleRate / FlicksPerSecond, rounding);
+
     public double ToSeconds() => Flicks / (double)FlicksPerSecond;
 
     public TimeSpan ToTimeSpan() =>

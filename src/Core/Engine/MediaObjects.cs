@@ -1,0 +1,99 @@
+using Beutl.Collections;
+using Beutl.Engine;
+using Beutl.Media.Source;
+using Beutl.ProjectSystem;
+
+namespace Beutl.Engine
+{
+    /// <summary>An object that plays a stretch of its source: from <see cref="OffsetPosition"/>, at <see cref="Speed"/> percent.</summary>
+    public interface ITimeMappedSource
+    {
+        IExpressionProperty<float> Speed { get; }
+
+        IProperty<MediaTime> OffsetPosition { get; }
+    }
+
+    public static class MediaTimeMapping
+    {
+        /// <summary>Whether the controller's time comes from an expression rather than a value.</summary>
+        public static bool HasTimeExpression(Beutl.Graphics.DrawableTimeController controller)
+            => controller.Speed.HasExpression;
+    }
+}
+
+namespace Beutl.Audio
+{
+    /// <summary>An object that makes sound.</summary>
+    public abstract class Sound : EngineObject;
+
+    /// <summary>Plays a sound file.</summary>
+    public sealed class SourceSound : Sound, ITimeMappedSource
+    {
+        public IExpressionProperty<SoundSource?> Source { get; } = new Property<SoundSource?>(nameof(Source), null);
+
+        public IExpressionProperty<float> Speed { get; } = new Property<float>(nameof(Speed), 100, true);
+
+        public IProperty<MediaTime> OffsetPosition { get; } = new Property<MediaTime>(nameof(OffsetPosition), MediaTime.Zero);
+    }
+
+    /// <summary>Sounds played together.</summary>
+    public sealed class SoundGroup : Sound
+    {
+        public CoreList<Sound> Children { get; } = [];
+    }
+}
+
+namespace Beutl.ProjectSystem
+{
+    /// <summary>Plays the sound of another scene.</summary>
+    public sealed class SceneSound : Beutl.Audio.Sound, ITimeMappedSource
+    {
+        public IExpressionProperty<Scene?> ReferencedScene { get; } = new Property<Scene?>(nameof(ReferencedScene), null);
+
+        public IExpressionProperty<float> Speed { get; } = new Property<float>(nameof(Speed), 100, true);
+
+        public IProperty<MediaTime> OffsetPosition { get; } = new Property<MediaTime>(nameof(OffsetPosition), MediaTime.Zero);
+    }
+}
+
+namespace Beutl.Graphics
+{
+    /// <summary>Shows a video file.</summary>
+    public sealed class SourceVideo : Drawable, ITimeMappedSource
+    {
+        public IExpressionProperty<VideoSource?> Source { get; } = new Property<VideoSource?>(nameof(Source), null);
+
+        public IExpressionProperty<float> Speed { get; } = new Property<float>(nameof(Speed), 100, true);
+
+        public IProperty<MediaTime> OffsetPosition { get; } = new Property<MediaTime>(nameof(OffsetPosition), MediaTime.Zero);
+
+        public IProperty<bool> IsLoop { get; } = new Property<bool>(nameof(IsLoop), false);
+    }
+
+    /// <summary>Shows another scene.</summary>
+    public sealed class SceneDrawable : Drawable, ITimeMappedSource
+    {
+        public IExpressionProperty<Scene?> ReferencedScene { get; } = new Property<Scene?>(nameof(ReferencedScene), null);
+
+        public IExpressionProperty<float> Speed { get; } = new Property<float>(nameof(Speed), 100, true);
+
+        public IProperty<MediaTime> OffsetPosition { get; } = new Property<MediaTime>(nameof(OffsetPosition), MediaTime.Zero);
+    }
+
+    /// <summary>Plays another drawable at its own time and speed.</summary>
+    public sealed class DrawableTimeController : Drawable
+    {
+        public IExpressionProperty<Drawable?> Target { get; } = new Property<Drawable?>(nameof(Target), null);
+
+        public IExpressionProperty<float> Speed { get; } = new Property<float>(nameof(Speed), 100, true);
+    }
+
+    /// <summary>Shows what the layers below draw within its bounds.</summary>
+    public sealed class PortalObject : Drawable;
+}
+
+namespace Beutl.Graphics.Transitions
+{
+    /// <summary>An effect that leads from one element into the next.</summary>
+    public abstract class Transition : EngineObject;
+}

@@ -68,23 +68,43 @@ public class AudioTests : IDisposable
     [Fact]
     public void SilenceSplit_CutsTwoSilentRangesOut_RipplesTheLaterElement_AndUndoesInOneStep()
     {
-        var scene = new Scene { Uri = new Uri(Path.Combine(_directory, "main.scene")) };
-        var element = new Element { Length = { Value = MediaTime.FromSeconds(10) } };
-        var later = new Element { Start = { Value = MediaTime.FromSeconds(10) }, Length = { Value = MediaTime.FromSeconds(2) } };
-        scene.Children.AddRange([element, later]);
+        (Scene scene, Element element, IReadOnlyList<TimeRange> ranges) = CreateSplitScene();
         var history = new HistoryManager();
-        var service = new SilenceSplitService(history, new EditorConfig(), new DecoderRegistry());
-        IReadOnlyList<TimeRange> ranges = SilenceSplitService.Plan(scene, element,
-            [TimeRange.FromRange(Seconds(5), Seconds(6)), TimeRange.FromRange(Seconds(2), Seconds(3))]);
 
-        service.Apply(scene, element, ranges, SilenceSplitMode.RippleDelete, includeLinked: false);
+        new SilenceSplitService(history, new EditorConfig(), new DecoderRegistry())
+            .Apply(scene, element, ranges, SilenceSplitMode.RippleDelete, includeLinked: false);
 
-        Assert.Equal([(0.0, 2.0), (2, 4), (4, 8), (8, 10)], scene.Children
-            .Select(e => (e.Start.Value.ToSeconds(), e.Range.End.ToSeconds())).Order());
+        Assert.Equal([(0.0, 2.0), (2, 4), (4, 8), (8, 10)], Spans(scene));
         Assert.True(history.Undo());
-        Assert.Equal([(0.0, 10.0), (10, 12)], scene.Children
-            .Select(e => (e.Start.Value.ToSeconds(), e.Range.End.ToSeconds())).Order());
+        Assert.Equal([(0.0, 10.0), (10, 12)], Spans(scene));
     }
+
+    [Fact]
+    public async Task SilenceSplit_PreparedOnADetachedCopy_LeavesTheSceneUntilPublished()
+    {
+        (Scene scene, Element element, IReadOnlyList<TimeRange> ranges) = CreateSplitScene();
+        var service = new SilenceSplitService(new HistoryManager(), new EditorConfig(), new DecoderRegistry());
+
+        SilenceSplitService.PreparedSplit? prepared = await service.PrepareAsync(
+            scene, [new SilenceSplitRequest(element, ranges)], SilenceSplitMode.RippleDelete, includeLinked: false, CancellationToken.None);
+
+        Assert.Equal([(0.0, 10.0), (10, 12)], Spans(scene));
+        Assert.True(prepared!.MatchesSceneSettings(scene));
+        prepared.Publish(scene);
+        Assert.Equal([(0.0, 2.0), (2, 4), (4, 8), (8, 10)], Spans(scene));
+    }
+
+    private (Scene, Element, IReadOnlyList<TimeRange>) CreateSplitScene()
+    {
+        var scene = new Scene { Uri = new Uri(Path.Combine(_directory, "main.scene")) };
+        var element = new Element { Length = { Value = Seconds(10) } };
+        scene.Children.AddRange([element, new Element { Start = { Value = Seconds(10) }, Length = { Value = Seconds(2) } }]);
+        return (scene, element, SilenceSplitService.Plan(scene, element,
+            [TimeRange.FromRange(Seconds(5), Seconds(6)), TimeRange.FromRange(Seconds(2), Seconds(3))]));
+    }
+
+    private static IEnumerable<(double, double)> Spans(Scene scene)
+        => scene.Children.Select(e => (e.Start.Value.ToSeconds(), e.Range.End.ToSeconds())).Order();
 
     private static MediaTime Seconds(double seconds) => MediaTime.FromSeconds(seconds);
 

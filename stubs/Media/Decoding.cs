@@ -43,9 +43,6 @@ public sealed record MediaOptions(MediaMode Mode)
     public int? VideoThumbnailHeight { get; init; }
 }
 
-/// <summary>How interlaced video is turned into whole frames.</summary>
-public readonly record struct VideoDeinterlaceOptions(bool Enabled);
-
 public sealed record AudioStreamInfo(int SampleRate, Beutl.Audio.AudioChannelLayout ChannelLayout);
 
 public sealed record VideoStreamInfo(PixelSize FrameSize, Rational FrameRate, Rational Duration, long NumFrames);
@@ -60,10 +57,12 @@ public sealed class UnsupportedMediaException(string message, string path) : IOE
 public sealed partial class MediaReader : IDisposable
 {
     private readonly string _path;
+    private readonly MediaOptions _options;
 
     private MediaReader(string path, MediaOptions options)
     {
         _path = path;
+        _options = options;
         using var probe = System.Text.Json.JsonDocument.Parse(Run("ffprobe", ["-v", "error", "-show_streams", "-show_format", "-of", "json", path], out _));
         System.Text.Json.JsonElement root = probe.RootElement;
         double formatDuration = root.TryGetProperty("format", out var format) && format.TryGetProperty("duration", out var fd)
@@ -131,6 +130,42 @@ public sealed partial class MediaReader : IDisposable
             for (int i = 0; i < frames; i++) data[i] = samples[i * channels + channel];
         }
 
+        return true;
+    }
+
+    /// <summary>
+    /// Decodes frame <paramref name="frame"/> as BGRA pixels, deinterlaced and scaled to the thumbnail
+    /// height when the options ask for it. False when there is no such frame.
+    /// </summary>
+    public bool ReadVideo(int frame, ref Ref<Bitmap> image)
+    {
+        if (!HasVideo || frame < 0) return false;
+        PixelSize size = VideoInfo.FrameSize;
+        var filters = new List<string>();
+        if (_options.Deinterlace.Enabled) filters.Add("yadif");
+        if (_options.VideoThumbnailHeight is { } height && height < size.Height)
+        {
+            size = new PixelSize(Math.Max(1, size.Width * height / size.Height), height);
+            filters.Add($"scale={size.Width}:{size.Height}");
+        }
+
+        double seconds = (frame - 0.25) * VideoInfo.FrameRate.Denominator / VideoInfo.FrameRate.Numerator;
+        byte[] bytes;
+        try
+        {
+            Run("ffmpeg", ["-v", "error", "-nostdin", "-ss", Math.Max(0, seconds).ToString(System.Globalization.CultureInfo.InvariantCulture), "-i", _path,
+                "-an", .. filters.Count > 0 ? new[] { "-vf", string.Join(',', filters) } : [], "-frames:v", "1", "-f", "rawvideo", "-pix_fmt", "bgra", "-"], out bytes);
+        }
+        catch (UnsupportedMediaException)
+        {
+            return false;
+        }
+
+        if (bytes.Length < size.Width * size.Height * 4) return false;
+        var bitmap = new Bitmap(size.Width, size.Height);
+        for (int y = 0; y < size.Height; y++)
+            bytes.AsSpan(y * size.Width * 4, size.Width * 4).CopyTo(System.Runtime.InteropServices.MemoryMarshal.AsBytes(bitmap.GetRow<Pixel.Bgra8888>(y)));
+        image = Ref<Bitmap>.Create(bitmap);
         return true;
     }
 

@@ -1,5 +1,6 @@
 using Beutl.Collections;
 using Beutl.Engine;
+using Beutl.Media;
 using Beutl.Media.Source;
 using Beutl.ProjectSystem;
 
@@ -68,6 +69,22 @@ namespace Beutl.Graphics
         public IProperty<MediaTime> OffsetPosition { get; } = new Property<MediaTime>(nameof(OffsetPosition), MediaTime.Zero);
 
         public IProperty<bool> IsLoop { get; } = new Property<bool>(nameof(IsLoop), false);
+
+        public IProperty<VideoDeinterlaceOptions> Deinterlace { get; } = new Property<VideoDeinterlaceOptions>(nameof(Deinterlace), default);
+
+        public VideoDeinterlaceOptions GetDeinterlaceOptions() => Deinterlace.Value;
+    }
+
+    /// <summary>Drawables drawn together.</summary>
+    public sealed class DrawableGroup : Drawable
+    {
+        public CoreList<Drawable> Children { get; } = [];
+    }
+
+    /// <summary>Drawables drawn through a shared transform and effect.</summary>
+    public sealed class DrawableDecorator : Drawable
+    {
+        public CoreList<Drawable> Children { get; } = [];
     }
 
     /// <summary>Shows another scene.</summary>
@@ -90,6 +107,21 @@ namespace Beutl.Graphics
 
     /// <summary>Shows what the layers below draw within its bounds.</summary>
     public sealed class PortalObject : Drawable;
+}
+
+namespace Beutl.Graphics3D
+{
+    /// <summary>Drawables placed in 3D space.</summary>
+    public sealed class DrawableObject3D : Beutl.Graphics.Drawable
+    {
+        public CoreList<Beutl.Graphics.Drawable> Children { get; } = [];
+    }
+
+    /// <summary>Drawables extruded into 3D shapes.</summary>
+    public sealed class Extrusion3D : Beutl.Graphics.Drawable
+    {
+        public CoreList<Beutl.Graphics.Drawable> Children { get; } = [];
+    }
 }
 
 namespace Beutl.Graphics.Transitions

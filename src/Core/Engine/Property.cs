@@ -64,7 +64,7 @@ internal interface IOwnedProperty
 /// the owner's child.
 /// </summary>
 public sealed class Property<T>(string name, T defaultValue, bool isAnimatable = false)
-    : IExpressionProperty<T>, IOwnedProperty
+    : IExpressionProperty<T>, IOwnedProperty, Beutl.Animation.IAnimatablePropertyAdapter
 {
     private T _value = defaultValue;
     private IExpression<T>? _expression;
@@ -103,6 +103,9 @@ public sealed class Property<T>(string name, T defaultValue, bool isAnimatable =
             HistoryManager.RecordChange(new DelegateOperation(() => _expression = old, () => _expression = value));
         }
     }
+
+    /// <summary>The key frames that drive the value over time, if any.</summary>
+    public Beutl.Animation.IKeyFrameAnimation? Animation { get; set; }
 
     public IObservable<T> GetObservable() => Observable.Create<T>(observer =>
     {

@@ -139,6 +139,19 @@ public sealed class TimelineLayer : CoreObject
 /// <summary>A named point on the scene's timeline.</summary>
 public sealed class SceneMarker : CoreObject
 {
+    public SceneMarker()
+    {
+    }
+
+    public SceneMarker(MediaTime time, string name)
+    {
+        Time.Value = time;
+        Name.Value = name;
+    }
+
+    /// <summary>Whether the marker is held at its place, so that adding markers does not count it.</summary>
+    public bool IsPinned { get; set; }
+
     public IProperty<MediaTime> Time { get; } = new Property<MediaTime>(nameof(Time), MediaTime.Zero);
 
     public IProperty<string> Note { get; } = new Property<string>(nameof(Note), string.Empty);

@@ -1,0 +1,51 @@
+using System.Diagnostics;
+using Beutl;
+using Beutl.Animation;
+using Beutl.Configuration;
+using Beutl.Editor;
+using Beutl.Editor.Services;
+using Beutl.Graphics;
+using Beutl.Media;
+using Beutl.Media.Decoding;
+using Beutl.Media.Source;
+using Beutl.ProjectSystem;
+using Beutl.Serialization;
+
+namespace Editor.Tests;
+
+public class VideoTests : IDisposable
+{
+    private readonly string _directory = Directory.CreateTempSubdirectory("video").FullName;
+
+    public void Dispose() => Directory.Delete(_directory, recursive: true);
+
+    [Fact]
+    public async Task CutDetection_FindsTheCutBetweenTwoColours_AndApplySplitCutsThereInOneUndoableStep()
+    {
+        string path = Path.Combine(_directory, "cut.mp4");
+        using (Process ffmpeg = Process.Start("ffmpeg", ["-v", "error", "-f", "lavfi", "-i", "color=c=black:s=64x36:r=30:d=1",
+            "-f", "lavfi", "-i", "color=c=white:s=64x36:r=30:d=1", "-filter_complex", "[0:v][1:v]concat=n=2:v=1[v]", "-map", "[v]",
+            "-c:v", "mpeg4", "-q:v", "2", path]))
+            await ffmpeg.WaitForExitAsync();
+        var scene = new Scene { Uri = new Uri(Path.Combine(_directory, "main.scene")) };
+        var video = new SourceVideo { Source = { Value = new VideoSource(UriHelper.CreateFromPath(path)) } };
+        var element = new Element { Length = { Value = MediaTime.FromSeconds(2) } };
+        element.AddObject(video);
+        scene.Children.Add(element);
+        var history = new HistoryManager();
+        var service = new CutDetectionService(history, new EditorConfig(), new DecoderRegistry());
+
+        CutDetectionResult result = await service.AnalyzeAsync(scene, element, CancellationToken.None);
+        CutFrameScore cut = result.Scores.MaxBy(score => score.Score);
+
+        Assert.Equal(MediaTime.FromSeconds(1), cut.Time);
+        Assert.True(cut.Score > 0.9);
+        Assert.True(service.ApplySplit(scene, element, [cut.Time], includeLinked: false));
+        Assert.Equal([MediaTime.Zero, MediaTime.FromSeconds(1)], scene.Children.Select(e => e.Start.Value).Order());
+        Assert.True(history.Undo());
+        Assert.Equal(MediaTime.FromSeconds(2), Assert.Single(scene.Children).Length.Value);
+
+        ((Property<float>)video.Speed).Animation = new KeyFrameAnimation<float> { KeyFrames = { new KeyFrame<float>() } };
+        Assert.Null(CutDetectionService.FindVideo(element));
+    }
+}

@@ -48,4 +48,19 @@ public class VideoTests : IDisposable
         ((Property<float>)video.Speed).Animation = new KeyFrameAnimation<float> { KeyFrames = { new KeyFrame<float>() } };
         Assert.Null(CutDetectionService.FindVideo(element));
     }
+
+    [Fact]
+    public void SceneLayerSkipModel_LeavesOutAHiddenLayerAndADisabledElement_AndReportsTheUncoveredPart()
+    {
+        var scene = new Scene();
+        Element shown = new() { Length = { Value = MediaTime.FromSeconds(4) } };
+        scene.Layers.Add(new TimelineLayer { ZIndex = { Value = 1 }, IsVideoMuted = { Value = true } });
+        scene.Children.AddRange([shown, new Element { ZIndex = { Value = 1 } }, new Element { ZIndex = { Value = 2 }, IsEnabled = { Value = false } }]);
+        var span = new TimeRange(MediaTime.Zero, MediaTime.FromSeconds(10));
+
+        var rendered = SceneLayerSkipModel.EnumerateRenderableElements(scene, Beutl.Composition.CompositionTarget.Main, span).ToArray();
+
+        Assert.Equal((shown, new TimeRange(MediaTime.Zero, MediaTime.FromSeconds(4))), (rendered.Single().element, rendered.Single().window));
+        Assert.Equal([TimeRange.FromRange(MediaTime.FromSeconds(4), MediaTime.FromSeconds(10))], SceneLayerSkipModel.Deltas(shown, span));
+    }
 }

@@ -105,8 +105,11 @@ namespace Beutl.Graphics
         public IExpressionProperty<float> Speed { get; } = new Property<float>(nameof(Speed), 100, true);
     }
 
-    /// <summary>Shows what the layers below draw within its bounds.</summary>
-    public sealed class PortalObject : Drawable;
+    /// <summary>Shows what the layers above it draw: the next <see cref="Count"/> layers, or all when null.</summary>
+    public sealed class PortalObject : Drawable
+    {
+        public IExpressionProperty<int?> Count { get; } = new Property<int?>(nameof(Count), null);
+    }
 }
 
 namespace Beutl.Graphics3D
@@ -127,5 +130,8 @@ namespace Beutl.Graphics3D
 namespace Beutl.Graphics.Transitions
 {
     /// <summary>An effect that leads from one element into the next.</summary>
-    public abstract class Transition : EngineObject;
+    public abstract class Transition : EngineObject
+    {
+        public IProperty<MediaTime> Duration { get; } = new Property<MediaTime>(nameof(Duration), MediaTime.FromSeconds(1));
+    }
 }

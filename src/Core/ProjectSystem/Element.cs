@@ -19,6 +19,12 @@ public sealed class Element : CoreObject
 
     public IProperty<Color> AccentColor { get; } = new Property<Color>(nameof(AccentColor), default);
 
+    /// <summary>Whether the element shows in the output, not only in the editor.</summary>
+    public IProperty<bool> IsVisibleInOutput { get; } = new Property<bool>(nameof(IsVisibleInOutput), true);
+
+    /// <summary>How another layer masks this element.</summary>
+    public IProperty<MatteMode> MatteMode { get; } = new Property<MatteMode>(nameof(MatteMode), ProjectSystem.MatteMode.None);
+
     /// <summary>Where the element's matte comes from.</summary>
     public IProperty<MatteSourceKind> MatteSourceKind { get; } = new Property<MatteSourceKind>(nameof(MatteSourceKind), ProjectSystem.MatteSourceKind.Automatic);
 
@@ -33,6 +39,19 @@ public sealed class Element : CoreObject
     public CoreList<ElementMarker> Markers { get; } = [];
 
     public TimeRange Range => new(Start.Value, Length.Value);
+
+    /// <summary>Whether the element draws at <paramref name="time"/>.</summary>
+    public bool CoversGraphicsTime(MediaTime time) => Range.Contains(time);
+
+    /// <summary>
+    /// The layer whose element masks this one at <paramref name="time"/>: the chosen layer, or by default the
+    /// nearest layer below with an element drawing then.
+    /// </summary>
+    public int? GetMatteSourceZIndex(Scene scene, MediaTime time)
+        => MatteSourceKind.Value == ProjectSystem.MatteSourceKind.Element
+            ? MatteSourceZIndex.Value
+            : scene.Children.Where(other => other.ZIndex.Value < ZIndex.Value && other.CoversGraphicsTime(time))
+                .Select(other => (int?)other.ZIndex.Value).Max();
 
     public void AddObject(EngineObject obj) => Objects.Add(obj);
 
@@ -89,6 +108,15 @@ public enum ElementEdge
 }
 
 /// <summary>Where an element's matte comes from: chosen automatically, or the element on a given layer.</summary>
+public enum MatteMode
+{
+    None,
+    Alpha,
+    InvertedAlpha,
+    Luma,
+    InvertedLuma,
+}
+
 public enum MatteSourceKind
 {
     Automatic,

@@ -12,6 +12,9 @@ public readonly record struct TimeRange(MediaTime Start, MediaTime Duration)
     /// <summary>Whether the two ranges share some time; touching ends do not count.</summary>
     public bool Intersects(TimeRange other) => Start < other.End && other.Start < End;
 
+    /// <summary>Whether <paramref name="time"/> lies in the range; the end is outside.</summary>
+    public bool Contains(MediaTime time) => Start <= time && time < End;
+
     /// <summary>The time both ranges share; empty (at the later start) when they share none.</summary>
     public TimeRange Intersect(TimeRange other)
     {

@@ -63,4 +63,21 @@ public class VideoTests : IDisposable
         Assert.Equal((shown, new TimeRange(MediaTime.Zero, MediaTime.FromSeconds(4))), (rendered.Single().element, rendered.Single().window));
         Assert.Equal([TimeRange.FromRange(MediaTime.FromSeconds(4), MediaTime.FromSeconds(10))], SceneLayerSkipModel.Deltas(shown, span));
     }
+
+    [Fact]
+    public void ProxySourceEnumerator_FindsAVideoDirectlyAndThroughAReferencedScene_OnceEach()
+    {
+        VideoSource direct = new(new Uri("file:///media/direct.mp4")), nested = new(new Uri("file:///media/nested.mp4"));
+        var inner = new Scene();
+        var innerElement = new Element();
+        innerElement.AddObject(new SourceVideo { Source = { Value = nested } });
+        inner.Children.Add(innerElement);
+        var element = new Element();
+        element.AddObject(new SourceVideo { Source = { Value = direct }, Deinterlace = { Value = new VideoDeinterlaceOptions(true) } });
+        element.AddObject(new SceneDrawable { ReferencedScene = { Value = inner } });
+
+        var uses = ProxySourceEnumerator.EnumerateVideoSourceUses(element).ToArray();
+
+        Assert.Equal([(direct, new VideoDeinterlaceOptions(true)), (nested, default)], uses);
+    }
 }

@@ -5,7 +5,7 @@ namespace Beutl.Animation;
 /// <summary>A value that a key-frame animation reaches at a time.</summary>
 public interface IKeyFrame
 {
-    MediaTime KeyTime { get; }
+    IProperty<MediaTime> KeyTime { get; }
 
     object? Value { get; }
 }
@@ -13,8 +13,6 @@ public interface IKeyFrame
 public abstract class KeyFrame : CoreObject, IKeyFrame
 {
     public IProperty<MediaTime> KeyTime { get; } = new Property<MediaTime>(nameof(KeyTime), MediaTime.Zero);
-
-    MediaTime IKeyFrame.KeyTime => KeyTime.Value;
 
     object? IKeyFrame.Value => GetValue();
 
@@ -31,11 +29,16 @@ public sealed class KeyFrame<T> : KeyFrame
 /// <summary>A property's animation through its key frames.</summary>
 public interface IKeyFrameAnimation
 {
+    /// <summary>Whether key times count from the scene's start rather than the element's.</summary>
+    IProperty<bool> UseGlobalClock { get; }
+
     IReadOnlyList<IKeyFrame> KeyFrames { get; }
 }
 
 public sealed class KeyFrameAnimation<T> : CoreObject, IKeyFrameAnimation
 {
+    public IProperty<bool> UseGlobalClock { get; } = new Property<bool>(nameof(UseGlobalClock), false);
+
     public CoreList<KeyFrame<T>> KeyFrames { get; } = [];
 
     IReadOnlyList<IKeyFrame> IKeyFrameAnimation.KeyFrames => KeyFrames;

@@ -17,7 +17,7 @@ public interface ICoreList : IList
 /// A list of a model object's children. Adding makes the item the owner's child and removing releases
 /// it; each change is recorded as an undoable operation on the history manager recording at the time.
 /// </summary>
-public class CoreList<T> : ObservableCollection<T>, ICoreList
+public class CoreList<T> : ObservableCollection<T>, ICoreList, IListProperty<T>
 {
     public Type ItemType => typeof(T);
 

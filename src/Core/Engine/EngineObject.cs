@@ -14,6 +14,14 @@ public abstract class EngineObject : CoreObject
     /// <summary>The layer the object is on, as the renderer last placed it.</summary>
     public IProperty<int> ZIndex { get; } = new Property<int>(nameof(ZIndex), 0);
 
+    /// <summary>Where the object takes part: every output by default.</summary>
+    public IProperty<Beutl.Composition.CompositionTarget> CompositionTarget { get; } = new Property<Beutl.Composition.CompositionTarget>(nameof(CompositionTarget), Beutl.Composition.CompositionTarget.Shared);
+
+    /// <summary>The start of <see cref="TimeRange"/>.</summary>
+    public MediaTime Start => TimeRange.Value.Start;
+
+    public Beutl.Composition.CompositionTarget GetCompositionTarget() => CompositionTarget.Value;
+
     /// <summary>Every property of this object, <see cref="CoreObject.Name"/> and <see cref="CoreObject.Id"/> included.</summary>
     public IEnumerable<IProperty> Properties => GetMembers(GetType())
         .Select(member => member.GetValue(this))

@@ -11,7 +11,7 @@ namespace Beutl.Engine
     {
         IExpressionProperty<float> Speed { get; }
 
-        IProperty<MediaTime> OffsetPosition { get; }
+        IExpressionProperty<MediaTime> OffsetPosition { get; }
     }
 
     public static class MediaTimeMapping
@@ -34,7 +34,7 @@ namespace Beutl.Audio
 
         public IExpressionProperty<float> Speed { get; } = new Property<float>(nameof(Speed), 100, true);
 
-        public IProperty<MediaTime> OffsetPosition { get; } = new Property<MediaTime>(nameof(OffsetPosition), MediaTime.Zero);
+        public IExpressionProperty<MediaTime> OffsetPosition { get; } = new Property<MediaTime>(nameof(OffsetPosition), MediaTime.Zero);
     }
 
     /// <summary>Sounds played together.</summary>
@@ -53,7 +53,7 @@ namespace Beutl.ProjectSystem
 
         public IExpressionProperty<float> Speed { get; } = new Property<float>(nameof(Speed), 100, true);
 
-        public IProperty<MediaTime> OffsetPosition { get; } = new Property<MediaTime>(nameof(OffsetPosition), MediaTime.Zero);
+        public IExpressionProperty<MediaTime> OffsetPosition { get; } = new Property<MediaTime>(nameof(OffsetPosition), MediaTime.Zero);
     }
 }
 
@@ -66,13 +66,17 @@ namespace Beutl.Graphics
 
         public IExpressionProperty<float> Speed { get; } = new Property<float>(nameof(Speed), 100, true);
 
-        public IProperty<MediaTime> OffsetPosition { get; } = new Property<MediaTime>(nameof(OffsetPosition), MediaTime.Zero);
+        public IExpressionProperty<MediaTime> OffsetPosition { get; } = new Property<MediaTime>(nameof(OffsetPosition), MediaTime.Zero);
 
         public IProperty<bool> IsLoop { get; } = new Property<bool>(nameof(IsLoop), false);
 
         public IProperty<VideoDeinterlaceOptions> Deinterlace { get; } = new Property<VideoDeinterlaceOptions>(nameof(Deinterlace), default);
 
         public VideoDeinterlaceOptions GetDeinterlaceOptions() => Deinterlace.Value;
+
+        /// <summary>The video whose <see cref="Source"/> is <paramref name="property"/>, if any.</summary>
+        public static SourceVideo? FindSourceOwner(IProperty? property)
+            => property is Property<VideoSource?> { Owner: SourceVideo video } && video.Source == property ? video : null;
     }
 
     /// <summary>Drawables drawn together.</summary>
@@ -94,7 +98,7 @@ namespace Beutl.Graphics
 
         public IExpressionProperty<float> Speed { get; } = new Property<float>(nameof(Speed), 100, true);
 
-        public IProperty<MediaTime> OffsetPosition { get; } = new Property<MediaTime>(nameof(OffsetPosition), MediaTime.Zero);
+        public IExpressionProperty<MediaTime> OffsetPosition { get; } = new Property<MediaTime>(nameof(OffsetPosition), MediaTime.Zero);
     }
 
     /// <summary>Plays another drawable at its own time and speed.</summary>

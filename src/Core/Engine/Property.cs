@@ -25,6 +25,9 @@ public interface IProperty<T> : IProperty
     IObservable<T> GetObservable();
 }
 
+/// <summary>A property that holds a list of children.</summary>
+public interface IListProperty<T> : IList<T>;
+
 /// <summary>A property whose value an expression may compute instead.</summary>
 public interface IExpressionProperty : IProperty
 {
@@ -50,7 +53,9 @@ public static class PropertyEvaluation
 {
     /// <summary>The value at the context's time: the expression's result when one is set, else the value.</summary>
     public static T Evaluate<T>(this IExpressionProperty<T> property, EvaluationContext context)
-        => property.Expression is { } expression ? expression.Evaluate(new ExpressionContext(context.Time)) : property.Value;
+        => property.Expression is { } expression
+            ? expression.Evaluate(new ExpressionContext(context.Time) { Owner = (property as IOwnedProperty)?.Owner })
+            : property.Value;
 }
 
 internal interface IOwnedProperty
@@ -64,7 +69,7 @@ internal interface IOwnedProperty
 /// the owner's child.
 /// </summary>
 public sealed class Property<T>(string name, T defaultValue, bool isAnimatable = false)
-    : IExpressionProperty<T>, IOwnedProperty, Beutl.Animation.IAnimatablePropertyAdapter
+    : IExpressionProperty<T>, IOwnedProperty, Beutl.Animation.IAnimatablePropertyAdapter, Beutl.NodeGraph.INodePropertyAdapter
 {
     private T _value = defaultValue;
     private IExpression<T>? _expression;
@@ -130,6 +135,10 @@ public sealed class Property<T>(string name, T defaultValue, bool isAnimatable =
     }
 
     object? IProperty.DefaultValue => DefaultValue;
+
+    object? Beutl.NodeGraph.INodePropertyAdapter.GetValue() => Value;
+
+    IProperty Beutl.NodeGraph.INodePropertyAdapter.GetEngineProperty() => this;
 
     IExpression? IExpressionProperty.Expression
     {

@@ -7,6 +7,8 @@ namespace Beutl.Graphics
     public abstract class Drawable : EngineObject
     {
         public IProperty<Point> Position { get; } = new Property<Point>(nameof(Position), default);
+
+        public IExpressionProperty<Effects.FilterEffect?> FilterEffect { get; } = new Property<Effects.FilterEffect?>(nameof(FilterEffect), null);
     }
 }
 

@@ -5,15 +5,11 @@ using Beutl.Media;
 namespace Beutl.ProjectSystem;
 
 /// <summary>A clip of the timeline: its objects, shown from <see cref="Start"/> for <see cref="Length"/> on layer <see cref="ZIndex"/>.</summary>
-public sealed class Element : CoreObject
+public sealed class Element : EngineObject
 {
-    public IProperty<MediaTime> Start { get; } = new Property<MediaTime>(nameof(Start), MediaTime.Zero);
+    public new IProperty<MediaTime> Start { get; } = new Property<MediaTime>(nameof(Start), MediaTime.Zero);
 
     public IProperty<MediaTime> Length { get; } = new Property<MediaTime>(nameof(Length), MediaTime.FromSeconds(5));
-
-    public IProperty<int> ZIndex { get; } = new Property<int>(nameof(ZIndex), 0);
-
-    public IProperty<bool> IsEnabled { get; } = new Property<bool>(nameof(IsEnabled), true);
 
     public IProperty<bool> IsLocked { get; } = new Property<bool>(nameof(IsLocked), false);
 

@@ -3,7 +3,7 @@ using Beutl.Collections;
 namespace Beutl.ProjectSystem;
 
 /// <summary>A document of a project: a scene or another item saved in a file of its own.</summary>
-public abstract class ProjectItem : CoreObject
+public abstract class ProjectItem : Beutl.Engine.EngineObject
 {
 }
 

@@ -8,7 +8,7 @@ namespace Beutl.ProjectSystem;
 /// <summary>A timeline: elements on layers over a span of time, rendered at a frame size.</summary>
 public sealed class Scene : ProjectItem
 {
-    public IProperty<MediaTime> Start { get; } = new Property<MediaTime>(nameof(Start), MediaTime.Zero);
+    public new IProperty<MediaTime> Start { get; } = new Property<MediaTime>(nameof(Start), MediaTime.Zero);
 
     public IProperty<MediaTime> Duration { get; } = new Property<MediaTime>(nameof(Duration), MediaTime.FromSeconds(300));
 

@@ -22,3 +22,6 @@ public sealed class CompositionContext(MediaTime time)
     public T Get<T>(IProperty<T> property)
         => property is IExpressionProperty<T> expression ? expression.Evaluate(new EvaluationContext(Time)) : property.Value;
 }
+
+/// <summary>What a scene shows at one time: its frame size and the drawables in drawing order.</summary>
+public sealed record CompositionFrame(PixelSize Size, MediaTime Time, IReadOnlyList<Beutl.Engine.EngineObject.Resource> Objects);

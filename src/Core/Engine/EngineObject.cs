@@ -22,6 +22,14 @@ public abstract class EngineObject : CoreObject
 
     public Beutl.Composition.CompositionTarget GetCompositionTarget() => CompositionTarget.Value;
 
+    /// <summary>The object as rendering sees it at one time.</summary>
+    public class Resource(EngineObject owner, MediaTime time)
+    {
+        public EngineObject Owner { get; } = owner;
+
+        public MediaTime Time { get; } = time;
+    }
+
     /// <summary>Every property of this object, <see cref="CoreObject.Name"/> and <see cref="CoreObject.Id"/> included.</summary>
     public IEnumerable<IProperty> Properties => GetMembers(GetType())
         .Select(member => member.GetValue(this))

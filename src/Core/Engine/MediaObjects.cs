@@ -138,4 +138,7 @@ namespace Beutl.Graphics.Transitions
     {
         public IProperty<MediaTime> Duration { get; } = new Property<MediaTime>(nameof(Duration), MediaTime.FromSeconds(1));
     }
+
+    /// <summary>A transition between two clips of a layer.</summary>
+    public abstract class ClipTransition : Transition;
 }

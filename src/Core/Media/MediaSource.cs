@@ -1,6 +1,7 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Beutl.IO;
+using Beutl.Media;
 using Beutl.Media.Source;
 
 namespace Beutl.Media.Source
@@ -18,7 +19,37 @@ namespace Beutl.Media.Source
         public virtual void ReadFrom(Uri uri) => _uri = uri;
     }
 
-    public sealed class ImageSource(Uri? uri) : MediaSource(uri);
+    public sealed class ImageSource(Uri? uri) : MediaSource(uri)
+    {
+        /// <summary>The picture decoded for rendering; offline when the file or data could not be read.</summary>
+        public sealed class Resource(Bitmap? bitmap) : IDisposable
+        {
+            public Bitmap? Bitmap { get; } = bitmap;
+
+            public bool IsOffline => Bitmap is null;
+
+            public void Dispose() => Bitmap?.Dispose();
+        }
+
+        /// <summary>Decodes the picture from its file or from the base64 data of a data URI.</summary>
+        public Resource ToResource(Beutl.Composition.CompositionContext context)
+        {
+            byte[]? bytes = !HasUri ? null
+                : Uri.IsFile ? (File.Exists(Uri.LocalPath) ? File.ReadAllBytes(Uri.LocalPath) : null)
+                : Uri.Scheme == "data" ? Convert.FromBase64String(Uri.OriginalString[(Uri.OriginalString.IndexOf(',') + 1)..])
+                : null;
+            SkiaSharp.SKBitmap? decoded = bytes is null ? null : SkiaSharp.SKBitmap.Decode(bytes);
+            return new Resource(decoded is null ? null : new Bitmap(decoded));
+        }
+    }
+
+    public static class MediaSourceExtensions
+    {
+        /// <summary>A source of type <typeparamref name="T"/> that reads <paramref name="uri"/>.</summary>
+        public static T Open<T>(Uri uri)
+            where T : MediaSource
+            => (T)Activator.CreateInstance(typeof(T), uri)!;
+    }
 
     public sealed class VideoSource(Uri? uri) : MediaSource(uri);
 

@@ -10,6 +10,9 @@ public readonly record struct PixelSize(int Width, int Height)
 {
     public override string ToString() => string.Create(CultureInfo.InvariantCulture, $"{Width},{Height}");
 
+    /// <summary>The size in scene units at <paramref name="scale"/> pixels per unit.</summary>
+    public Beutl.Graphics.Size ToSize(float scale) => new(Width / scale, Height / scale);
+
     public static PixelSize Parse(string text)
     {
         string[] parts = text.Split(',');

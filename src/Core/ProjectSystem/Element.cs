@@ -27,6 +27,9 @@ public sealed class Element : EngineObject
     /// <summary>The layer whose element is the matte, when <see cref="MatteSourceKind"/> is <see cref="ProjectSystem.MatteSourceKind.Element"/>.</summary>
     public IProperty<int?> MatteSourceZIndex { get; } = new Property<int?>(nameof(MatteSourceZIndex), null);
 
+    /// <summary>The transition into this element.</summary>
+    public IProperty<Beutl.Graphics.Transitions.Transition?> EnterTransition { get; } = new Property<Beutl.Graphics.Transitions.Transition?>(nameof(EnterTransition), null);
+
     /// <summary>The transition into the next element.</summary>
     public IProperty<Beutl.Graphics.Transitions.Transition?> ExitTransition { get; } = new Property<Beutl.Graphics.Transitions.Transition?>(nameof(ExitTransition), null);
 

@@ -28,8 +28,7 @@ public static class ElementTransitions
     {
         if (element.ExitTransition.Value is not { } transition || !transition.IsEnabled.Value) return null;
         MediaTime duration = transition.Duration.Value;
-        Element? next = element.FindHierarchicalParent<Scene>()?.Children.FirstOrDefault(other =>
-            other != element && other.ZIndex.Value == element.ZIndex.Value && other.Start.Value == element.Range.End);
+        Element? next = FindNext(element);
         MediaTime half = new(duration.Flicks / 2);
         return new TransitionBoundary(element, next, next is null
             ? TimeRange.FromRange(element.Range.End - duration, element.Range.End)
@@ -37,10 +36,17 @@ public static class ElementTransitions
     }
 
     public static TransitionBoundary? GetBoundaryAtStart(Element element)
-        => element.FindHierarchicalParent<Scene>()?.Children
-            .Where(other => other != element && other.ZIndex.Value == element.ZIndex.Value && other.Range.End == element.Start.Value)
-            .Select(GetBoundaryAtEnd)
-            .FirstOrDefault(boundary => boundary?.Incoming == element);
+        => FindPrevious(element) is { } previous && GetBoundaryAtEnd(previous) is { } boundary && boundary.Incoming == element ? boundary : null;
+
+    /// <summary>The element on the same layer that ends where this one starts.</summary>
+    public static Element? FindPrevious(Element element)
+        => element.FindHierarchicalParent<Scene>()?.Children.FirstOrDefault(other =>
+            other != element && other.ZIndex.Value == element.ZIndex.Value && other.Range.End == element.Start.Value);
+
+    /// <summary>The element on the same layer that starts where this one ends.</summary>
+    public static Element? FindNext(Element element)
+        => element.FindHierarchicalParent<Scene>()?.Children.FirstOrDefault(other =>
+            other != element && other.ZIndex.Value == element.ZIndex.Value && other.Start.Value == element.Range.End);
 
     /// <summary>Whether the transition changes from one element to another, rather than fading one out.</summary>
     public static bool IsSceneChange(ref TransitionBoundary boundary) => boundary.Incoming is not null;

@@ -1,5 +1,6 @@
 using Beutl.Audio;
 using Beutl.Audio.Composing;
+using Beutl.Composition;
 using Beutl.Engine;
 using Beutl.IO;
 using Beutl.Media;
@@ -25,6 +26,18 @@ namespace Beutl.ProjectSystem
 
         /// <summary>Whether the original files are read rather than proxies.</summary>
         public bool ForceOriginalSource { get; init; }
+
+        /// <summary>
+        /// The drawables shown at <paramref name="time"/>: the enabled drawables of the enabled, visible
+        /// elements covering it on layers that are not hidden, lowest layer first.
+        /// </summary>
+        public CompositionFrame EvaluateGraphics(MediaTime time, Rational? frameRate = null)
+            => new(Scene.FrameSize.Value, time, [.. Scene.Children
+                .Where(element => element.IsEnabled.Value && element.IsVisibleInOutput.Value && element.CoversGraphicsTime(time)
+                    && Scene.Layers.FirstOrDefault(layer => layer.ZIndex.Value == element.ZIndex.Value)?.IsVideoMuted.Value != true)
+                .OrderBy(element => element.ZIndex.Value)
+                .SelectMany(element => element.Objects.OfType<Beutl.Graphics.Drawable>().Where(drawable => drawable.IsEnabled.Value))
+                .Select(drawable => new Beutl.Graphics.Drawable.Resource(drawable, time))]);
 
         /// <summary>The sound of every enabled element of <paramref name="target"/> on a layer whose sound is on.</summary>
         public IReadOnlyList<AudioSegment> EvaluateSceneAudio(Scene target, TimeRange window)

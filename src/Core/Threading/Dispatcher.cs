@@ -54,6 +54,9 @@ public sealed class Dispatcher
             return true;
         }, priority, cancellationToken);
 
+    /// <summary>Queues <paramref name="action"/> without waiting for it.</summary>
+    public void Dispatch(Action action, DispatchPriority priority = DispatchPriority.Medium) => Enqueue(action, priority);
+
     private void Enqueue(Action action, DispatchPriority priority)
     {
         lock (_queue) _queue.Enqueue(action, (-(int)priority, _sequence++));

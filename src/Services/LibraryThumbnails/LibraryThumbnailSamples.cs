@@ -13,6 +13,17 @@ using Beutl.Serialization;
 
 namespace Beutl.Editor.Services.LibraryThumbnails;
 
+/// <summary>The sample picture a recipe's effect is shown on.</summary>
+public enum LibraryThumbnailSample
+{
+    Landscape,
+    NightLights,
+    GreenScreen,
+    Object,
+    Text,
+    Shapes
+}
+
 /// <summary>
 /// The sample pictures the thumbnail sequences apply their effects and transitions to.
 /// </summary>

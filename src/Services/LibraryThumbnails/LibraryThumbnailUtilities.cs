@@ -16,6 +16,13 @@ internal sealed record LibraryThumbnailLayout(int FrameCount, int StillIndex)
     /// Rounds up, so 17 frames need (17 + 7) / 8 = 3 rows.
     /// </summary>
     public int Rows => (FrameCount + Columns - 1) / Columns;
+
+    /// <summary>The size of the sheet that holds every frame: all columns wide and every row high.</summary>
+    public PixelSize SheetSize => new(FrameSize.Width * Columns, FrameSize.Height * Rows);
+
+    /// <summary>The cell of frame <paramref name="index"/>, filling the rows left to right and top to bottom.</summary>
+    public PixelRect GetFrameRect(int index)
+        => new(index % Columns * FrameSize.Width, index / Columns * FrameSize.Height, FrameSize.Width, FrameSize.Height);
 }
 
 internal sealed record LibraryThumbnailSheet(Bitmap Bitmap, LibraryThumbnailLayout Layout) : IDisposable

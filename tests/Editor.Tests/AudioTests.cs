@@ -24,6 +24,9 @@ public class AudioTests : IDisposable
         var analyzer = new AudioLoudnessAnalyzer(new DecoderRegistry());
 
         AudioLoudnessAnalysis file = analyzer.AnalyzeFile(path, new AudioLoudnessOptions(), CancellationToken.None);
+        string notes = Path.Combine(_directory, "notes.wav");
+        File.WriteAllText(notes, "no audio here");
+        Assert.Throws<UnsupportedMediaException>(() => analyzer.AnalyzeFile(notes, new AudioLoudnessOptions(), CancellationToken.None));
 
         // A mono 1 kHz sine peaking at -6.02 dBFS measures -9.03 LUFS.
         Assert.InRange(file.Overall.IntegratedLufs!.Value, -9.3, -8.8);
@@ -76,6 +79,14 @@ public class AudioTests : IDisposable
 
         Assert.Equal([(0.0, 2.0), (2, 4), (4, 8), (8, 10)], Spans(scene));
         Assert.True(history.Undo());
+        Assert.Equal([(0.0, 10.0), (10, 12)], Spans(scene));
+
+        // A locked element linked to the target refuses the whole split.
+        Element linked = scene.Children[1];
+        linked.IsLocked.Value = true;
+        scene.Groups.Add([element.Id.Value, linked.Id.Value]);
+        Assert.Throws<InvalidOperationException>(() => new SilenceSplitService(history, new EditorConfig(), new DecoderRegistry())
+            .Apply(scene, element, ranges, SilenceSplitMode.RippleDelete, includeLinked: true));
         Assert.Equal([(0.0, 10.0), (10, 12)], Spans(scene));
     }
 

@@ -117,6 +117,11 @@ public class MediaTests
             await Assert.ThrowsAsync<ProjectAssetPlanChangedException>(() => service.ApplyAsync(
                 project, paths, analysis, ProjectAssetAction.Quarantine, [changed], CancellationToken.None));
 
+            await Assert.ThrowsAsync<IOException>(() => service.ApplyAsync(project, paths, analysis, ProjectAssetAction.Collect,
+                analysis.Preview.External, CancellationToken.None, () => throw new IOException("disk full")));
+            Assert.Equal(outside, outsideSource.Uri.LocalPath);
+            Assert.False(File.Exists(Path.Combine(paths.Resources, Path.GetFileName(outside))));
+
             IReadOnlyCollection<CoreObject> saved = await service.ApplyAsync(
                 project, paths, analysis, ProjectAssetAction.Collect, analysis.Preview.External, CancellationToken.None);
             string collected = Path.Combine(paths.Resources, Path.GetFileName(outside));

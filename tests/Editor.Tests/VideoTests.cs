@@ -45,7 +45,12 @@ public class VideoTests : IDisposable
         Assert.True(history.Undo());
         Assert.Equal(MediaTime.FromSeconds(2), Assert.Single(scene.Children).Length.Value);
 
+        await Assert.ThrowsAsync<InvalidOperationException>(() => new CutDetectionService(history, new EditorConfig())
+            .AnalyzeAsync(scene, element, CancellationToken.None));
         ((Property<float>)video.Speed).Animation = new KeyFrameAnimation<float> { KeyFrames = { new KeyFrame<float>() } };
+        Assert.Null(CutDetectionService.FindVideo(element));
+        ((Property<float>)video.Speed).Animation = null;
+        element.AddObject(new DrawableTimeController());
         Assert.Null(CutDetectionService.FindVideo(element));
     }
 
@@ -62,6 +67,12 @@ public class VideoTests : IDisposable
 
         Assert.Equal((shown, new TimeRange(MediaTime.Zero, MediaTime.FromSeconds(4))), (rendered.Single().element, rendered.Single().window));
         Assert.Equal([TimeRange.FromRange(MediaTime.FromSeconds(4), MediaTime.FromSeconds(10))], SceneLayerSkipModel.Deltas(shown, span));
+
+        // While a layer plays solo, the main output shows only that layer.
+        var solo = new Element { ZIndex = { Value = 5 } };
+        scene.Children.Add(solo);
+        scene.Layers.Add(new TimelineLayer { ZIndex = { Value = 5 }, IsSolo = { Value = true } });
+        Assert.Equal([solo], SceneLayerSkipModel.EnumerateRenderableElements(scene, Beutl.Composition.CompositionTarget.Main, span).Select(item => item.element));
     }
 
     [Fact]

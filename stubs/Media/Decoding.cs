@@ -113,7 +113,9 @@ public sealed partial class MediaReader : IDisposable
         byte[] bytes;
         try
         {
-            Run("ffmpeg", ["-v", "error", "-nostdin", "-i", _path, "-vn", "-af", $"atrim=start_sample={start}:end_sample={(long)start + count}",
+            // Seeking before the input decodes from the nearest point before and drops up to the exact time.
+            string seconds = ((double)start / AudioInfo.SampleRate).ToString("0.######", System.Globalization.CultureInfo.InvariantCulture);
+            Run("ffmpeg", ["-v", "error", "-nostdin", "-ss", seconds, "-i", _path, "-vn", "-af", $"atrim=end_sample={count}",
                 "-f", "f32le", "-acodec", "pcm_f32le", "-ac", $"{channels}", "-ar", $"{AudioInfo.SampleRate}", "-"], out bytes);
         }
         catch (UnsupportedMediaException)

@@ -208,11 +208,9 @@ namespace Beutl.Graphics.Rendering
                     }
 
                     break;
-                case DrawableGroup group:
-                    foreach (Drawable child in group.Children.Where(child => child.IsEnabled.Value)) Draw(canvas, child, context);
-                    break;
-                case DrawableDecorator decorator:
-                    foreach (Drawable child in decorator.Children.Where(child => child.IsEnabled.Value)) Draw(canvas, child, context);
+                case DrawableGroup or DrawableDecorator:
+                    IEnumerable<Drawable> children = drawable is DrawableGroup group ? group.Children : ((DrawableDecorator)drawable).Children;
+                    foreach (Drawable child in children.Where(child => child.IsEnabled.Value)) Draw(canvas, child, context);
                     break;
             }
 

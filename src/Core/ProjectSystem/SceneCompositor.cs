@@ -34,7 +34,7 @@ namespace Beutl.ProjectSystem
         public CompositionFrame EvaluateGraphics(MediaTime time, Rational? frameRate = null)
             => new(Scene.FrameSize.Value, time, [.. Scene.Children
                 .Where(element => element.IsEnabled.Value && element.IsVisibleInOutput.Value && element.CoversGraphicsTime(time)
-                    && Scene.Layers.FirstOrDefault(layer => layer.ZIndex.Value == element.ZIndex.Value)?.IsVideoMuted.Value != true)
+                    && !IsLayerSwitchedOff(Scene, element, layer => layer.IsVideoMuted))
                 .OrderBy(element => element.ZIndex.Value)
                 .SelectMany(element => element.Objects.OfType<Beutl.Graphics.Drawable>().Where(drawable => drawable.IsEnabled.Value))
                 .Select(drawable => new Beutl.Graphics.Drawable.Resource(drawable, time))]);
@@ -43,8 +43,12 @@ namespace Beutl.ProjectSystem
         public IReadOnlyList<AudioSegment> EvaluateSceneAudio(Scene target, TimeRange window)
             => [.. target.Children
                 .Where(element => element.IsEnabled.Value && element.Range.Intersects(window)
-                    && target.Layers.FirstOrDefault(layer => layer.ZIndex.Value == element.ZIndex.Value)?.IsAudioMuted.Value != true)
+                    && !IsLayerSwitchedOff(target, element, layer => layer.IsAudioMuted))
                 .SelectMany(element => EvaluateElementAudio(element, window))];
+
+        /// <summary>Whether the layer the element is on has <paramref name="flag"/> set.</summary>
+        private static bool IsLayerSwitchedOff(Scene scene, Element element, Func<TimelineLayer, IProperty<bool>> flag)
+            => scene.Layers.FirstOrDefault(layer => layer.ZIndex.Value == element.ZIndex.Value) is { } layer && flag(layer).Value;
 
         /// <summary>The sound the element's enabled objects make, placed on the timeline.</summary>
         public IReadOnlyList<AudioSegment> EvaluateElementAudio(Element element, TimeRange window)

@@ -29,7 +29,7 @@ internal static class SceneLayerSkipModel
             Rational? frameRate = null,
             MediaTime? frameOrigin = null)
     {
-        SceneLayerSnapshot layers = SceneLayerSnapshot.Build(scene);
+        SceneLayerSnapshot layers = SceneLayerSnapshot.Build(scene, target);
         // Holds only the elements on the current recursion path, because Visit removes each one in
         // its finally block. A cycle therefore ends, but an element reached by two separate routes
         // is still reported on both.

@@ -3,7 +3,10 @@ using Beutl.ProjectSystem;
 
 namespace Beutl.Editor;
 
-/// <summary>The scene's layer switches at one moment: which layers are hidden and which play solo.</summary>
+/// <summary>
+/// The scene's layer switches at one moment: which layers are hidden and which play solo. For the audio
+/// target a layer is hidden by its sound switch, for every other target by its picture switch.
+/// </summary>
 internal sealed class SceneLayerSnapshot
 {
     private readonly HashSet<int> _hidden;
@@ -11,8 +14,8 @@ internal sealed class SceneLayerSnapshot
 
     private SceneLayerSnapshot(HashSet<int> hidden, HashSet<int> solo) => (_hidden, _solo) = (hidden, solo);
 
-    public static SceneLayerSnapshot Build(Scene scene) => new(
-        [.. scene.Layers.Where(layer => layer.IsVideoMuted.Value).Select(layer => layer.ZIndex.Value)],
+    public static SceneLayerSnapshot Build(Scene scene, CompositionTarget target) => new(
+        [.. scene.Layers.Where(layer => (target == CompositionTarget.LocalAudioEngine ? layer.IsAudioMuted : layer.IsVideoMuted).Value).Select(layer => layer.ZIndex.Value)],
         [.. scene.Layers.Where(layer => layer.IsSolo.Value).Select(layer => layer.ZIndex.Value)]);
 
     /// <summary>

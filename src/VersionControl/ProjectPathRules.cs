@@ -14,7 +14,7 @@ internal static class ProjectPathRules
 
     public static IReadOnlyList<string> DocumentExtensions { get; } = [".bep", ".scene", ".belm"];
 
-    public static IReadOnlyList<string> GitIgnoreLines { get; } = ["**/.beutl/", $"*{CreateCaseInsensitiveGlob(TemporaryFileExtension)}"];
+    public static IReadOnlyList<string> GitIgnoreLines { get; } = [$"**/{CreateCaseInsensitiveGlob(".beutl")}/", $"*{CreateCaseInsensitiveGlob(TemporaryFileExtension)}"];
 
     /// <summary>
     /// For example, ".bep" becomes "*.[bB][eE][pP] text eol=lf".

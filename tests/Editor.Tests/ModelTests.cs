@@ -67,5 +67,6 @@ public class ModelTests
         Assert.True(ComponentSeparation.CanSeparate(new Property<Color>("Fill", default, isAnimatable: true)));
         Assert.False(ComponentSeparation.CanSeparate(new Property<Color>("Fill", default)));
         Assert.False(ComponentSeparation.CanSeparate(new Property<string>("Text", "", isAnimatable: true)));
+        Assert.True(ComponentSeparation.CanSeparate(new Beutl.Graphics.Effects.DropShadow().Position));
     }
 }

@@ -71,6 +71,17 @@ public class SliceTests
         Assert.True(ProjectPathRules.IsReserved("scene.TMP"));
         Assert.False(ProjectPathRules.IsReserved("a/beutl/x.scene"));
         Assert.Equal("*.[bB][eE][pP] text eol=lf", ProjectPathRules.DocumentAttributeLines[0]);
+
+        // git itself ignores a state folder in any case with the written rules.
+        string repository = Directory.CreateTempSubdirectory("ignore").FullName;
+        File.WriteAllLines(Path.Combine(repository, ".gitignore"), ProjectPathRules.GitIgnoreLines);
+        foreach (string[] arguments in (string[][])[["init", "-q"], ["check-ignore", "-q", "a/.BEUTL/x.json"]])
+        {
+            using var git = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("git", arguments) { WorkingDirectory = repository })!;
+            git.WaitForExit();
+            Assert.Equal(0, git.ExitCode);
+        }
+        Directory.Delete(repository, recursive: true);
     }
 
     [Fact]

@@ -73,6 +73,10 @@ public class VideoTests : IDisposable
         scene.Children.Add(solo);
         scene.Layers.Add(new TimelineLayer { ZIndex = { Value = 5 }, IsSolo = { Value = true } });
         Assert.Equal([solo], SceneLayerSkipModel.EnumerateRenderableElements(scene, Beutl.Composition.CompositionTarget.Main, span).Select(item => item.element));
+
+        // For sound, the layer's sound switch decides: a sound-off layer is left out, a view-hidden one kept.
+        scene.Layers[^1].IsAudioMuted.Value = true;
+        Assert.Equal([shown, scene.Children[1]], SceneLayerSkipModel.EnumerateRenderableElements(scene, Beutl.Composition.CompositionTarget.LocalAudioEngine, span).Select(item => item.element));
     }
 
     [Fact]

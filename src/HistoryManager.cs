@@ -122,6 +122,17 @@ public sealed class HistoryManager
         return new Scope(this);
     }
 
+    /// <summary>Drops a step whose changes were taken back outside the history from both the undo and redo stacks.</summary>
+    internal void Discard(HistoryTransaction transaction)
+    {
+        foreach (Stack<HistoryTransaction> stack in (Stack<HistoryTransaction>[])[_undo, _redo])
+        {
+            HistoryTransaction[] kept = [.. stack.Where(item => item != transaction).Reverse()];
+            stack.Clear();
+            foreach (HistoryTransaction item in kept) stack.Push(item);
+        }
+    }
+
     public bool Undo() => Move(_undo, _redo, transaction => transaction.Undo());
 
     public bool Redo() => Move(_redo, _undo, transaction => transaction.Redo());

@@ -6,6 +6,7 @@
  * Unless Commit is called before Dispose, Dispose replays the recorded rollback actions, restores
  * those fingerprints and removes font files that were not in the original font set.
  */
+using Beutl.Engine;
 using Beutl.Graphics3D.Models;
 using Beutl.IO;
 using Beutl.Language;
@@ -13,6 +14,7 @@ using Beutl.Logging;
 using Beutl.Media;
 using Beutl.Media.Source;
 using Beutl.ProjectSystem;
+using Beutl.Serialization;
 using Microsoft.Extensions.Logging;
 
 namespace Beutl.Editor;
@@ -50,6 +52,7 @@ internal sealed class MissingMediaRepair : IDisposable
     private readonly List<Action> _rollback = [];
     private string? _fontsDirectory;
     private HashSet<string>? _originalFonts;
+    private HistoryTransaction? _step;
     private bool _committed;
 
     public MissingMediaRepair(
@@ -201,22 +204,29 @@ internal sealed class MissingMediaRepair : IDisposable
             }
         }
 
+        int undoCount = _history.State.UndoCount;
         _history.ExecuteInTransaction(() =>
         {
             foreach (Item item in _items)
             {
                 foreach (MissingMediaReference reference in item.Selection.Media.References)
                 {
-                    foreach (IProperty property in reference.Element.Objects
-                        .SelectMany(obj => obj.Properties)
-                        .Where(property => ReferenceEquals(property.Value, reference.Source)))
+                    // The source may be held anywhere below the element, as MediaReferenceIndex found it.
+                    CoreSerializer.Visit(reference.Element, visit =>
                     {
-                        property.Value = item.ValidatedSource;
-                        _rollback.Add(() => property.Value = reference.Source);
-                    }
+                        foreach (IProperty property in (visit.Value as EngineObject)?.Properties
+                            .Where(property => ReferenceEquals(property.Value, reference.Source)) ?? [])
+                        {
+                            property.Value = item.ValidatedSource;
+                            _rollback.Add(() => property.Value = reference.Source);
+                        }
+
+                        return false;
+                    });
                 }
             }
         }, cancellationToken: token);
+        _step = _history.State.UndoCount > undoCount ? _history.UndoTransactions.First() : null;
         _scene.SetMediaFingerprints(fingerprints);
 
         string[] fonts = [.. _items.SelectMany(item => item.Selection.FontFiles ?? [])];
@@ -247,7 +257,7 @@ internal sealed class MissingMediaRepair : IDisposable
         }
 
         // Rollback runs with history recording suppressed, so the undo itself adds no undo
-        // entries.
+        // entries, and the repair's own step is dropped so neither Undo nor Redo brings it back.
         using (_history.SuppressRecording())
         {
             foreach (Action rollback in _rollback)
@@ -255,6 +265,8 @@ internal sealed class MissingMediaRepair : IDisposable
                 rollback();
             }
         }
+
+        if (_step is not null) _history.Discard(_step);
 
         _scene.SetMediaFingerprints(_fingerprints);
 

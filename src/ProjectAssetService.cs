@@ -112,10 +112,10 @@ internal sealed class ProjectAssetService
         try
         {
             // copies is assigned inside the lambda; if CreateStaged throws, it stays null and the
-            // outer finally has nothing to clean up. Only each item's first file is handed to
-            // staging.
+            // outer finally has nothing to clean up. Every file of each item, a model's
+            // satellites included, is handed to staging.
             await Task.Run(() => copies = ProjectAssetCollection
-                .CreateStaged(items.Select(item => item.Files[0]), paths, token), token);
+                .CreateStaged(items.SelectMany(item => item.Files), paths, token), token);
             // Maps a destination to the model validated there; the relink step later passes that
             // model so model sources are relinked with their checked state.
             var validated = new Dictionary<string, ModelSource>(StringComparer.Ordinal);

@@ -144,7 +144,45 @@ public class MediaTests
     }
 
     [Fact]
-    public async Task MissingMediaRepair_RelinksInOneStep_AndRollsBackWhenDisposedWithoutCommit()
+    public async Task ProjectAssetService_CollectsAnOutsideModelWithItsMaterialAndTexture_AndCountsThemAsUsed()
+    {
+        string root = Directory.CreateTempSubdirectory("project").FullName;
+        string outside = Directory.CreateTempSubdirectory("model").FullName;
+        try
+        {
+            File.WriteAllText(Path.Combine(outside, "car.obj"), "mtllib car.mtl\no car\nv 0 0 0\nv 1 0 0\nv 0 1 0\nf 1 2 3\n");
+            File.WriteAllText(Path.Combine(outside, "car.mtl"), "newmtl paint\nmap_Kd tex/a.png\n");
+            WritePng(Path.Combine(outside, "tex", "a.png"));
+            var model = new Beutl.Graphics3D.Models.ModelSource();
+            model.ReadFrom(UriHelper.CreateFromPath(Path.Combine(outside, "car.obj")));
+            var project = new Project { Uri = new Uri(Path.Combine(root, "film.bep")) };
+            var scene = new Scene { Uri = new Uri(Path.Combine(root, "main.scene")) };
+            project.Items.Add(scene);
+            var element = new Element();
+            element.AddObject(new Beutl.Graphics3D.Models.Model3D { Source = { Value = model } });
+            scene.Children.Add(element);
+            var paths = new ProjectAssetPaths(project);
+            var service = new ProjectAssetService(new DecoderRegistry());
+            ProjectAssetService.Analysis Analyze() => service.Analyze(
+                paths, ProjectAssetReferences.Capture(project, [], [], CancellationToken.None), Guid.NewGuid(), CancellationToken.None);
+
+            ProjectAssetService.Analysis analysis = Analyze();
+            await service.ApplyAsync(project, paths, analysis, ProjectAssetAction.Collect, analysis.Preview.External, CancellationToken.None);
+
+            string[] collected = [.. new[] { "car.obj", "car.mtl", "tex/a.png" }.Select(file => Path.Combine(paths.Resources, "car", file))];
+            Assert.All(collected, file => Assert.True(File.Exists(file)));
+            Assert.Equal(collected[0], model.Uri.LocalPath);
+            Assert.Empty(Analyze().Preview.Unused);
+        }
+        finally
+        {
+            Directory.Delete(root, recursive: true);
+            Directory.Delete(outside, recursive: true);
+        }
+    }
+
+    [Fact]
+    public async Task MissingMediaRepair_RelinksANestedPictureInOneStep_AndRollsBackWhenDisposedWithoutCommit()
     {
         string directory = Directory.CreateTempSubdirectory("repair").FullName;
         try
@@ -154,7 +192,7 @@ public class MediaTests
             var missing = new ImageSource(UriHelper.CreateFromPath(Path.Combine(directory, "lost.png")));
             var image = new SourceImage { Source = { Value = missing } };
             var element = new Element();
-            element.AddObject(image);
+            element.AddObject(new DrawableGroup { Children = { image } });
             var scene = new Scene();
             scene.Children.Add(element);
             var history = new HistoryManager();
@@ -175,6 +213,7 @@ public class MediaTests
             }
 
             Assert.Same(missing, image.Source.Value);
+            Assert.Equal(default, history.State);
         }
         finally
         {

@@ -69,9 +69,12 @@ public abstract class CoreObject : ICoreObject
                     break;
             }
         }
+
+        // Giving a new object its id is no edit, so it is not recorded.
+        ((Property<Guid>)Id).Set(Guid.NewGuid());
     }
 
-    public IProperty<Guid> Id { get; } = new Property<Guid>(nameof(Id), Guid.Empty) { Value = Guid.NewGuid() };
+    public IProperty<Guid> Id { get; } = new Property<Guid>(nameof(Id), Guid.Empty);
 
     public IProperty<string> Name { get; } = new Property<string>(nameof(Name), string.Empty);
 

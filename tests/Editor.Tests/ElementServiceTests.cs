@@ -1,5 +1,6 @@
 using System.Text.Json.Nodes;
 using Beutl;
+using Beutl.Animation;
 using Beutl.Editor;
 using Beutl.Editor.Services;
 using Beutl.ProjectSystem;
@@ -40,6 +41,22 @@ public class ElementServiceTests
         var full = new Scene();
         full.Layers.AddRange(Enumerable.Range(0, 400).Select(row => new TimelineLayer { ZIndex = { Value = row }, IsLocked = { Value = true } }));
         Assert.Throws<InvalidOperationException>(() => ElementPlacementHelper.PlaceTogether(full, [moving]));
+    }
+
+    [Fact]
+    public void SplitCore_GivesBothPiecesTheKeyFramedOpacity()
+    {
+        var scene = new Scene();
+        var effect = new Beutl.Graphics.Effects.OpacityEffect();
+        ((Property<float>)effect.Opacity).Animation = new KeyFrameAnimation<float> { KeyFrames = { new KeyFrame<float> { Value = { Value = 50 } } } };
+        var element = new Element { Length = { Value = MediaTime.FromSeconds(2) } };
+        element.AddObject(effect);
+        scene.Children.Add(element);
+
+        Element piece = Assert.Single(ElementStructureService.SplitCore(scene, [element], MediaTime.FromSeconds(1), null, false, null));
+
+        Assert.All([element, piece], part => Assert.Equal(50f,
+            ((Beutl.Graphics.Effects.OpacityEffect)part.Objects[0]).Opacity.GetKeyFrameAnimation()!.KeyFrames.Single().Value.Value));
     }
 
     [Fact]

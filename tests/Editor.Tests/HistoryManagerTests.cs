@@ -44,6 +44,13 @@ public class HistoryManagerTests
         Assert.True(history.Redo());
         Assert.Equal((3, 1, "child"), (root.Count.Value, root.Children.Count, child.Name.Value));
         Assert.False(history.Redo());
+
+        // Creating an object inside a transaction records no change of its id.
+        Item created = null!;
+        history.ExecuteInTransaction(() => root.Children.Add(created = new Item()));
+        Guid id = created.Id.Value;
+        Assert.True(history.Undo());
+        Assert.Equal(id, created.Id.Value);
     }
 
     [Fact]

@@ -1,5 +1,8 @@
 using System.Text.Json.Nodes;
 using Beutl;
+using Beutl.Animation;
+using Beutl.Engine.Expressions;
+using Beutl.Graphics;
 using Beutl.Editor;
 using Beutl.Editor.Components.KeyFrameAnimation;
 using Beutl.Media;
@@ -59,6 +62,39 @@ public class ModelTests
         Project copyProject = copy.FindHierarchicalParent<Project>()!;
         Assert.NotSame(project, copyProject);
         Assert.Equal((project.Id.Value, "/project"), (copyProject.Id.Value, copyProject.Variables.Value["root"]));
+
+        // A picture drawn through a reference expression draws the copied scene in the copy.
+        var referenced = new Scene();
+        project.Items.Add(referenced);
+        var drawable = new SceneDrawable { ReferencedScene = { Expression = new ReferenceExpression<Scene?>(referenced.Id.Value) } };
+        scene.Children[0].AddObject(drawable);
+        var drawn = (SceneDrawable)SceneSnapshot.Create(scene).Children[0].Objects[0];
+        Scene? resolved = drawn.ReferencedScene.Evaluate(new EvaluationContext(MediaTime.Zero));
+        Assert.Equal(referenced.Id.Value, resolved?.Id.Value);
+        Assert.NotSame(referenced, resolved);
+    }
+
+    [Fact]
+    public void PrepareStoreToUri_WritesAnExpressionAndAKeyFrameAnimation_ThatReadBack()
+    {
+        string file = Path.GetTempFileName();
+        var drawable = new SceneDrawable { ReferencedScene = { Expression = new ReferenceExpression<Scene?>(Guid.NewGuid(), "Name") } };
+        ((Property<float>)drawable.Speed).Animation = new KeyFrameAnimation<float>
+        {
+            UseGlobalClock = { Value = true },
+            KeyFrames = { new KeyFrame<float> { KeyTime = { Value = MediaTime.FromSeconds(1) }, Value = { Value = 50 } } },
+        };
+        var element = new Element { Uri = new Uri(file) };
+        element.AddObject(drawable);
+
+        CoreSerializer.PrepareStoreToUri(element, new HashSet<string>())();
+        var read = (SceneDrawable)((Element)CoreSerializer.DeserializeFromJsonObject(JsonNode.Parse(File.ReadAllText(file))!.AsObject(), typeof(Element))).Objects[0];
+        File.Delete(file);
+
+        Assert.Equal(drawable.ReferencedScene.Expression!.ExpressionString, read.ReferencedScene.Expression?.ExpressionString);
+        KeyFrameAnimation<float> animation = read.Speed.GetKeyFrameAnimation()!;
+        KeyFrame<float> keyFrame = Assert.Single(animation.KeyFrames);
+        Assert.Equal((true, MediaTime.FromSeconds(1), 50f), (animation.UseGlobalClock.Value, keyFrame.KeyTime.Value, keyFrame.Value.Value));
     }
 
     [Fact]

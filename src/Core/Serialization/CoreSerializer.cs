@@ -1,6 +1,8 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Beutl.Animation;
 using Beutl.Collections;
+using Beutl.Engine.Expressions;
 
 namespace Beutl.Serialization;
 
@@ -42,12 +44,15 @@ public sealed class FormerPersistedNameAttribute(string name) : Attribute
 /// <summary>
 /// Writes model objects to JSON and reads them back. A document holds the object's <c>$type</c>, then
 /// each of its properties and child collections under its name; a model object inside is written as a
-/// nested document.
+/// nested document. Property expressions and key-frame animations follow in the <c>Expressions</c> and
+/// <c>Animations</c> groups, keyed by the property's name.
 /// </summary>
 public static class CoreSerializer
 {
     private const string TypeKey = "$type";
     private const string UriKey = "Uri";
+    private const string ExpressionsKey = "Expressions";
+    private const string AnimationsKey = "Animations";
 
     public static JsonObject SerializeToJsonObject(ICoreSerializable obj, CoreSerializerOptions? options = null)
     {
@@ -61,6 +66,19 @@ public static class CoreSerializer
                 ICoreList list => new JsonArray(list.Cast<object?>().Select(item => WriteValue(item, list.ItemType, options)).ToArray()),
                 _ => null,
             };
+        }
+
+        foreach (IExpressionProperty property in CoreObject.GetMembers(obj.GetType()).Select(member => member.GetValue(obj)).OfType<IExpressionProperty>())
+        {
+            if (property.Expression is { } expression)
+            {
+                JsonObject written = JsonSerializer.SerializeToNode(expression, expression.GetType(), JsonHelper.SerializerOptions)!.AsObject();
+                written.Insert(0, TypeKey, TypeFormat.ToString(expression.GetType()));
+                ((JsonObject)(json[ExpressionsKey] ??= new JsonObject()))[property.Name] = written;
+            }
+
+            if (property.GetKeyFrameAnimation() is ICoreSerializable animation)
+                ((JsonObject)(json[AnimationsKey] ??= new JsonObject()))[property.Name] = SerializeToJsonObject(animation, options);
         }
 
         return json;
@@ -129,6 +147,18 @@ public static class CoreSerializer
                     foreach (JsonNode? item in array) list.Add(ReadValue(item, list.ItemType, options));
                     break;
             }
+        }
+
+        foreach (IExpressionProperty property in CoreObject.GetMembers(obj.GetType()).Select(member => member.GetValue(obj)).OfType<IExpressionProperty>())
+        {
+            if (json[ExpressionsKey]?[property.Name] is JsonObject expression && JsonHelper.TryGetDiscriminator(expression, out string? name)
+                && TypeFormat.ToType(name) is { } type && typeof(IExpression).IsAssignableFrom(type))
+            {
+                property.Expression = (IExpression?)expression.Deserialize(type, JsonHelper.SerializerOptions);
+            }
+
+            if (json[AnimationsKey]?[property.Name] is JsonObject animation && property is IAnimatablePropertyAdapter animatable)
+                animatable.Animation = (IKeyFrameAnimation?)ReadValue(animation, typeof(KeyFrameAnimation<>).MakeGenericType(property.ValueType), options);
         }
     }
 

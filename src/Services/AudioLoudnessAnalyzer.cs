@@ -184,7 +184,7 @@ internal sealed class AudioLoudnessAnalyzer(DecoderRegistry decoders)
 			ExportSourceValidator.CollectRenderableSources(
 				scene,
 				range,
-				includeAudio: false,
+				includeAudio: true,
 				requireSourceLocation: true));
 		if (missing.Count > 0)
 		{

@@ -42,6 +42,10 @@ public class AudioTests : IDisposable
         // The mono tone on both channels of the stereo mix is 3 dB louder.
         Assert.InRange(mix.Overall.IntegratedLufs!.Value, -6.3, -5.8);
         Assert.Equal(4, mix.DurationSeconds, 3);
+
+        // A clip whose sound file is gone stops the measurement instead of measuring silence.
+        File.Delete(path);
+        await Assert.ThrowsAsync<FileNotFoundException>(() => analyzer.AnalyzeSceneAsync(scene, FontManager.Instance, 48000, new AudioLoudnessOptions(), CancellationToken.None));
     }
 
     [Fact]

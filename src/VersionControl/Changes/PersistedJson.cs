@@ -211,11 +211,11 @@ internal static class PersistedJson
     }
 
     /// <summary>
-    /// Single line JSON with relaxed escaping.
+    /// Single line JSON with relaxed escaping; a missing or JSON null node gives "null".
     /// </summary>
     public static string ToCompactJson(JsonNode? node)
     {
-        return node!.ToJsonString(s_compact);
+        return node?.ToJsonString(s_compact) ?? "null";
     }
 
     // Walks the whole tree so that every node is created up front.
@@ -272,15 +272,19 @@ internal static class PersistedJson
         if (string.Equals(a, b, StringComparison.Ordinal)) return true;
 
         // NumberStyles.Float accepts exponents, so "1e2" and "100" both parse to 100 and compare
-        // equal. decimal keeps exact digits where double would round.
+        // equal. decimal keeps exact digits where double would round, so values it tells apart
+        // differ.
         if (decimal.TryParse(a, NumberStyles.Float, CultureInfo.InvariantCulture, out decimal da)
-            && decimal.TryParse(b, NumberStyles.Float, CultureInfo.InvariantCulture, out decimal db))
+            && decimal.TryParse(b, NumberStyles.Float, CultureInfo.InvariantCulture, out decimal db)
+            && da != db)
         {
-            return da == db;
+            return false;
         }
 
-        // Reached when a value is outside decimal's range of about 7.9e28. Example: "1e30" and
-        // "1000000000000000000000000000000" both fail as decimal and compare equal as double.
+        // Reached when decimal finds the values equal, since it rounds magnitudes below about 1e-28
+        // ("1e-30" and "2e-30" both give 0), or when a value is outside its range of about 7.9e28.
+        // Example: "1e30" and "1000000000000000000000000000000" both fail as decimal and compare
+        // equal as double.
         return double.TryParse(a, NumberStyles.Float, CultureInfo.InvariantCulture, out double x)
                && double.TryParse(b, NumberStyles.Float, CultureInfo.InvariantCulture, out double y)
                && x.Equals(y);

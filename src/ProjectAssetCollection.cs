@@ -15,7 +15,7 @@ internal sealed class ProjectAssetCollection(string root)
 {
     private static readonly ILogger s_logger = Beutl.Logging.Log.CreateLogger<ProjectAssetCollection>();
 
-    private readonly string? _rootPath = root;
+    private readonly string _rootPath = root;
     private readonly ProjectAssetDirectory _root = ProjectAssetDirectory.OpenRoot(root);
     /// <summary>
     /// Keyed by the parent's display path joined with the child name, compared ordinally, so each
@@ -88,7 +88,7 @@ internal sealed class ProjectAssetCollection(string root)
         CancellationToken token)
     {
         using ProjectAssetDirectory actualRoot =
-            ProjectAssetDirectory.OpenRoot(_rootPath!);
+            ProjectAssetDirectory.OpenRoot(_rootPath);
         // The root path must still lead to the directory opened at construction before any parent
         // is checked against it.
         if (!actualRoot.IsSameDirectory(_root)) {
@@ -96,13 +96,13 @@ internal sealed class ProjectAssetCollection(string root)
         }
         // Each distinct parent of a published file is checked once; files that were never
         // published are skipped.
-        foreach (var parent in _files
+        foreach (var staged in _files
             .Where(static file => file.Published)
             .DistinctBy(static file => file.Parent)) {
             token.ThrowIfCancellationRequested();
 
             ProjectAssetDirectory projectRoot =
-                OpenVerifiedParent(actualRoot, parent);
+                OpenVerifiedParent(actualRoot, staged);
             if (!ReferenceEquals(projectRoot, actualRoot)) {
                 projectRoot.Dispose();
             }
@@ -148,11 +148,11 @@ internal sealed class ProjectAssetCollection(string root)
     private string GetRelativePath(string path)
     {
         // Destinations outside the project root are rejected with an IOException.
-        if (!ProjectAssetPaths.IsBelow(_rootPath!, path)) {
+        if (!ProjectAssetPaths.IsBelow(_rootPath, path)) {
             throw new IOException(
                 $"The path is outside the project: '{path}'.");
         }
-        return Path.GetRelativePath(_rootPath!, path);
+        return Path.GetRelativePath(_rootPath, path);
     }
 
     private ProjectAssetDirectory OpenVerifiedParent(

@@ -110,11 +110,11 @@ internal sealed class ProjectAssetPaths
     {
         // The walk is depth-first through a stack and lazy, so cancellation and IO errors surface
         // while the caller iterates; a missing start folder yields nothing.
-        var queue = new Stack<string>();
+        var pending = new Stack<string>();
         if (Directory.Exists(directory))
-            queue.Push(directory);
+            pending.Push(directory);
 
-        while (queue.TryPop(out string? current))
+        while (pending.TryPop(out string? current))
         {
             foreach (string entry in Directory.EnumerateFileSystemEntries(current))
             {
@@ -131,7 +131,7 @@ internal sealed class ProjectAssetPaths
                     // State folders and .git are never entered, so none of their files are listed.
                     if (!ProjectPathRules.IsStateFolderName(name) &&
                         !name.Equals(".git", StringComparison.OrdinalIgnoreCase))
-                        queue.Push(entry);
+                        pending.Push(entry);
                     continue;
                 }
 

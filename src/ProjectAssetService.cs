@@ -514,7 +514,7 @@ internal sealed class ProjectAssetService
             = new Dictionary<string, (string ModelPath, string Destination)>(StringComparer.Ordinal);
         // Destinations already planned in this pass, compared ignoring case, so outside files
         // named clip.mp4 and CLIP.mp4 get distinct names such as clip.mp4 and CLIP_1.mp4.
-        var ancestors = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var planned = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var external = new List<ProjectAssetItem>();
         bool shared = false;
         bool incomplete = references.Incomplete;
@@ -566,7 +566,7 @@ internal sealed class ProjectAssetService
             string? existingDestination = !model && satelliteDestinations.TryGetValue(group.Key, out var destination)
                 ? destination.Destination
                 : null;
-            ProjectAssetItem item = PlanCollection(paths, uses, references, ancestors, shared, existingDestination);
+            ProjectAssetItem item = PlanCollection(paths, uses, references, planned, shared, existingDestination);
             // If that plan is collectable, its uses are relinked as part of the model's item
             // rather than listed separately; otherwise the group becomes its own item.
             if (existingDestination is not null && item.CanApply(ProjectAssetAction.Collect))
@@ -595,7 +595,7 @@ internal sealed class ProjectAssetService
         // One issue covers all clean-up items. SharedReference takes precedence over
         // IncompleteReferences, which takes precedence over UnsafePath when Resources or Trash is
         // not writable. Null lets clean-up proceed.
-        ProjectAssetIssue? missingIssue = shared
+        ProjectAssetIssue? cleanupIssue = shared
             ? ProjectAssetIssue.SharedReference
             : incomplete
                 ? ProjectAssetIssue.IncompleteReferences
@@ -603,13 +603,13 @@ internal sealed class ProjectAssetService
                     ? null
                     : ProjectAssetIssue.UnsafePath;
 
-        var missing = new List<ProjectAssetItem>();
+        var unused = new List<ProjectAssetItem>();
         // Only files with a media extension are clean-up candidates: image patterns, registered
         // video and audio extensions, model extensions, .cube and .mtl.
-        HashSet<string> mediaExtensions = Beutl.Editor.Services.MediaFileMatcher.ImagePatterns
+        HashSet<string> mediaExtensions = MediaFileMatcher.ImagePatterns
             .Concat(_decoders.FileExtensions.RegisteredVideo)
             .Concat(_decoders.FileExtensions.RegisteredAudio)
-            .Select(Beutl.Media.Decoding.DecoderFileExtensions.Normalize)
+            .Select(DecoderFileExtensions.Normalize)
             .Concat(s_modelExtensions)
             .Concat([".cube", ".mtl"])
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -621,22 +621,22 @@ internal sealed class ProjectAssetService
                 // Do not adopt arbitrary user content. The existing packaged-font area is excluded.
                 if (!mediaExtensions.Contains(Path.GetExtension(file)) || ProjectAssetPaths.IsBelow(fonts, file))
                     continue;
-                string use = canonical.ResolveCanonicalPath(file);
+                string canonicalPath = canonical.ResolveCanonicalPath(file);
                 // Referenced files stay. The rest are planned into the batch folder at the same
                 // relative path; for example Resources/clips/a.mp4 goes to Trash/<batch as 32 hex
                 // digits>/clips/a.mp4.
-                if (used.Contains(use))
+                if (used.Contains(canonicalPath))
                     continue;
                 string destination = Path.Combine(
                     paths.Trash, batch.ToString("N"), Path.GetRelativePath(paths.Resources, file));
                 // When no general issue applies, a file kept only by edit history is still listed
                 // but is blocked with EditHistory.
-                missing.Add(PlanMove(file, destination, missingIssue ??
-                    (retained.Contains(use) ? ProjectAssetIssue.EditHistory : null)));
+                unused.Add(PlanMove(file, destination, cleanupIssue ??
+                    (retained.Contains(canonicalPath) ? ProjectAssetIssue.EditHistory : null)));
             }
         }
 
-        var unused = new List<ProjectAssetItem>();
+        var quarantined = new List<ProjectAssetItem>();
         if (paths.IsWritable(paths.Trash) && Directory.Exists(paths.Trash))
         {
             // Only writable subfolders named as a GUID in N format count as trash batches; other
@@ -653,15 +653,15 @@ internal sealed class ProjectAssetService
                     // Restoring puts the file back under Resources at its path relative to the
                     // batch folder.
                     string destination = Path.Combine(paths.Resources, Path.GetRelativePath(batchDirectory, file));
-                    string use = canonical.ResolveCanonicalPath(file);
+                    string canonicalPath = canonical.ResolveCanonicalPath(file);
                     // With incomplete or shared references, the general issue applies. Otherwise a
                     // trashed file that is referenced gets InUse, and one kept only by history
                     // gets EditHistory.
                     ProjectAssetIssue? issue = (incomplete || shared)
-                        ? missingIssue
-                        : used.Contains(use)
+                        ? cleanupIssue
+                        : used.Contains(canonicalPath)
                             ? ProjectAssetIssue.InUse
-                            : retained.Contains(use)
+                            : retained.Contains(canonicalPath)
                                 ? ProjectAssetIssue.EditHistory
                                 : null;
                     // RestoreIssue is set only for files with no other issue. An unwritable
@@ -674,7 +674,7 @@ internal sealed class ProjectAssetService
                                 : ProjectAssetIssue.DestinationExists
                             : ProjectAssetIssue.UnsafePath)
                         : null;
-                    unused.Add(PlanMove(file, destination, issue) with
+                    quarantined.Add(PlanMove(file, destination, issue) with
                     {
                         RestoreIssue = restoreIssue
                     });
@@ -683,7 +683,7 @@ internal sealed class ProjectAssetService
         }
 
         // Sources is keyed by each external item's Path, the key ApplyAsync and Inspect look up.
-        return new(new(batch, Sort(external), Sort(missing), Sort(unused), missingIssue), sources);
+        return new(new(batch, Sort(external), Sort(unused), Sort(quarantined), cleanupIssue), sources);
     }
 
     /// <summary>
@@ -964,7 +964,7 @@ internal sealed class ProjectAssetService
                 ProjectAssetFile[] files = uses.SelectMany(use => use.Files)
                     .Prepend(source)
                     .Distinct(StringComparer.Ordinal)
-                    .Select(path => PlanMove(path, path, null)!.Files[0]).ToArray();
+                    .Select(path => PlanMove(path, path, null).Files[0]).ToArray();
                 var item = new ProjectAssetItem(files, null);
                 return Describe(item, uses);
             })
@@ -1004,11 +1004,11 @@ internal sealed class ProjectAssetService
             return MissingMediaKind.Model;
         if (extension.Equals(".cube", StringComparison.OrdinalIgnoreCase))
             return MissingMediaKind.Cube;
-        if (Beutl.Editor.Services.MediaFileMatcher.IsImage(path))
+        if (MediaFileMatcher.IsImage(path))
             return MissingMediaKind.Image;
-        if (Beutl.Editor.Services.MediaFileMatcher.Matches(path, _decoders.FileExtensions.RegisteredVideo))
+        if (MediaFileMatcher.Matches(path, _decoders.FileExtensions.RegisteredVideo))
             return MissingMediaKind.Video;
-        if (Beutl.Editor.Services.MediaFileMatcher.Matches(path, _decoders.FileExtensions.RegisteredAudio))
+        if (MediaFileMatcher.Matches(path, _decoders.FileExtensions.RegisteredAudio))
             return MissingMediaKind.Sound;
         return null;
     }

@@ -142,8 +142,7 @@ public static class ProxySourceEnumerator
             }
             if (property is IAnimatablePropertyAdapter animatable && animatable.Animation is { } animation)
             {
-                HashSet<EngineObject> visited = visitedValues;
-                foreach (FileSourceUse use in EnumerateAnimatedFileSources(animation, visitedValues: visited))
+                foreach (FileSourceUse use in EnumerateAnimatedFileSources(animation, visitedValues: visitedValues))
                 {
                     AddFileSourcePath(use.Source.Uri, paths);
                 }
@@ -226,14 +225,12 @@ public static class ProxySourceEnumerator
                 continue;
             }
 
-            CompositionTarget target;
             if (renderTarget != null)
             {
-                target = renderTarget.Value;
                 // A Shared object passes for any requested target; any other target must match
                 // exactly.
                 CompositionTarget objTarget = obj.GetCompositionTarget();
-                if (objTarget != CompositionTarget.Shared && objTarget != target)
+                if (objTarget != CompositionTarget.Shared && objTarget != renderTarget)
                 {
                     continue;
                 }
@@ -596,8 +593,7 @@ public static class ProxySourceEnumerator
                     continue;
                 }
 
-                IAnimatablePropertyAdapter? animatedAdapter = property as IAnimatablePropertyAdapter;
-                IKeyFrameAnimation? animation = animatedAdapter?.Animation;
+                IKeyFrameAnimation? animation = (property as IAnimatablePropertyAdapter)?.Animation;
                 // With a window, an animation whose every keyframe has a value replaces the static
                 // value, so the static value is not reported. With no window the static value is
                 // always included.
@@ -646,7 +642,7 @@ public static class ProxySourceEnumerator
         };
         return outerOutput != null
             ? EnumerateConnectedVideoSettings(outerOutput, visited)
-            : [GetVideoSettings(input.Property?.GetEngineProperty() as IProperty)];
+            : [GetVideoSettings(input.Property?.GetEngineProperty())];
     }
 
     /// <summary>
@@ -931,14 +927,12 @@ public static class ProxySourceEnumerator
     /// </summary>
     private static Drawable? ResolveNestedDrawable(object? value, ObjectWalkContext walkContext)
     {
-        Drawable? directDrawable = value switch
+        return value switch
         {
             DrawableBrush brush => ResolveExpressionValue<Drawable>(brush, brush.Drawable, walkContext: walkContext),
             DrawableTextureSource textureSource => ResolveExpressionValue<Drawable>(textureSource, textureSource.Drawable, walkContext: walkContext),
             _ => null,
         };
-
-        return directDrawable;
     }
 
     /// <summary>
@@ -958,35 +952,35 @@ public static class ProxySourceEnumerator
         ObjectWalkContext? walkContext = null)
     {
         if (expression is IReferenceExpression reference &&
-            ReferenceScope.Find(owner, reference.ObjectId) is EngineObject visitedObject)
+            ReferenceScope.Find(owner, reference.ObjectId) is EngineObject referencedObject)
         {
             if (!reference.HasPropertyPath)
             {
-                foreach (FileSourceUse use in EnumeratePropertyValueFileSources(visitedObject, localRange, skipDisabledElements, visitedValues, walkContext))
+                foreach (FileSourceUse use in EnumeratePropertyValueFileSources(referencedObject, localRange, skipDisabledElements, visitedValues, walkContext))
                 {
                     yield return use;
                 }
                 yield break;
             }
 
-            IProperty? visitedProperty = visitedObject.Properties.FirstOrDefault(p =>
+            IProperty? referencedProperty = referencedObject.Properties.FirstOrDefault(p =>
                 string.Equals(p.Name, reference.PropertyPath, StringComparison.OrdinalIgnoreCase));
-            if (visitedProperty != null)
+            if (referencedProperty != null)
             {
                 // A referenced property fed by a graph connection is skipped, like the connected
                 // properties in the direct walk.
-                if (walkContext?.ConnectedNodeInputs?.Contains(visitedProperty) == true)
+                if (walkContext?.ConnectedNodeInputs?.Contains(referencedProperty) == true)
                 {
                     yield break;
                 }
                 visitedExpressionProps ??= new HashSet<IProperty>(ReferenceEqualityComparer.Instance);
                 // visitedExpressionProps is passed down the chain, so references that loop back to
                 // a property already on the chain end here.
-                if (!visitedExpressionProps.Add(visitedProperty))
+                if (!visitedExpressionProps.Add(referencedProperty))
                 {
                     yield break;
                 }
-                foreach (FileSourceUse use in EnumerateExpressionFileSources(visitedObject, visitedProperty is IExpressionProperty { Expression: { } targetExpression } ? targetExpression : null, localRange, skipDisabledElements, visitedValues, sceneWindow, visitedExpressionProps, walkContext))
+                foreach (FileSourceUse use in EnumerateExpressionFileSources(referencedObject, referencedProperty is IExpressionProperty { Expression: { } targetExpression } ? targetExpression : null, localRange, skipDisabledElements, visitedValues, sceneWindow, visitedExpressionProps, walkContext))
                 {
                     yield return use;
                 }
@@ -994,10 +988,10 @@ public static class ProxySourceEnumerator
                 // With a window, an active expression or a fully valued animation hides the static
                 // value. Without a window both the value and the keyframes are walked. An active
                 // expression also hides the keyframes.
-                bool targetExpressionOverrides = localRange != null && HasActiveExpression(visitedProperty, walkContext);
-                if (!(localRange != null && (targetExpressionOverrides || (visitedProperty.GetKeyFrameAnimation() is { } targetAnimation && AnimationSuppliesValue(targetAnimation)))))
+                bool targetExpressionOverrides = localRange != null && HasActiveExpression(referencedProperty, walkContext);
+                if (!(localRange != null && (targetExpressionOverrides || (referencedProperty.GetKeyFrameAnimation() is { } targetAnimation && AnimationSuppliesValue(targetAnimation)))))
                 {
-                    foreach (FileSourceUse use in EnumeratePropertyValueFileSources(visitedProperty.Value, localRange, skipDisabledElements, visitedValues, walkContext))
+                    foreach (FileSourceUse use in EnumeratePropertyValueFileSources(referencedProperty.Value, localRange, skipDisabledElements, visitedValues, walkContext))
                     {
                         yield return use;
                     }
@@ -1005,7 +999,7 @@ public static class ProxySourceEnumerator
 
                 if (!targetExpressionOverrides)
                 {
-                    foreach (FileSourceUse use in EnumerateAnimatedFileSources(visitedProperty.GetKeyFrameAnimation(), localRange, skipDisabledElements, visitedValues, sceneWindow, walkContext))
+                    foreach (FileSourceUse use in EnumerateAnimatedFileSources(referencedProperty.GetKeyFrameAnimation(), localRange, skipDisabledElements, visitedValues, sceneWindow, walkContext))
                     {
                         yield return use;
                     }
@@ -1288,32 +1282,32 @@ public static class ProxySourceEnumerator
         }
 
         if (obj is SceneSound sceneSound
-            && ResolveExpressionValue<Scene>(sceneSound, sceneSound.ReferencedScene, walkContext: walkContext) is { } scene1)
+            && ResolveExpressionValue<Scene>(sceneSound, sceneSound.ReferencedScene, walkContext: walkContext) is { } soundScene)
         {
             // Same window and frame-origin rule as for scene sounds reached as values: the window
             // is kept only for an identity audio map.
             TimeRange? referencedAudioSceneWindow = IsIdentityAudioMap(sceneSound) && localRange is { } audioLocalRange
-                ? audioLocalRange.AddStart(scene1.Start.Value)
+                ? audioLocalRange.AddStart(soundScene.Start.Value)
                 : null;
             foreach (FileSourceUse use in EnumerateReferencedSceneSources(
-                scene1,
+                soundScene,
                 walkContext.VisitedScenes,
                 skipDisabledElements,
                 renderTarget: CompositionTarget.LocalAudioEngine,
                 referencedAudioSceneWindow,
                 referencedAudioSceneWindow,
                 walkContext.FrameRate,
-                (walkContext.FrameOrigin - sceneSound.Start) + scene1.Start.Value))
+                (walkContext.FrameOrigin - sceneSound.Start) + soundScene.Start.Value))
             {
                 yield return use;
             }
         }
 
-        if (obj is SoundGroup sg)
+        if (obj is SoundGroup soundGroup)
         {
             // Sound group children are walked as objects with no visited check, so each of them is
             // walked in full.
-            foreach (Sound child in sg.Children)
+            foreach (Sound child in soundGroup.Children)
             {
                 if (skipDisabledElements && !child.IsEnabled.Value)
                 {

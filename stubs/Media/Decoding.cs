@@ -1,7 +1,7 @@
 /*
  * REPLACEMENT for the editor's media decoding layer (outside code). It reads real files by handing
  * on to Debian's ffmpeg and ffprobe programs (installed by .ci/run): ffprobe describes the streams,
- * ffmpeg decodes audio as 32-bit float samples and video frames as RGBA pixels. The registry lists
+ * ffmpeg decodes audio as 32-bit float samples and video frames as BGRA pixels. The registry lists
  * the file extensions those programs read.
  */
 namespace Beutl.Media.Decoding;

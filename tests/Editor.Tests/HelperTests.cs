@@ -6,7 +6,7 @@ using Beutl.Editor.VersionControl;
 
 namespace Editor.Tests;
 
-public class SliceTests
+public class HelperTests
 {
     [Fact]
     public void ClipboardJson_ParsesGoodTextAndReturnsNullOnMalformed()

@@ -46,7 +46,7 @@ internal sealed record AudioLoudnessSectionResult(
 
 internal sealed record AudioLoudnessAnalysis(
 	int SampleRate,
-	Beutl.Audio.AudioChannelLayout ChannelLayout,
+	AudioChannelLayout ChannelLayout,
 	double StartSeconds,
 	double DurationSeconds,
 	AudioLoudnessMetrics Overall,
@@ -54,7 +54,7 @@ internal sealed record AudioLoudnessAnalysis(
 
 internal sealed class AudioLoudnessAnalyzer(DecoderRegistry decoders)
 {
-	private readonly DecoderRegistry decoders = decoders;
+	private readonly DecoderRegistry _decoders = decoders;
 
 	public AudioLoudnessAnalysis AnalyzeFile(
 		string path,
@@ -64,33 +64,33 @@ internal sealed class AudioLoudnessAnalyzer(DecoderRegistry decoders)
 		using var reader = MediaReader.Open(
 			path,
 			new MediaOptions(MediaMode.AudioOnly),
-			decoders);
+			_decoders);
 		if (!reader.HasAudio || reader.AudioInfo.SampleRate <= 0)
 			throw new UnsupportedMediaException($"'{path}' has no readable audio.", path);
 
 		int sampleRate = reader.AudioInfo.SampleRate;
-		Audio.AudioChannelLayout layout = reader.AudioInfo.ChannelLayout;
+		AudioChannelLayout layout = reader.AudioInfo.ChannelLayout;
 		// A layout without speaker positions is replaced by the default layout for the same
 		// channel count, so the measurement gets positioned channels.
 		if (!layout.HasPositions)
-			layout = Audio.AudioChannelLayout.GetDefault(layout.ChannelCount);
+			layout = AudioChannelLayout.GetDefault(layout.ChannelCount);
 		AudioLoudnessMeasurement measurement = new(sampleRate, layout, options);
-		var sectionStart = Math.Round(options.StartSeconds * (double)sampleRate);
+		var startSample = Math.Round(options.StartSeconds * sampleRate);
 		// The end is capped at int.MaxValue because ReadAudio takes an int position, and with no
 		// duration the loop runs until a short batch. For example, at 48000 Hz a start of 2 s and
 		// a duration of 1.5 s give samples 96000 to 168000, read as blocks of 48000, 48000 and
 		// 24000.
-		var sectionEnd = Math.Min(
+		var endSample = Math.Min(
 			int.MaxValue,
 			options.DurationSeconds is { } duration
-				? sectionStart + Math.Round(duration * (double)sampleRate)
+				? startSample + Math.Round(duration * sampleRate)
 				: int.MaxValue);
 
-		var position = sectionStart;
-		while (position < sectionEnd)
+		var position = startSample;
+		while (position < endSample)
 		{
 			cancellationToken.ThrowIfCancellationRequested();
-			var count = (int)Math.Min(sampleRate, sectionEnd - position);
+			var count = (int)Math.Min(sampleRate, endSample - position);
 			if (!reader.ReadAudio((int)position, count, out var batch))
 			{
 				throw new UnsupportedMediaException(
@@ -143,7 +143,7 @@ internal sealed class AudioLoudnessAnalyzer(DecoderRegistry decoders)
 			return Models.ExportRendererFactory.CreateComposer(
 			scene,
 			fonts,
-			decoders,
+			_decoders,
 			sampleRate);
 		}, cancellationToken: cancellationToken).ConfigureAwait(false);
 		Exception? failure = null;
@@ -257,18 +257,14 @@ internal sealed class AudioLoudnessMeasurement
 
     public AudioLoudnessAnalysis Finish()
     {
-        var sampleRate = _sampleRate;
-        var layout = _layout;
-        var startSeconds = _options.StartSeconds;
-        var durationSeconds = (double)_position / _sampleRate;
         // The overall accumulator counts from frame zero, so its clip and silence times are based
         // on StartSeconds.
         var overall = _overall.Finish(_options.StartSeconds, _options);
         return new(
-            sampleRate,
-            layout,
-            startSeconds,
-            durationSeconds,
+            _sampleRate,
+            _layout,
+            _options.StartSeconds,
+            (double)_position / _sampleRate,
             overall,
             _sections?
                 .Where(section => section.Start < Math.Min(section.End, _position))
@@ -431,16 +427,16 @@ internal sealed class AudioLoudnessAccumulator
 
         // Momentary blocks span 4 hops and short-term blocks span 30, and both advance one hop at
         // a time.
-        var overall = MeasureBlocks(MomentaryHops);
+        var momentary = MeasureBlocks(MomentaryHops);
         var shortTerm = MeasureBlocks(ShortTermHops);
         // Integrated loudness is the mean of the momentary blocks that pass the absolute gate and
         // a relative gate 10 LU below their mean. It is null when no block passes.
-        var gated = Gate(overall, -10);
+        var gated = Gate(momentary, -10);
         // An empty bin list gives a sample peak of 0, and therefore null. The first clip's frame
         // offset is converted to seconds from startSeconds.
         return new(
             gated.Length == 0 ? null : ToLufs(gated.Average()),
-            MaxLufs(overall),
+            MaxLufs(momentary),
             MaxLufs(shortTerm),
             MeasureRange(shortTerm),
             ToDecibels(_binPeaks.Where(float.IsFinite).DefaultIfEmpty().Max()),

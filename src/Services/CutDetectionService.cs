@@ -188,7 +188,7 @@ internal sealed class CutDetectionService
             source.Uri.LocalPath,
             range,
             video.OffsetPosition.Value,
-            (double)(video.Speed.Value / 100f),
+            video.Speed.Value / 100f,
             video.IsLoop.Value,
             video.GetDeinterlaceOptions(),
             scene.GetFrameRate());
@@ -254,10 +254,8 @@ internal sealed class CutDetectionService
         {
             // Without looping, the range is clamped to the file. Example: offset 0, 300 frames, 20
             // s of source at 30 fps gives end frame 600, clamped to 299.
-            long firstFrame = Math.Max(0, startFrame);
-            long lastFrameExclusive = Math.Min(frameCount - 1, endOffset.ToFrame(rate));
-            startFrame = firstFrame;
-            endFrameExclusive = lastFrameExclusive;
+            startFrame = Math.Max(0, startFrame);
+            endFrameExclusive = Math.Min(frameCount - 1, endOffset.ToFrame(rate));
         }
 
         long availableFrames = endFrameExclusive - startFrame;

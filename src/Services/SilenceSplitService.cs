@@ -597,22 +597,22 @@ internal sealed class SilenceSplitService(
                 }
             }
 
-            var end = group.Key.SelectMany(layer => elementsByLayer[layer]).OrderBy(element => element.Start.Value).ToArray();
-            // end holds every element on these layers ordered by start, and removed holds the
-            // start times of the locked ones among them in the same order.
-            var removed = end.Where(scene.IsElementLocked).Select(element => element.Start.Value).ToArray();
+            var elements = group.Key.SelectMany(layer => elementsByLayer[layer]).OrderBy(element => element.Start.Value).ToArray();
+            // elements holds every element on these layers ordered by start, and lockedStarts holds
+            // the start times of the locked ones among them in the same order.
+            var lockedStarts = elements.Where(scene.IsElementLocked).Select(element => element.Start.Value).ToArray();
             var windows = new List<RippleWindow>();
-            var removedIndex = 0;
-            foreach (var gap in CommonGaps(end, combined))
+            var lockedIndex = 0;
+            foreach (var gap in CommonGaps(elements, combined))
             {
-                while (removedIndex < removed.Length && removed[removedIndex] < gap.End)
+                while (lockedIndex < lockedStarts.Length && lockedStarts[lockedIndex] < gap.End)
                 {
-                    removedIndex++;
+                    lockedIndex++;
                 }
 
                 // When the first locked start at or after the gap equals the gap's end, a locked
                 // element sits right against the gap and nothing can move, so the gap is dropped.
-                MediaTime? barrier = removedIndex < removed.Length ? removed[removedIndex] : null;
+                MediaTime? barrier = lockedIndex < lockedStarts.Length ? lockedStarts[lockedIndex] : null;
                 if (barrier != gap.End)
                 {
                     windows.Add(new RippleWindow(gap, barrier));

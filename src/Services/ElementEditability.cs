@@ -125,11 +125,10 @@ internal static class ElementEditability
             // references to them.
             if (entry.Changes == null || entry.Scene != scene)
             {
-                var owner = scene;
-                var changes = ShareLatest(CreateElementChanges(element, owner));
-                entry.Scene = owner;
+                var changes = ShareLatest(CreateElementChanges(element, scene));
+                entry.Scene = scene;
                 entry.Changes = changes;
-                entry.IsEditable = ShareLatest(changes.Select(_ => IsEditable(element, owner)).DistinctUntilChanged());
+                entry.IsEditable = ShareLatest(changes.Select(_ => IsEditable(element, scene)).DistinctUntilChanged());
             }
 
             return entry;

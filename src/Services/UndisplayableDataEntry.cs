@@ -94,7 +94,7 @@ internal sealed record UndisplayableDataEntry
         // DeserializationFailed, and legacyNodeTree only affects UnmigratedLegacyContent, where
         // true, false and null give the node-tree, operator and generic legacy labels. Any kind
         // not listed, including values outside the enum, gets DroppedValue.
-        string label = kind switch
+        return kind switch
         {
             UndisplayableDataKind.TypeNotFound => UndisplayableDataStrings.TypeNotFound,
             UndisplayableDataKind.DeserializationFailed => unreadable
@@ -112,7 +112,6 @@ internal sealed record UndisplayableDataEntry
             UndisplayableDataKind.LossyEasing => UndisplayableDataStrings.LossyEasing,
             _ => UndisplayableDataStrings.DroppedValue,
         };
-        return label;
     }
 
     /// <summary>

@@ -343,10 +343,9 @@ internal static class BuiltInLibraryThumbnailRecipes
         });
         LibraryThumbnailRecipes.Register<DisplacementMapEffect>(LibraryThumbnailSample.Shapes, (effect, context) =>
         {
-            var displacement = effect.DisplacementMap;
             // The map is a radial gradient from opaque white to transparent. Only the map's
             // translation is animated, moving it up to Scale(160) along X.
-            displacement.Value = new RadialGradientBrush
+            effect.DisplacementMap.Value = new RadialGradientBrush
             {
                 Radius = { Value = 50 },
                 GradientStops =
@@ -377,10 +376,9 @@ internal static class BuiltInLibraryThumbnailRecipes
         });
         LibraryThumbnailRecipes.Register<PathFollowEffect>(LibraryThumbnailSample.Object, (effect, context) =>
         {
-            var geometry = effect.Geometry;
             // The path is an ellipse Scale(520) wide and Scale(240) high. Progress grows 100 per
             // unit of progress, like the linear hue and phase recipes.
-            geometry.Value = new EllipseGeometry
+            effect.Geometry.Value = new EllipseGeometry
             {
                 Width = { Value = context.Scale(520) },
                 Height = { Value = context.Scale(240) }

@@ -292,14 +292,14 @@ internal static partial class LibraryThumbnailRenderer
         MediaTime shown = entering ? end : MediaTime.Zero, gone = entering ? MediaTime.Zero : end;
         return (scene, TimeOf);
 
-        // at(step) is start plus step frames, so steps 0..l-1 run through the transition window.
-        MediaTime at(int step) => start + MediaTime.FromFrames(step, LibraryThumbnailLayout.FrameRate);
+        // At(step) is start plus step frames, so steps 0..l-1 run through the transition window.
+        MediaTime At(int step) => start + MediaTime.FromFrames(step, LibraryThumbnailLayout.FrameRate);
         MediaTime TimeOf(int index)
         {
             // There are four phases, each starting with the picture visible: hold shown, play the
             // transition towards gone, hold gone, then play it back towards shown. With h = 6 and
-            // l = 24 while entering, index 6 maps to at(23), 29 to at(0), 30 to gone, 36 to at(0)
-            // and 59 to at(23).
+            // l = 24 while entering, index 6 maps to At(23), 29 to At(0), 30 to gone, 36 to At(0)
+            // and 59 to At(23).
             if (index < h)
             {
                 return shown;
@@ -307,7 +307,7 @@ internal static partial class LibraryThumbnailRenderer
 
             if (index < h + l)
             {
-                return at(entering ? l - 1 - (index - h) : index - h);
+                return At(entering ? l - 1 - (index - h) : index - h);
             }
 
             if (index < h + l + h)
@@ -316,7 +316,7 @@ internal static partial class LibraryThumbnailRenderer
             }
 
             int outgoing = index - (h + l + h);
-            return at(entering ? outgoing : l - 1 - outgoing);
+            return At(entering ? outgoing : l - 1 - outgoing);
         }
     }
 

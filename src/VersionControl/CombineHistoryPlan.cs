@@ -230,9 +230,9 @@ internal sealed class CombineHistoryPlan
 		}
 
 		var result = new HashSet<string>(StringComparer.Ordinal) { commit };
-		var queue = new Stack<string>();
-		queue.Push(commit);
-		while (queue.TryPop(out string? current))
+		var pending = new Stack<string>();
+		pending.Push(commit);
+		while (pending.TryPop(out string? current))
 		{
 			if (!childrenByParent.TryGetValue(current, out List<string>? children))
 				continue;
@@ -240,7 +240,7 @@ internal sealed class CombineHistoryPlan
 			foreach (string child in children)
 			{
 				if (result.Add(child))
-					queue.Push(child);
+					pending.Push(child);
 			}
 		}
 
@@ -273,14 +273,14 @@ internal sealed class CombineHistoryPlan
 	{
 		var visited = new HashSet<string>(StringComparer.Ordinal);
 		var values = new List<string>();
-		var queue = new Stack<string>();
+		var pending = new Stack<string>();
 		foreach (string start in starts)
 		{
 			if (!stop(start) && visited.Add(start))
-				queue.Push(start);
+				pending.Push(start);
 		}
 
-		while (queue.TryPop(out string? commit))
+		while (pending.TryPop(out string? commit))
 		{
 			values.Add(commit);
 			// A commit missing from the graph is still returned but has no parents to follow.
@@ -290,7 +290,7 @@ internal sealed class CombineHistoryPlan
 			foreach (string parent in node.Parents)
 			{
 				if (!stop(parent) && visited.Add(parent))
-					queue.Push(parent);
+					pending.Push(parent);
 			}
 		}
 

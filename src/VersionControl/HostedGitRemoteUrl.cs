@@ -58,8 +58,8 @@ internal sealed class HostedGitRemoteUrl
         hosted = null;
         // The remote must name the very repository the summary advertises; a different id on the
         // same host is rejected.
-        if (repository is null || !TryGetAdvertisedUrl(repository, out Uri? advertised, out Guid adopted)
-            || !TryMatchOrigin(remoteUrl, advertised, out Guid remote) || remote != adopted)
+        if (repository is null || !TryGetAdvertisedUrl(repository, out Uri? advertised, out Guid advertisedId)
+            || !TryMatchOrigin(remoteUrl, advertised, out Guid remote) || remote != advertisedId)
         {
             return false;
         }

@@ -26,7 +26,7 @@ internal static class ProjectPathRules
     public static IReadOnlyList<string> ExcludedPathspecSuffixes { get; } =
     [
         $"**/{CreateCaseInsensitiveGlob(".beutl")}/**",
-        $"**/*{CreateCaseInsensitiveGlob(".tmp")}"
+        $"**/*{CreateCaseInsensitiveGlob(TemporaryFileExtension)}"
     ];
 
     public static bool IsTemporaryFile(string path)

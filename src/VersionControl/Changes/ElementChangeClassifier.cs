@@ -95,12 +95,12 @@ internal sealed class ElementChangeClassifier
         if (oldFile == null || newFile == null)
         {
             bool added = oldFile == null;
-            var pair = new ProjectChange(added
+            var change = new ProjectChange(added
                 ? ProjectChangeKind.ObjectAdded : ProjectChangeKind.ObjectRemoved,
                 added ? Strings.VersionChange_ElementAdded : Strings.VersionChange_ElementRemoved,
                 null, null, null, summary.Start, []);
             return summary.ToChanges(file, added
-                ? ElementChangeStatus.Added : ElementChangeStatus.Removed, [pair]);
+                ? ElementChangeStatus.Added : ElementChangeStatus.Removed, [change]);
         }
 
         var classifier = new ElementChangeClassifier();
@@ -296,15 +296,15 @@ internal sealed class ElementChangeClassifier
         // The declared property type is the fallback PersistedType.Of uses when an object carries
         // no $type of its own.
         var propertyType = PersistedMembers.ValueType(frame.OwnerType, name);
-        var old = PersistedType.Of(oldObject, propertyType);
-        var @new = PersistedType.Of(newObject, propertyType);
+        var oldType = PersistedType.Of(oldObject, propertyType);
+        var newType = PersistedType.Of(newObject, propertyType);
         var label = PersistedMembers.DisplayName(frame.OwnerType, name);
 
         // A changed concrete type replaces the object: it is reported once, with both type names,
         // and nothing inside it is compared.
-        if (!old.IsSameAs(@new))
+        if (!oldType.IsSameAs(newType))
         {
-            var (oldValue, newValue) = DescribeTypes(old, @new);
+            var (oldValue, newValue) = DescribeTypes(oldType, newType);
             Add(ProjectChangeKind.ObjectReplaced, Format(Strings.VersionChange_ReplacedFormat, label),
                 frame, label, name, oldValue, newValue);
         }
@@ -313,7 +313,7 @@ internal sealed class ElementChangeClassifier
         {
             // Descends only when both sides carry an id; the new frame adds the newer object's id
             // to the object path and the member label to the crumbs.
-            CompareObject(frame.Enter(newId, label, @new.Type), oldObject, newObject);
+            CompareObject(frame.Enter(newId, label, newType.Type), oldObject, newObject);
         }
         // Without identity there is nothing to match pairs by, only such a difference.
         else if (!PersistedJson.Equal(oldObject, newObject, false))
@@ -550,8 +550,7 @@ internal sealed class ElementChangeClassifier
             // A move is decided on the persisted KeyTime alone, so an element or anchor shift that
             // changes only the origin yields no key frame move. Example: KeyTime 2s at element
             // start 10s, changed to KeyTime 3s with the element at 20s, shows 12s to 23s.
-            bool timesMatch = PersistedValues.TimesMatch(oldKeyFrame[KeyTimeKey], keyFrame[KeyTimeKey]);
-            if (!timesMatch)
+            if (!PersistedValues.TimesMatch(oldKeyFrame[KeyTimeKey], keyFrame[KeyTimeKey]))
             {
                 Add(ProjectChangeKind.KeyFrameMoved, Strings.VersionChange_KeyFrameMoved, frame, display, key,
                     ChangeValueFormatter.Time(oldOrigin + GetKeyTime(oldKeyFrame)),
@@ -693,15 +692,15 @@ internal sealed class ElementChangeClassifier
     }
 
     private static (ProjectChangeValue OldValue, ProjectChangeValue NewValue) DescribeTypes(
-        PersistedType old, PersistedType @new)
+        PersistedType oldType, PersistedType newType)
     {
         // When both display names are the same, each side's Name is used where present. Example:
         // two types shown with the same display name still appear as two different values.
-        string oldName = old.DisplayName, newName = @new.DisplayName;
+        string oldName = oldType.DisplayName, newName = newType.DisplayName;
         if (oldName == newName)
         {
-            oldName = old.Name ?? oldName;
-            newName = @new.Name ?? newName;
+            oldName = oldType.Name ?? oldName;
+            newName = newType.Name ?? newName;
         }
 
         return ChangeValueFormatter.TextPair(oldName, newName);
@@ -945,7 +944,7 @@ internal sealed class ElementChangeClassifier
         // The aggregate change has no values and no time, uses Nodes as its property name, and
         // carries the number of rearranged nodes.
         if (rearranged > 0)
-            this._items.Add(new ProjectChange(ProjectChangeKind.NodeGraphChanged,
+            _items.Add(new ProjectChange(ProjectChangeKind.NodeGraphChanged,
                 Strings.VersionChange_NodesRearranged, frame.GetPath(null), null, null, null,
                 frame.ObjectPath, NodesKey, null, null, rearranged));
     }
@@ -1124,8 +1123,7 @@ internal sealed class ElementChangeClassifier
             // As with key frames, a move is judged on the persisted Time alone, leaving an element
             // start shift to CompareTiming. Example: Time 1s at element start 5s, changed to Time
             // 2s, shows 6s to 7s.
-            bool timesMatch = PersistedValues.TimesMatch(oldMarker[MarkerTimeKey], marker[MarkerTimeKey]);
-            if (!timesMatch)
+            if (!PersistedValues.TimesMatch(oldMarker[MarkerTimeKey], marker[MarkerTimeKey]))
             {
                 // The moved marker is reported with the newer side's root, so its path names the
                 // target as it now stands.

@@ -116,8 +116,8 @@ internal static class PersistedJson
 
         // Each spelling is resolved only after the cheap ordinal check fails. If the first name
         // does not resolve, the result is false even when the second one resolves.
-        Type? an2 = TypeFormat.ToType(an);
-        return an2 is not null && an2 == TypeFormat.ToType(bn);
+        Type? type = TypeFormat.ToType(an);
+        return type is not null && type == TypeFormat.ToType(bn);
     }
 
     /// <summary>
@@ -533,12 +533,12 @@ internal static class PersistedMembers
         /// Maps each current property name to its former names in attribute order. CurrentNames
         /// holds the reverse, from former name to current name.
         /// </summary>
-        private Dictionary<string, string[]> m_formerKeys;
+        private Dictionary<string, string[]> _formerKeys;
 
         public FormerNames(Dictionary<string, string> currentNames, Dictionary<string, string[]> formerKeys)
         {
             CurrentNames = currentNames;
-            m_formerKeys = formerKeys;
+            _formerKeys = formerKeys;
         }
 
         public Dictionary<string, string> CurrentNames { get; }
@@ -553,7 +553,7 @@ internal static class PersistedMembers
 
             // The current name wins when an object carries both it and a former name.
             if (obj.ContainsKey(name)) return name;
-            foreach (string former in m_formerKeys.GetValueOrDefault(name) ?? [])
+            foreach (string former in _formerKeys.GetValueOrDefault(name) ?? [])
             {
                 if (obj.ContainsKey(former)) return former;
             }

@@ -125,7 +125,7 @@ internal static class PersistedValues
     {
         // Widening to Int128 before subtracting keeps the difference exact; for example, 103 and
         // 100 flicks with a tolerance of 5 flicks differ by 3, which is within.
-        return Int128.Abs((Int128)a.Flicks - (Int128)b.Flicks) <= (Int128)tolerance.Flicks;
+        return Int128.Abs((Int128)a.Flicks - b.Flicks) <= tolerance.Flicks;
     }
 
     private static MediaTime? ReadTime(JsonNode? node, Type type)

@@ -29,7 +29,7 @@ internal sealed class ProjectChangeDetector
         var newElementFiles = new List<ElementFile>();
         // Holds every changed scene path with its parsed old and new object; either side is null
         // when the file is absent on that side.
-        var oldScenes = new List<(string Path, JsonObject? Scene, JsonObject? RawScene)>();
+        var changedScenes = new List<(string Path, JsonObject? Old, JsonObject? New)>();
 
         foreach (string path in GetPaths(oldSide, newSide))
         {
@@ -62,7 +62,7 @@ internal sealed class ProjectChangeDetector
                 }
                 else
                 {
-                    oldScenes.Add((path, oldScene, newScene));
+                    changedScenes.Add((path, oldScene, newScene));
                 }
 
                 continue;
@@ -121,7 +121,7 @@ internal sealed class ProjectChangeDetector
         HashSet<string> knownScenePaths = context.Scenes
             .Select(scene => NormalizePath(scene.ScenePath))
             .ToHashSet(StringComparer.Ordinal);
-        foreach ((string path, JsonObject? oldScene, JsonObject? newScene) in oldScenes)
+        foreach ((string path, JsonObject? oldScene, JsonObject? newScene) in changedScenes)
         {
             cancellationToken.ThrowIfCancellationRequested();
 
@@ -150,7 +150,7 @@ internal sealed class ProjectChangeDetector
         var wholeSceneStatuses = new Dictionary<string, FileChangeStatus>(StringComparer.Ordinal);
         // Unparsable scenes were already routed to the other files, so a null scene here means the
         // file did not exist on that side.
-        foreach ((string path, JsonObject? oldScene, JsonObject? newScene) in oldScenes)
+        foreach ((string path, JsonObject? oldScene, JsonObject? newScene) in changedScenes)
         {
             if (oldScene is null && newScene is not null)
             {

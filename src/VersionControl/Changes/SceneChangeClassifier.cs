@@ -60,19 +60,19 @@ internal sealed class SceneChangeClassifier
         JsonObject oldScene, JsonObject newScene, string scenePath, ElementFileLookup files)
     {
         // A new instance per call keeps `_items` and `_folder` from leaking between scenes.
-        var cmp = new SceneChangeClassifier(scenePath, files);
-        cmp.CompareSettings(oldScene, newScene);
-        cmp.CompareMarkers(oldScene[MarkersKey] as JsonArray, newScene[MarkersKey] as JsonArray);
-        cmp.CompareLayers(oldScene[LayersKey] as JsonArray, newScene[LayersKey] as JsonArray);
-        cmp.CompareGroups(oldScene[GroupsKey] as JsonArray, newScene[GroupsKey] as JsonArray);
-        cmp.CompareInclusion(oldScene[ElementsKey] as JsonObject, newScene[ElementsKey] as JsonObject);
+        var classifier = new SceneChangeClassifier(scenePath, files);
+        classifier.CompareSettings(oldScene, newScene);
+        classifier.CompareMarkers(oldScene[MarkersKey] as JsonArray, newScene[MarkersKey] as JsonArray);
+        classifier.CompareLayers(oldScene[LayersKey] as JsonArray, newScene[LayersKey] as JsonArray);
+        classifier.CompareGroups(oldScene[GroupsKey] as JsonArray, newScene[GroupsKey] as JsonArray);
+        classifier.CompareInclusion(oldScene[ElementsKey] as JsonObject, newScene[ElementsKey] as JsonObject);
 
         // 編集時刻が無い差分は末尾にまとめる
         var result = new List<ProjectChange>();
         // Folding happens before sorting. `!HasValue` is false for timed entries, so they come
         // first in time order. Entries with equal time, and all untimed ones, are then ordered by
         // Kind.
-        result.AddRange(ProjectChangeFolding.Fold(cmp._items)
+        result.AddRange(ProjectChangeFolding.Fold(classifier._items)
             .OrderBy(item => !item.Time.HasValue)
             .ThenBy(item => item.Time)
             .ThenBy(item => item.Kind));
@@ -106,11 +106,11 @@ internal sealed class SceneChangeClassifier
         // True only when both scenes store FrameSize and the stored values differ. In that case
         // Width and Height are skipped and FrameSize is reported once. Otherwise FrameSize is
         // skipped and Width and Height may be reported separately.
-        bool frameSizeObjectBothValue = oldScene.ContainsKey(FrameSizeKey)
-                                        && newScene.ContainsKey(FrameSizeKey)
-                                        && !PersistedValues.Match(
-                                            oldScene[FrameSizeKey], newScene[FrameSizeKey],
-                                            PersistedMembers.ValueType(sceneType, FrameSizeKey));
+        bool frameSizeChanged = oldScene.ContainsKey(FrameSizeKey)
+                                && newScene.ContainsKey(FrameSizeKey)
+                                && !PersistedValues.Match(
+                                    oldScene[FrameSizeKey], newScene[FrameSizeKey],
+                                    PersistedMembers.ValueType(sceneType, FrameSizeKey));
 
         // Loaded lazily, only when some member exists in the new scene but not in the old one.
         JsonObject? defaults = null;
@@ -124,9 +124,9 @@ internal sealed class SceneChangeClassifier
                 // methods, so they would be double counted here.
                 case StartKey or DurationKey or LayersKey or GroupsKey or ElementsKey or MarkersKey:
                     continue;
-                case WidthKey or HeightKey when frameSizeObjectBothValue:
+                case WidthKey or HeightKey when frameSizeChanged:
                     continue;
-                case FrameSizeKey when !frameSizeObjectBothValue:
+                case FrameSizeKey when !frameSizeChanged:
                     continue;
             }
 
@@ -149,7 +149,7 @@ internal sealed class SceneChangeClassifier
 
                 var valueType = PersistedMembers.ValueType(sceneType, name);
                 // FrameSize skips Match because reaching here with it means
-                // frameSizeObjectBothValue already found a difference.
+                // frameSizeChanged already found a difference.
                 if (name == FrameSizeKey || !PersistedValues.Match(oldValue, newValue, valueType))
                 {
                     (ProjectChangeValue old, ProjectChangeValue next) = ChangeValueFormatter.FormatChange(oldValue, newValue, valueType);

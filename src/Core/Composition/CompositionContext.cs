@@ -1,3 +1,4 @@
+using Beutl.Engine;
 using Beutl.Media;
 
 namespace Beutl.Composition;
@@ -24,4 +25,4 @@ public sealed class CompositionContext(MediaTime time)
 }
 
 /// <summary>What a scene shows at one time: its frame size and the drawables in drawing order.</summary>
-public sealed record CompositionFrame(PixelSize Size, MediaTime Time, IReadOnlyList<Beutl.Engine.EngineObject.Resource> Objects);
+public sealed record CompositionFrame(PixelSize Size, MediaTime Time, IReadOnlyList<EngineObject.Resource> Objects);

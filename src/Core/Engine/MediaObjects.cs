@@ -1,5 +1,7 @@
+using Beutl.Audio;
 using Beutl.Collections;
 using Beutl.Engine;
+using Beutl.Graphics;
 using Beutl.Media;
 using Beutl.Media.Source;
 using Beutl.ProjectSystem;
@@ -17,7 +19,7 @@ namespace Beutl.Engine
     public static class MediaTimeMapping
     {
         /// <summary>Whether the controller's time comes from an expression rather than a value.</summary>
-        public static bool HasTimeExpression(Beutl.Graphics.DrawableTimeController controller)
+        public static bool HasTimeExpression(DrawableTimeController controller)
             => controller.Speed.HasExpression;
     }
 }
@@ -47,7 +49,7 @@ namespace Beutl.Audio
 namespace Beutl.ProjectSystem
 {
     /// <summary>Plays the sound of another scene.</summary>
-    public sealed class SceneSound : Beutl.Audio.Sound, ITimeMappedSource
+    public sealed class SceneSound : Sound, ITimeMappedSource
     {
         public IExpressionProperty<Scene?> ReferencedScene { get; } = new Property<Scene?>(nameof(ReferencedScene), null);
 
@@ -119,15 +121,15 @@ namespace Beutl.Graphics
 namespace Beutl.Graphics3D
 {
     /// <summary>Drawables placed in 3D space.</summary>
-    public sealed class DrawableObject3D : Beutl.Graphics.Drawable
+    public sealed class DrawableObject3D : Drawable
     {
-        public CoreList<Beutl.Graphics.Drawable> Children { get; } = [];
+        public CoreList<Drawable> Children { get; } = [];
     }
 
     /// <summary>Drawables extruded into 3D shapes.</summary>
-    public sealed class Extrusion3D : Beutl.Graphics.Drawable
+    public sealed class Extrusion3D : Drawable
     {
-        public CoreList<Beutl.Graphics.Drawable> Children { get; } = [];
+        public CoreList<Drawable> Children { get; } = [];
     }
 }
 

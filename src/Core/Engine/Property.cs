@@ -1,7 +1,9 @@
 using System.Reactive.Linq;
+using Beutl.Animation;
 using Beutl.Editor;
 using Beutl.Editor.Operations;
 using Beutl.Engine.Expressions;
+using Beutl.NodeGraph;
 
 namespace Beutl;
 
@@ -69,7 +71,7 @@ internal interface IOwnedProperty
 /// the owner's child.
 /// </summary>
 public sealed class Property<T>(string name, T defaultValue, bool isAnimatable = false)
-    : IExpressionProperty<T>, IOwnedProperty, Beutl.Animation.IAnimatablePropertyAdapter, Beutl.NodeGraph.INodePropertyAdapter
+    : IExpressionProperty<T>, IOwnedProperty, IAnimatablePropertyAdapter, INodePropertyAdapter
 {
     private T _value = defaultValue;
     private IExpression<T>? _expression;
@@ -110,7 +112,7 @@ public sealed class Property<T>(string name, T defaultValue, bool isAnimatable =
     }
 
     /// <summary>The key frames that drive the value over time, if any.</summary>
-    public Beutl.Animation.IKeyFrameAnimation? Animation { get; set; }
+    public IKeyFrameAnimation? Animation { get; set; }
 
     public IObservable<T> GetObservable() => Observable.Create<T>(observer =>
     {
@@ -136,9 +138,9 @@ public sealed class Property<T>(string name, T defaultValue, bool isAnimatable =
 
     object? IProperty.DefaultValue => DefaultValue;
 
-    object? Beutl.NodeGraph.INodePropertyAdapter.GetValue() => Value;
+    object? INodePropertyAdapter.GetValue() => Value;
 
-    IProperty Beutl.NodeGraph.INodePropertyAdapter.GetEngineProperty() => this;
+    IProperty INodePropertyAdapter.GetEngineProperty() => this;
 
     IExpression? IExpressionProperty.Expression
     {

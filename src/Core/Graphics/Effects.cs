@@ -1,5 +1,6 @@
 using Beutl.Collections;
 using Beutl.Engine;
+using Beutl.Graphics;
 using Beutl.NodeGraph;
 
 namespace Beutl.Graphics.Effects
@@ -52,7 +53,7 @@ namespace Beutl.Media
     /// <summary>Paints with what a drawable draws.</summary>
     public sealed class DrawableBrush : EngineObject
     {
-        public IExpressionProperty<Beutl.Graphics.Drawable?> Drawable { get; } = new Property<Beutl.Graphics.Drawable?>(nameof(Drawable), null);
+        public IExpressionProperty<Drawable?> Drawable { get; } = new Property<Drawable?>(nameof(Drawable), null);
     }
 }
 
@@ -61,6 +62,6 @@ namespace Beutl.Graphics3D.Textures
     /// <summary>A 3D texture taken from what a drawable draws.</summary>
     public sealed class DrawableTextureSource : EngineObject
     {
-        public IExpressionProperty<Beutl.Graphics.Drawable?> Drawable { get; } = new Property<Beutl.Graphics.Drawable?>(nameof(Drawable), null);
+        public IExpressionProperty<Drawable?> Drawable { get; } = new Property<Drawable?>(nameof(Drawable), null);
     }
 }

@@ -1,3 +1,5 @@
+using SkiaSharp;
+
 namespace Beutl.Media;
 
 /// <summary>A font family, by name.</summary>
@@ -11,7 +13,7 @@ public sealed class FontManager
     /// <summary>The family a font file belongs to, or null when the file is no font.</summary>
     public string? ReadFamilyName(string file)
     {
-        using SkiaSharp.SKTypeface? typeface = SkiaSharp.SKFontManager.Default.CreateTypeface(file);
+        using SKTypeface? typeface = SKFontManager.Default.CreateTypeface(file);
         return typeface?.FamilyName;
     }
 }

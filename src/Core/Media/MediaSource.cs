@@ -1,8 +1,11 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Beutl.Composition;
+using Beutl.Graphics;
 using Beutl.IO;
 using Beutl.Media;
 using Beutl.Media.Source;
+using SkiaSharp;
 
 namespace Beutl.Media.Source
 {
@@ -32,13 +35,13 @@ namespace Beutl.Media.Source
         }
 
         /// <summary>Decodes the picture from its file or from the base64 data of a data URI.</summary>
-        public Resource ToResource(Beutl.Composition.CompositionContext context)
+        public Resource ToResource(CompositionContext context)
         {
             byte[]? bytes = !HasUri ? null
                 : Uri.IsFile ? (File.Exists(Uri.LocalPath) ? File.ReadAllBytes(Uri.LocalPath) : null)
                 : Uri.Scheme == "data" ? Convert.FromBase64String(Uri.OriginalString[(Uri.OriginalString.IndexOf(',') + 1)..])
                 : null;
-            SkiaSharp.SKBitmap? decoded = bytes is null ? null : SkiaSharp.SKBitmap.Decode(bytes);
+            SKBitmap? decoded = bytes is null ? null : SKBitmap.Decode(bytes);
             return new Resource(decoded is null ? null : new Bitmap(decoded));
         }
     }
@@ -126,7 +129,7 @@ namespace Beutl.Graphics3D.Models
 namespace Beutl.Graphics3D.Models
 {
     /// <summary>A drawable that shows a 3D model.</summary>
-    public sealed class Model3D : Beutl.Graphics.Drawable
+    public sealed class Model3D : Drawable
     {
         public IProperty<ModelSource?> Source { get; } = new Property<ModelSource?>(nameof(Source), null);
     }

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Beutl.Graphics;
 
 namespace Beutl.Media;
 
@@ -11,7 +12,7 @@ public readonly record struct PixelSize(int Width, int Height)
     public override string ToString() => string.Create(CultureInfo.InvariantCulture, $"{Width},{Height}");
 
     /// <summary>The size in scene units at <paramref name="scale"/> pixels per unit.</summary>
-    public Beutl.Graphics.Size ToSize(float scale) => new(Width / scale, Height / scale);
+    public Size ToSize(float scale) => new(Width / scale, Height / scale);
 
     public static PixelSize Parse(string text)
     {

@@ -1,5 +1,6 @@
 using Beutl.Collections;
 using Beutl.Engine;
+using Beutl.Graphics.Transitions;
 using Beutl.Media;
 
 namespace Beutl.ProjectSystem;
@@ -28,10 +29,10 @@ public sealed class Element : EngineObject
     public IProperty<int?> MatteSourceZIndex { get; } = new Property<int?>(nameof(MatteSourceZIndex), null);
 
     /// <summary>The transition into this element.</summary>
-    public IProperty<Beutl.Graphics.Transitions.Transition?> EnterTransition { get; } = new Property<Beutl.Graphics.Transitions.Transition?>(nameof(EnterTransition), null);
+    public IProperty<Transition?> EnterTransition { get; } = new Property<Transition?>(nameof(EnterTransition), null);
 
     /// <summary>The transition into the next element.</summary>
-    public IProperty<Beutl.Graphics.Transitions.Transition?> ExitTransition { get; } = new Property<Beutl.Graphics.Transitions.Transition?>(nameof(ExitTransition), null);
+    public IProperty<Transition?> ExitTransition { get; } = new Property<Transition?>(nameof(ExitTransition), null);
 
     public CoreList<EngineObject> Objects { get; } = [];
 

@@ -1,9 +1,10 @@
 using Beutl.Collections;
+using Beutl.Engine;
 
 namespace Beutl.ProjectSystem;
 
 /// <summary>A document of a project: a scene or another item saved in a file of its own.</summary>
-public abstract class ProjectItem : Beutl.Engine.EngineObject
+public abstract class ProjectItem : EngineObject
 {
 }
 

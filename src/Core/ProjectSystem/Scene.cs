@@ -1,7 +1,9 @@
 using System.Collections.Immutable;
 using Beutl.Audio;
 using Beutl.Collections;
+using Beutl.Editor;
 using Beutl.Media;
+using Beutl.Utilities;
 
 namespace Beutl.ProjectSystem;
 
@@ -29,12 +31,12 @@ public sealed class Scene : ProjectItem
     /// <summary>Sets of element ids that are selected and moved together.</summary>
     public CoreList<ImmutableHashSet<Guid>> Groups { get; } = [];
 
-    private Dictionary<string, Beutl.Editor.MediaFileFingerprint> _mediaFingerprints = new(StringComparer.Ordinal);
+    private Dictionary<string, MediaFileFingerprint> _mediaFingerprints = new(StringComparer.Ordinal);
 
     /// <summary>The fingerprints of the media files the scene uses, by file path.</summary>
-    public IReadOnlyDictionary<string, Beutl.Editor.MediaFileFingerprint> MediaFingerprints => _mediaFingerprints;
+    public IReadOnlyDictionary<string, MediaFileFingerprint> MediaFingerprints => _mediaFingerprints;
 
-    public void SetMediaFingerprints(IEnumerable<KeyValuePair<string, Beutl.Editor.MediaFileFingerprint>> fingerprints)
+    public void SetMediaFingerprints(IEnumerable<KeyValuePair<string, MediaFileFingerprint>> fingerprints)
         => _mediaFingerprints = new(fingerprints, StringComparer.Ordinal);
 
     /// <summary>The layer above every element of the scene.</summary>
@@ -89,7 +91,7 @@ public sealed class Scene : ProjectItem
     /// <summary>The group that holds the element with <paramref name="id"/>, if any.</summary>
     public ImmutableHashSet<Guid>? FindGroup(Guid id) => Groups.FirstOrDefault(group => group.Contains(id));
 
-    public void RemoveElementsFromGroups(IReadOnlyCollection<Guid> ids) => Beutl.Utilities.ElementGroups.RemoveIds(Groups, ids);
+    public void RemoveElementsFromGroups(IReadOnlyCollection<Guid> ids) => ElementGroups.RemoveIds(Groups, ids);
 
     /// <summary>
     /// The layer reached by counting <paramref name="count"/> unlocked layers upward from

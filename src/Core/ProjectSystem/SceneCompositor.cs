@@ -2,6 +2,7 @@ using Beutl.Audio;
 using Beutl.Audio.Composing;
 using Beutl.Composition;
 using Beutl.Engine;
+using Beutl.Graphics;
 using Beutl.IO;
 using Beutl.Media;
 using Beutl.Media.Decoding;
@@ -36,8 +37,8 @@ namespace Beutl.ProjectSystem
                 .Where(element => element.IsEnabled.Value && element.IsVisibleInOutput.Value && element.CoversGraphicsTime(time)
                     && !IsLayerSwitchedOff(Scene, element, layer => layer.IsVideoMuted))
                 .OrderBy(element => element.ZIndex.Value)
-                .SelectMany(element => element.Objects.OfType<Beutl.Graphics.Drawable>().Where(drawable => drawable.IsEnabled.Value))
-                .Select(drawable => new Beutl.Graphics.Drawable.Resource(drawable, time))]);
+                .SelectMany(element => element.Objects.OfType<Drawable>().Where(drawable => drawable.IsEnabled.Value))
+                .Select(drawable => new Drawable.Resource(drawable, time))]);
 
         /// <summary>The sound of every enabled element of <paramref name="target"/> on a layer whose sound is on.</summary>
         public IReadOnlyList<AudioSegment> EvaluateSceneAudio(Scene target, TimeRange window)

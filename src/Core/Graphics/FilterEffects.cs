@@ -433,7 +433,7 @@ public sealed class MeshWarp : FilterEffect
 
 public sealed class CornerPin : FilterEffect
 {
-    public IExpressionProperty<RelativePoint> TopLeft { get; } = new Property<RelativePoint>(nameof(TopLeft), default, true);
+    public IExpressionProperty<RelativePoint> TopLeft { get; } = new Property<RelativePoint>(nameof(TopLeft), RelativePoint.TopLeft, true);
 
     public IExpressionProperty<RelativePoint> TopRight { get; } = new Property<RelativePoint>(nameof(TopRight), new RelativePoint(1, 0, RelativeUnit.Relative), true);
 

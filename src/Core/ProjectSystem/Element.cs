@@ -107,7 +107,7 @@ public enum ElementEdge
     End,
 }
 
-/// <summary>Where an element's matte comes from: chosen automatically, or the element on a given layer.</summary>
+/// <summary>How another layer masks an element.</summary>
 public enum MatteMode
 {
     None,
@@ -117,6 +117,7 @@ public enum MatteMode
     InvertedLuma,
 }
 
+/// <summary>Where an element's matte comes from: chosen automatically, or the element on a given layer.</summary>
 public enum MatteSourceKind
 {
     Automatic,

@@ -62,8 +62,8 @@ public static class CoreSerializer
         {
             json[member.Name] = member.GetValue(obj) switch
             {
-                IProperty property => WriteValue(property.Value, property.ValueType, options),
-                ICoreList list => new JsonArray(list.Cast<object?>().Select(item => WriteValue(item, list.ItemType, options)).ToArray()),
+                IProperty property => WriteValue(property.Value, options),
+                ICoreList list => new JsonArray(list.Cast<object?>().Select(item => WriteValue(item, options)).ToArray()),
                 _ => null,
             };
         }
@@ -261,11 +261,11 @@ public static class CoreSerializer
         }
     }
 
-    private static JsonNode? WriteValue(object? value, Type type, CoreSerializerOptions options) => value switch
+    private static JsonNode? WriteValue(object? value, CoreSerializerOptions options) => value switch
     {
         null => null,
         ICoreSerializable obj => SerializeToJsonObject(obj, options),
-        _ => JsonSerializer.SerializeToNode(value, value.GetType() == type ? type : value.GetType(), JsonHelper.SerializerOptions),
+        _ => JsonSerializer.SerializeToNode(value, value.GetType(), JsonHelper.SerializerOptions),
     };
 
     private static object? ReadValue(JsonNode? node, Type type, CoreSerializerOptions options) => node switch

@@ -57,21 +57,3 @@ public sealed class ReferenceExpression<T>(Guid objectId, string? propertyPath =
         return true;
     }
 }
-
-/// <summary>Looks up objects by id among everything the owner's root holds.</summary>
-public static class ReferenceScope
-{
-    public static ICoreObject? Find(ICoreObject owner, Guid id)
-    {
-        var seen = new HashSet<IHierarchical>(ReferenceEqualityComparer.Instance);
-        var pending = new Stack<IHierarchical>([owner.FindHierarchicalRoot()]);
-        while (pending.TryPop(out IHierarchical? current))
-        {
-            if (!seen.Add(current)) continue;
-            if (current is ICoreObject found && found.Id.Value == id) return found;
-            foreach (IHierarchical child in current.HierarchicalChildren) pending.Push(child);
-        }
-
-        return null;
-    }
-}
